@@ -56,7 +56,7 @@ public sealed class ConnectorCsvController : ControllerBase
 		return Ok(new { removed });
 	}
 
-	// Stages one known file (endpoint = users|mailboxes|onedrives|sharepoint).
+	// Stages one known file (endpoint = subscribedSkus|users|activeUserDetail|appUserDetail|licenseDetails).
 	[HttpPost("csv/{endpoint}")]
 	// Envelope ceilings of 1 GB for the request body and the multipart body.
 	[RequestSizeLimit(1073741824L)]

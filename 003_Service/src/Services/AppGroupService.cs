@@ -30,7 +30,7 @@ public sealed class AppGroupService : IAppGroupService
     public Task<AppGroupAutoMapDto> GetAutoMapAsync(int appGroupId, CancellationToken ct = default)
         => _repo.GetAutoMapAsync(appGroupId, ct);
 
-    public Task<string> AddCriteriaAsync(int appGroupId, AppGroupCriteriaAddRequest req,
+    public Task<string?> AddCriteriaAsync(int appGroupId, AppGroupCriteriaAddRequest req,
         CancellationToken ct = default) => _repo.AddCriteriaAsync(appGroupId, req, ct);
 
     public Task<AppGroupCriteriaPreviewDto> PreviewCriteriaAsync(int appGroupId, AppGroupCriteriaAddRequest req,
@@ -48,7 +48,7 @@ public sealed class AppGroupService : IAppGroupService
     public Task<AppGroupMatchingAppsDto> GetMatchingAppsAsync(int appGroupId, int page, int pageSize, string sort,
         CancellationToken ct = default) => _repo.GetMatchingAppsAsync(appGroupId, page, pageSize, sort, ct);
 
-    public Task<AppGroupFromApplicationStartDto> GetFromApplicationStartAsync(string applicationId,
+    public Task<AppGroupFromApplicationStartDto?> GetFromApplicationStartAsync(string applicationId,
         CancellationToken ct = default) => _repo.GetFromApplicationStartAsync(applicationId, ct);
 
     public Task<AppGroupFromApplicationPreviewDto> PreviewFromApplicationAsync(AppGroupFromApplicationRequest req,

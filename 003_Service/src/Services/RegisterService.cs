@@ -259,7 +259,7 @@ public sealed class RegisterService : IRegisterService
             CollectionId = l.CollectionId!.Value,
             Label = l.Label,
             Collection = names.TryGetValue(l.CollectionId.Value, out var c) ? c.Name : "",
-            ClassName = names.TryGetValue(l.CollectionId.Value, out var n) ? n.ClassName : "",
+            ClassName = names.TryGetValue(l.CollectionId.Value, out var n) ? n.Class : "",
         }).ToList();
         return project;
     }

@@ -260,9 +260,9 @@ public sealed class DesktopUpdateController : ControllerBase
         channel = ReleaseLine.Channel(channel, "desktop");
         var latest = await DesktopVersion.LatestAsync(hubUrl, channel, ct, authorise);
         // Null when the hub has no latest release or it has no file path.
-        return string.IsNullOrEmpty(latest?.path)
+        return string.IsNullOrEmpty(latest?.file)
             ? null
-            : $"{hubUrl}/releases/{channel}/latest/file/{latest.Value.path}";
+            : $"{hubUrl}/releases/{channel}/latest/file/{latest.Value.file}";
     }
 
     private static object NoUpdate() => new { available = false, version = (string?)null, fileUrl = (string?)null };

@@ -220,6 +220,8 @@ public static class NewCollectionRules
         return Asked.Contains(column?.Trim() ?? "");
     }
 
+    public static bool HasWholeNumber(IReadOnlyDictionary<string, string> payload, string column) => WholeNumber(Value(payload, column)) is not null;
+
     private static int? WholeNumber(string? text)
     {
         // Only a sign is allowed around the digits, after trimming. So "-3" parses, while "1,000"

@@ -1,0 +1,94 @@
+using Application.Edition;
+using Application.RepositoryInterfaces;
+using Application.ServiceInterfaces;
+using Application.UnitOfWorkInterfaces;
+using API.Authorization;
+using API.Extensions;
+using DI.Auth;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.EntityFrameworkCore;
+using Persistance.Models;
+using Persistence;
+using Persistence.Repository;
+using Persistence.UnitOfWork;
+using Service.Services;
+
+namespace DI;
+
+/// <summary>
+/// What both programs compose: the database, the unit of work and its repositories, the services
+/// and the hosted work. Each program adds its own sign-in, edition and host on top.
+/// </summary>
+public static class CvComposition
+{
+    public static IServiceCollection AddCvCore(this IServiceCollection services, IConfiguration cfg)
+    {
+        // ---- database and request author
+        services.AddMemoryCache();
+        services.AddHttpContextAccessor();
+        services.AddSingleton<IRequestAuthor, HttpRequestAuthor>();
+        services.AddSingleton<PgConnectionFactory>();
+        services.AddDbContext<CVContext>(o => o.UseNpgsql(cfg.GetConnectionString("PostgresConnection")));
+
+        // ---- sign-in and roles (issue 4)
+        services.AddSingleton<ICapabilityManifest, ConfigCapabilityManifest>();
+        services.AddSingleton<IHubKeyProvider, BuiltInHubKey>();
+        services.AddScoped<IAuthRepository, AuthRepository>();
+        services.AddScoped<ICvUserRepository, CvUserRepository>();
+        services.AddScoped<ICVUnitOfWork, CVUnitOfWork>();
+        services.AddScoped<IACollectionClassRepository, UnusedRepositories>();
+        services.AddScoped<IPageContextRepository, UnusedRepositories>();
+        services.AddScoped<IViewsRepository, UnusedRepositories>();
+        services.AddScoped<IDashboardRepository, UnusedRepositories>();
+        services.AddScoped<IBrivelinDashboardRepository, UnusedRepositories>();
+        services.AddScoped<IModalRepository, UnusedRepositories>();
+        services.AddScoped<IEntitlementRepository, EntitlementRepository>();
+        services.AddScoped<IAdminMenuRepository, AdminMenuRepository>();
+        services.AddScoped<ICommonRepository, CommonRepository>();
+        services.AddScoped<IAlertRepository, AlertRepository>();
+        services.AddScoped<IMenuRepository, MenuRepository>();
+        services.AddScoped<IBookmarksRepository, BookmarksRepository>();
+        services.AddScoped<IClipboardsRepository, ClipboardsRepository>();
+        services.AddScoped<ICollectionRepository, CollectionRepository>();
+        services.AddScoped<IAssetRepository, AssetRepository>();
+
+        // ---- /files (issue 5)
+
+
+        // ---- /Connector (issue 6)
+
+
+        // ---- /AppGroup and /Application (issue 7)
+
+
+        // ---- /bit-conditions, /Bookmarks, /Clipboards (issue 8)
+
+
+        // ---- release agent, reference data, integrity checks (issue 10)
+
+
+        // ---- services that no controller calls (issue 11)
+
+
+        // ---- repositories that nothing calls, ViewRenderer (issue 12)
+
+
+        // ---- Azure syncs (issue 13)
+
+
+        return services;
+    }
+
+    /// <summary>The web API's sign-in policies, from the RoleId claim that CvClaimsTransformation gives.</summary>
+    public static IServiceCollection AddCvPolicies(this IServiceCollection services)
+    {
+        services.AddAuthorization(o =>
+        {
+            o.AddPolicy(CvAuthorizationPolicies.RequireAdmin, p => p.RequireAuthenticatedUser()
+                .RequireAssertion(c => c.User.GetRoleId() >= 5));
+            o.AddPolicy(CvAuthorizationPolicies.RequireEditor, p => p.RequireAuthenticatedUser()
+                .RequireAssertion(c => c.User.GetRoleId() >= 4));
+        });
+        return services;
+    }
+}

@@ -1,0 +1,114 @@
+-- The database objects that the project's SQL uses, in their plainest working form (PostgreSQL 15).
+-- Applied to an empty database by db/setup.sh (and .ci/run).
+CREATE EXTENSION IF NOT EXISTS citext;
+
+-- ---------------------------------------------------------------- global properties
+CREATE TABLE systemglobalproperties (
+    propertyid    serial PRIMARY KEY,
+    propertyname  citext NOT NULL UNIQUE,
+    propertyvalue text,
+    propertygroup text,
+    propertytype  text,
+    sp            int DEFAULT 0
+);
+CREATE FUNCTION getglobalproperty(p_name text) RETURNS text LANGUAGE sql STABLE AS
+$$ SELECT propertyvalue FROM systemglobalproperties WHERE propertyname = p_name::citext LIMIT 1 $$;
+CREATE FUNCTION fnglobalproperty(p_name text) RETURNS text LANGUAGE sql STABLE AS
+$$ SELECT propertyvalue FROM systemglobalproperties WHERE propertyname = p_name::citext LIMIT 1 $$;
+CREATE FUNCTION setglobalproperty(p_name text, p_value text, p_type text DEFAULT 'String', p_group text DEFAULT 'System')
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO systemglobalproperties (propertyname, propertyvalue, propertytype, propertygroup)
+    VALUES (p_name, p_value, p_type, p_group)
+    ON CONFLICT (propertyname) DO UPDATE SET propertyvalue = excluded.propertyvalue
+$$;
+CREATE FUNCTION getglobalstatus(p_name text) RETURNS text LANGUAGE sql STABLE AS
+$$ SELECT propertyvalue FROM systemglobalproperties WHERE propertyname = p_name::citext LIMIT 1 $$;
+
+-- ---------------------------------------------------------------- sign-in, roles, licence
+CREATE TABLE a_role (
+    roleid int PRIMARY KEY,
+    name   citext,
+    rank   int
+);
+INSERT INTO a_role (roleid, name, rank) VALUES
+    (0, 'End User', 0), (1, 'Read Only', 1), (2, 'Viewer', 2), (3, 'Team', 3),
+    (4, 'Editor', 4), (5, 'Administrator', 5), (6, 'Developer', 6);
+CREATE TABLE a_user (
+    userid     serial PRIMARY KEY,
+    auth_user  citext NOT NULL,
+    barea      text,
+    granted    boolean DEFAULT false,
+    name       citext,
+    email      citext,
+    roleid     int,
+    maxroleid  int,
+    actor      boolean DEFAULT false,
+    requested  date,
+    lastaccess timestamp,
+    note       text
+);
+CREATE TABLE "user" (
+    userid   citext PRIMARY KEY,
+    username citext,
+    email    citext
+);
+CREATE TABLE a_licence (
+    licenceid  serial PRIMARY KEY,
+    site       citext,
+    server     citext,
+    licencekey text,
+    expirydate date,
+    createdon  timestamp
+);
+CREATE TABLE a_entitlement (
+    siteref     citext PRIMARY KEY,
+    installid   text,
+    tier        text,
+    addons      text,
+    status      text,
+    period_end  date,
+    grace_days  int,
+    issued_utc  timestamptz,
+    updated_utc timestamp,
+    doc         text,
+    sig         text
+);
+CREATE TABLE a_userkey (
+    auth_user    citext NOT NULL,
+    kind         text NOT NULL,
+    issued_by    text,
+    issued_utc   timestamptz,
+    expires_utc  timestamptz,
+    revoked_utc  timestamptz,
+    reverted_utc timestamptz,
+    payload_b64  text,
+    sig_b64      text,
+    UNIQUE (auth_user, kind)
+);
+CREATE TABLE a_devkeynonce (
+    nonce      text PRIMARY KEY,
+    auth_user  citext,
+    site_ref   text,
+    issued_utc text,
+    spent_utc  timestamptz
+);
+CREATE TABLE sys_setup (
+    "contact email" text
+);
+
+-- ---------------------------------------------------------------- comments
+CREATE TABLE a_comments (
+    commentid   serial PRIMARY KEY,
+    "table"     citext,
+    recordid    citext,
+    "type"      citext,
+    author      citext,
+    "timestamp" timestamp DEFAULT localtimestamp,
+    comment     text
+);
+CREATE VIEW v_comment AS SELECT * FROM a_comments;
+CREATE FUNCTION cv_comment_add(p_table text, p_recordid text, p_type text, p_author text, p_comment text)
+RETURNS int LANGUAGE sql AS $$
+    INSERT INTO a_comments ("table", recordid, "type", author, comment)
+    VALUES (p_table, p_recordid, p_type, p_author, p_comment) RETURNING commentid
+$$;

@@ -1,0 +1,34 @@
+using API.Authorization;
+using Application.Edition;
+using Application.ServiceInterfaces;
+using DI;
+using GALLANIX.Desktop.Auth;
+using GALLANIX.Desktop.Identity;
+using GALLANIX.Web.Shared;
+using Microsoft.AspNetCore.Authentication;
+using Service.Services;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddCvCore(builder.Configuration);
+builder.Services.AddSingleton<IEditionProfile, DesktopEdition>();
+builder.Services.AddSingleton<IDesktopInstallIdentity>(_ => new DesktopInstallIdentity());
+// The desktop elevates what the server's AuthService resolves.
+builder.Services.AddScoped<AuthService>();
+builder.Services.AddScoped<IAuthService>(sp => ActivatorUtilities.CreateInstance<DesktopAuthService>(
+    sp, sp.GetRequiredService<AuthService>()));
+
+// Every request is the local account, as a local Administrator.
+builder.Services.AddAuthentication(DesktopAuthenticationHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, DesktopAuthenticationHandler>(DesktopAuthenticationHandler.SchemeName, null);
+builder.Services.AddCvPolicies();
+builder.Services.AddControllers(o => o.Filters.Add<EndUserScopeFilter>())
+    .AddApplicationPart(typeof(Api.Controllers.BookmarksController).Assembly)
+    .AddApplicationPart(typeof(DesktopEdition).Assembly);
+
+var app = builder.Build();
+app.UseCvHostHardening();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+app.Run();

@@ -1,0 +1,5 @@
+namespace Application.RepositoryInterfaces;
+
+public interface IPageContextRepository
+{
+}

@@ -1,0 +1,27 @@
+using System.Net;
+using Tests.Support;
+
+namespace Tests;
+
+/// <summary>Both programs start and answer.</summary>
+public class HostTests
+{
+    [Fact]
+    public async Task WebApi_refuses_an_unsigned_request_with_the_hardening_headers()
+    {
+        using var api = new ApiHost();
+        var res = await api.As(null).GetAsync("/Bookmarks");
+        Assert.Equal(HttpStatusCode.Unauthorized, res.StatusCode);
+        Assert.Equal("nosniff", res.Headers.GetValues("X-Content-Type-Options").Single());
+        Assert.Contains("default-src 'self'", res.Headers.GetValues("Content-Security-Policy").Single());
+    }
+
+    [Fact]
+    public async Task Desktop_answers_from_a_controller()
+    {
+        using var desktop = new DesktopHost();
+        var res = await desktop.CreateClient().GetAsync("/desktop/update");
+        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        Assert.Contains("\"canSeeStaging\"", await res.Content.ReadAsStringAsync());
+    }
+}
