@@ -112,3 +112,51 @@ RETURNS int LANGUAGE sql AS $$
     INSERT INTO a_comments ("table", recordid, "type", author, comment)
     VALUES (p_table, p_recordid, p_type, p_author, p_comment) RETURNING commentid
 $$;
+
+
+-- ================================================================ files (issue 5)
+
+
+
+
+
+-- ================================================================ connector (issue 6) and Azure syncs (issue 13)
+
+
+
+
+
+-- ================================================================ appgroup and application (issue 7)
+
+
+
+
+
+-- ================================================================ bit conditions, bookmarks, clipboards (issue 8)
+
+
+
+
+
+-- ================================================================ desktop (issue 9)
+
+
+
+
+
+-- ================================================================ release agent, reference data, integrity (issue 10)
+
+
+
+
+
+-- ================================================================ services no controller calls (issue 11)
+
+
+
+
+
+-- ================================================================ repositories nothing calls (issue 12)
+
+
+

@@ -55,25 +55,36 @@ public static class CvComposition
         // ---- /files (issue 5)
 
 
-        // ---- /Connector (issue 6)
+
+
+        // ---- /Connector and the Azure syncs (issues 6, 13)
+
+
 
 
         // ---- /AppGroup and /Application (issue 7)
 
 
+
+
         // ---- /bit-conditions, /Bookmarks, /Clipboards (issue 8)
+
+
 
 
         // ---- release agent, reference data, integrity checks (issue 10)
 
 
+
+
         // ---- services that no controller calls (issue 11)
+
+
 
 
         // ---- repositories that nothing calls, ViewRenderer (issue 12)
 
 
-        // ---- Azure syncs (issue 13)
 
 
         return services;
