@@ -133,6 +133,61 @@ $$;
 
 
 -- ================================================================ bit conditions, bookmarks, clipboards (issue 8)
+-- Collections (shared): classes, collections and their items. A clipboard is a collection of the
+-- '_ClipBoards' class with an owner in auth_user; a bit condition keeps one collection (its group).
+CREATE TABLE IF NOT EXISTS a_collectionclass (
+    collectionclassid serial PRIMARY KEY,
+    name              citext,
+    classref          citext
+);
+CREATE TABLE IF NOT EXISTS a_collection (
+    collectionid      serial PRIMARY KEY,
+    collectionclassid int,
+    name              citext,
+    cref              citext,
+    auth_user         citext,
+    itemcount         int DEFAULT 0,
+    visible           boolean DEFAULT true,
+    ignore            boolean DEFAULT false,
+    colour            text,
+    "order"           int DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS a_collectionitem (
+    collectionid int NOT NULL,
+    itemid       citext NOT NULL,
+    PRIMARY KEY (collectionid, itemid)
+);
+INSERT INTO a_collectionclass (name, classref)
+SELECT 'Clipboards', '_ClipBoards' WHERE NOT EXISTS (SELECT 1 FROM a_collectionclass WHERE classref = '_ClipBoards');
+
+CREATE TABLE a_bookmark (
+    bookmarkid serial PRIMARY KEY,
+    auth_user  citext NOT NULL,
+    title      text NOT NULL DEFAULT '',
+    url        text NOT NULL DEFAULT '',
+    marker     boolean NOT NULL DEFAULT false,
+    created    timestamp NOT NULL DEFAULT now()
+);
+-- A bit condition: sql lists the ids (first column) of the objects it holds for; a run makes the
+-- items of collection collectionid (the group) exactly those.
+CREATE TABLE a_bitcondition (
+    bitconditionid serial PRIMARY KEY,
+    name           citext NOT NULL,
+    description    text NOT NULL DEFAULT '',
+    active         boolean NOT NULL DEFAULT true,
+    collectionid   int NOT NULL,
+    sql            text NOT NULL
+);
+CREATE TABLE a_bitconditionrun (
+    runid          serial PRIMARY KEY,
+    bitconditionid int NOT NULL,
+    auth_user      citext NOT NULL,
+    ranat          timestamp NOT NULL DEFAULT clock_timestamp(),
+    success        boolean NOT NULL,
+    added          int NOT NULL DEFAULT 0,
+    removed        int NOT NULL DEFAULT 0,
+    message        text NOT NULL DEFAULT ''
+);
 
 
 

@@ -68,6 +68,11 @@ public static class CvComposition
 
 
         // ---- /bit-conditions, /Bookmarks, /Clipboards (issue 8)
+        services.AddSingleton<ViewClipboardSources>();
+        services.AddScoped<IBitConditionRepository, BitConditionRepository>();
+        services.AddScoped<IBitConditionService, BitConditionService>();
+        services.AddScoped<IBookmarksService, BookmarksService>();
+        services.AddScoped<IClipboardsService, ClipboardsService>();
 
 
 
