@@ -63,6 +63,10 @@ public static class CvComposition
 
 
         // ---- /AppGroup and /Application (issue 7)
+        services.AddScoped<IAppGroupRepository, AppGroupRepository>();
+        services.AddScoped<IAppGroupService, AppGroupService>();
+        services.AddScoped<IApplicationRepository, ApplicationRepository>();
+        services.AddScoped<IApplicationService, ApplicationService>();
 
 
 
