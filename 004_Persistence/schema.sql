@@ -115,6 +115,49 @@ $$;
 
 
 -- ================================================================ files (issue 5)
+-- Collection events: an event runs its sql; each run is logged in sys_eventlog (shared with issues 6, 7, 10).
+CREATE TABLE IF NOT EXISTS sys_event (
+    eventid             serial PRIMARY KEY,
+    collectionid        int,
+    eventtype           citext,
+    active              boolean DEFAULT true,
+    description         text,
+    "order"             int,
+    setref              citext,
+    targetcollectionref text,
+    sql                 text,
+    lastrun             timestamp,
+    error               text
+);
+CREATE TABLE IF NOT EXISTS sys_eventlog (
+    eventlogid serial PRIMARY KEY,
+    eventid    int,
+    trigger    text,
+    author     text,
+    runutc     timestamp,
+    success    boolean,
+    error      text,
+    durationms int
+);
+-- Pipes: a load target (sourcetable, uploadcolumns, targetlabel) and ordered steps, each an event (E) or a collection's events (C).
+CREATE TABLE IF NOT EXISTS a_pipe (
+    pipeid        serial PRIMARY KEY,
+    name          citext,
+    pipetype      citext,
+    active        boolean DEFAULT true,
+    sourcetable   citext,
+    uploadcolumns text,
+    targetlabel   citext,
+    priority      int DEFAULT 0,
+    description   text
+);
+CREATE TABLE IF NOT EXISTS a_pipestep (
+    pipestepid serial PRIMARY KEY,
+    pipeid     int NOT NULL,
+    position   int NOT NULL,
+    targettype text DEFAULT 'E',
+    targetid   int NOT NULL
+);
 
 
 

@@ -53,6 +53,11 @@ public static class CvComposition
         services.AddScoped<IAssetRepository, AssetRepository>();
 
         // ---- /files (issue 5)
+        services.AddSingleton<IImportRunTracker, ImportRunTracker>();
+        services.AddScoped<IEventRepository, EventRepository>();
+        services.AddScoped<IPipeRepository, PipeRepository>();
+        services.AddScoped<ICollectionService, CollectionService>();
+        services.AddScoped<IPipeService, PipeService>();
 
 
 
