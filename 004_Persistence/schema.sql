@@ -170,6 +170,14 @@ CREATE TABLE IF NOT EXISTS a_pipestep (
 
 
 -- ================================================================ appgroup and application (issue 7)
+-- Collections (shared with other areas; sys_event comes from the files section).
+CREATE TABLE IF NOT EXISTS a_collection (
+    collectionid      serial PRIMARY KEY,
+    cref              citext,
+    name              citext,
+    collectionclassid int,
+    itemcount         int DEFAULT 0
+);
 CREATE TABLE IF NOT EXISTS a_appgrouptype (
     appgrouptype     int PRIMARY KEY,
     appgrouptypename citext,
