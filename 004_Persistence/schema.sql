@@ -114,6 +114,32 @@ RETURNS int LANGUAGE sql AS $$
 $$;
 
 
+-- ================================================================ shared by several areas
+-- '_ClipBoards' class with an owner in auth_user; a bit condition keeps one collection (its group).
+CREATE TABLE IF NOT EXISTS a_collectionclass (
+    collectionclassid serial PRIMARY KEY,
+    name              citext,
+    classref          citext
+);
+CREATE TABLE IF NOT EXISTS a_collection (
+    collectionid      serial PRIMARY KEY,
+    collectionclassid int,
+    name              citext,
+    cref              citext,
+    auth_user         citext,
+    itemcount         int DEFAULT 0,
+    visible           boolean DEFAULT true,
+    ignore            boolean DEFAULT false,
+    colour            text,
+    "order"           int DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS a_collectionitem (
+    collectionid int NOT NULL,
+    itemid       citext NOT NULL,
+    PRIMARY KEY (collectionid, itemid)
+);
+
+
 -- ================================================================ files (issue 5)
 -- Collection events: an event runs its sql; each run is logged in sys_eventlog (shared with issues 6, 7, 10).
 CREATE TABLE IF NOT EXISTS sys_event (
@@ -170,14 +196,6 @@ CREATE TABLE IF NOT EXISTS a_pipestep (
 
 
 -- ================================================================ appgroup and application (issue 7)
--- Collections (shared with other areas; sys_event comes from the files section).
-CREATE TABLE IF NOT EXISTS a_collection (
-    collectionid      serial PRIMARY KEY,
-    cref              citext,
-    name              citext,
-    collectionclassid int,
-    itemcount         int DEFAULT 0
-);
 CREATE TABLE IF NOT EXISTS a_appgrouptype (
     appgrouptype     int PRIMARY KEY,
     appgrouptypename citext,
@@ -332,29 +350,6 @@ $$;
 
 -- ================================================================ bit conditions, bookmarks, clipboards (issue 8)
 -- Collections (shared): classes, collections and their items. A clipboard is a collection of the
--- '_ClipBoards' class with an owner in auth_user; a bit condition keeps one collection (its group).
-CREATE TABLE IF NOT EXISTS a_collectionclass (
-    collectionclassid serial PRIMARY KEY,
-    name              citext,
-    classref          citext
-);
-CREATE TABLE IF NOT EXISTS a_collection (
-    collectionid      serial PRIMARY KEY,
-    collectionclassid int,
-    name              citext,
-    cref              citext,
-    auth_user         citext,
-    itemcount         int DEFAULT 0,
-    visible           boolean DEFAULT true,
-    ignore            boolean DEFAULT false,
-    colour            text,
-    "order"           int DEFAULT 0
-);
-CREATE TABLE IF NOT EXISTS a_collectionitem (
-    collectionid int NOT NULL,
-    itemid       citext NOT NULL,
-    PRIMARY KEY (collectionid, itemid)
-);
 INSERT INTO a_collectionclass (name, classref)
 SELECT 'Clipboards', '_ClipBoards' WHERE NOT EXISTS (SELECT 1 FROM a_collectionclass WHERE classref = '_ClipBoards');
 
