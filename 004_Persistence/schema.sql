@@ -151,6 +151,210 @@ $$;
 
 
 -- ================================================================ services no controller calls (issue 11)
+-- Shared tables are made only if absent and given the columns these jobs read, so another
+-- section's definition of the same table composes with this one.
+CREATE TABLE IF NOT EXISTS a_collectionclass (collectionclassid serial PRIMARY KEY);
+ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS classref citext,
+    ADD COLUMN IF NOT EXISTS description text, ADD COLUMN IF NOT EXISTS defaultcollectionid int,
+    ADD COLUMN IF NOT EXISTS defaultcollectiontype text;
+CREATE TABLE IF NOT EXISTS a_collection (collectionid serial PRIMARY KEY);
+ALTER TABLE a_collection ADD COLUMN IF NOT EXISTS collectionclassid int, ADD COLUMN IF NOT EXISTS name citext,
+    ADD COLUMN IF NOT EXISTS cref citext, ADD COLUMN IF NOT EXISTS "order" int, ADD COLUMN IF NOT EXISTS "type" text,
+    ADD COLUMN IF NOT EXISTS description text;
+CREATE TABLE IF NOT EXISTS a_collectionitem (collectionid int NOT NULL, itemid citext NOT NULL);
+CREATE TABLE IF NOT EXISTS a_lookup (lookupid serial PRIMARY KEY);
+ALTER TABLE a_lookup ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
+    ADD COLUMN IF NOT EXISTS lookup citext, ADD COLUMN IF NOT EXISTS label text, ADD COLUMN IF NOT EXISTS "order" int;
+CREATE TABLE IF NOT EXISTS a_tablepermit ("table" citext PRIMARY KEY);
+ALTER TABLE a_tablepermit ADD COLUMN IF NOT EXISTS commenton boolean, ADD COLUMN IF NOT EXISTS valuecheck text;
+CREATE TABLE IF NOT EXISTS button (buttonid serial PRIMARY KEY);
+ALTER TABLE button ADD COLUMN IF NOT EXISTS buttontitle text, ADD COLUMN IF NOT EXISTS label text,
+    ADD COLUMN IF NOT EXISTS icon text, ADD COLUMN IF NOT EXISTS class text, ADD COLUMN IF NOT EXISTS url text,
+    ADD COLUMN IF NOT EXISTS batch boolean, ADD COLUMN IF NOT EXISTS active boolean, ADD COLUMN IF NOT EXISTS context text,
+    ADD COLUMN IF NOT EXISTS contextid int, ADD COLUMN IF NOT EXISTS "type" text, ADD COLUMN IF NOT EXISTS "order" int;
+CREATE TABLE IF NOT EXISTS a_dashboard (dashboardid serial PRIMARY KEY);
+ALTER TABLE a_dashboard ADD COLUMN IF NOT EXISTS reference citext;
+CREATE TABLE IF NOT EXISTS a_dashboarditem (dashboarditemid serial PRIMARY KEY);
+ALTER TABLE a_dashboarditem ADD COLUMN IF NOT EXISTS dashboardid int, ADD COLUMN IF NOT EXISTS itemid int,
+    ADD COLUMN IF NOT EXISTS itemtype citext;
+CREATE TABLE IF NOT EXISTS a_menuuserpin (menuuserpinid serial PRIMARY KEY);
+ALTER TABLE a_menuuserpin ADD COLUMN IF NOT EXISTS authuserid citext, ADD COLUMN IF NOT EXISTS name text,
+    ADD COLUMN IF NOT EXISTS url text;
+CREATE TABLE IF NOT EXISTS brivelin_dashboard (brivelin_dashboardid serial PRIMARY KEY);
+ALTER TABLE brivelin_dashboard ADD COLUMN IF NOT EXISTS "type" text, ADD COLUMN IF NOT EXISTS description text,
+    ADD COLUMN IF NOT EXISTS json text, ADD COLUMN IF NOT EXISTS title text, ADD COLUMN IF NOT EXISTS requestdata text,
+    ADD COLUMN IF NOT EXISTS reference citext, ADD COLUMN IF NOT EXISTS "role" text;
+CREATE TABLE IF NOT EXISTS brivelin_dashboard_version (versionid serial PRIMARY KEY);
+ALTER TABLE brivelin_dashboard_version ADD COLUMN IF NOT EXISTS brivelin_dashboardid int, ADD COLUMN IF NOT EXISTS json text,
+    ADD COLUMN IF NOT EXISTS summary text, ADD COLUMN IF NOT EXISTS savedby text,
+    ADD COLUMN IF NOT EXISTS savedon timestamp DEFAULT localtimestamp;
+CREATE TABLE IF NOT EXISTS brivelin_dashboard_draft (brivelin_dashboardid int PRIMARY KEY);
+ALTER TABLE brivelin_dashboard_draft ADD COLUMN IF NOT EXISTS json text, ADD COLUMN IF NOT EXISTS basehash text;
+CREATE TABLE IF NOT EXISTS contact (contactid serial PRIMARY KEY);
+ALTER TABLE contact ADD COLUMN IF NOT EXISTS itemid citext, ADD COLUMN IF NOT EXISTS itemtype text;
+CREATE TABLE IF NOT EXISTS a_binarystore (binarystoreid serial PRIMARY KEY);
+ALTER TABLE a_binarystore ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "type" text,
+    ADD COLUMN IF NOT EXISTS recordid citext;
+-- Adds a dashboard (id 0) or changes one, and answers its id.
+CREATE OR REPLACE FUNCTION jobsondashboardaddeditdo(p_id int, p_type text, p_description text, p_json text,
+    p_title text, p_requestdata text, p_reference text, p_role text) RETURNS int LANGUAGE plpgsql AS $$
+BEGIN
+    IF coalesce(p_id, 0) = 0 THEN
+        INSERT INTO brivelin_dashboard ("type", description, json, title, requestdata, reference, "role")
+        VALUES (p_type, p_description, p_json, p_title, p_requestdata, p_reference, p_role)
+        RETURNING brivelin_dashboardid INTO p_id;
+    ELSE
+        UPDATE brivelin_dashboard SET "type" = p_type, description = p_description, json = p_json, title = p_title,
+               requestdata = p_requestdata, reference = p_reference, "role" = p_role
+        WHERE  brivelin_dashboardid = p_id;
+    END IF;
+    RETURN p_id;
+END $$;
+
+-- register
+CREATE TABLE a_projectlogtype (
+    projectlogtypeid serial PRIMARY KEY,
+    name        citext,
+    description text,
+    colour      text,
+    sortorder   int DEFAULT 0,
+    active      boolean DEFAULT true,
+    fields      jsonb
+);
+CREATE TABLE a_projectlog (
+    projectlogid serial PRIMARY KEY,
+    "type"      citext,
+    project     citext,
+    title       text,
+    description text,
+    owner       text,
+    brag        text,
+    createdate  date,
+    externalid  text,
+    metadata    jsonb
+);
+CREATE TABLE a_project (
+    projectid     serial PRIMARY KEY,
+    name          citext,
+    tag           citext,
+    dashboardid   int,
+    createdby     citext,
+    createdate    timestamp DEFAULT localtimestamp,
+    brag          text,
+    keymessage    text,
+    progressstart date,
+    progressend   date,
+    targetfrom    numeric,
+    targetto      numeric,
+    progressfeeds jsonb
+);
+CREATE TABLE a_projecttask (
+    taskid    serial PRIMARY KEY,
+    projectid int,
+    planid    citext,
+    name      text,
+    startdate date,
+    enddate   date,
+    progress  int DEFAULT 0,
+    colour    text,
+    sortorder int,
+    dependson int[],
+    milestone boolean DEFAULT false,
+    sameline  boolean DEFAULT false,
+    createdby text
+);
+CREATE TABLE a_projectprogress (
+    projectid    int,
+    collectionid int,
+    recorddate   date,
+    value        numeric,
+    recordedby   text,
+    recordedon   timestamp DEFAULT now(),
+    UNIQUE (projectid, collectionid, recorddate)
+);
+
+-- generic record editor: a column's marks (DEVONLY, READONLY, ...) and sync exception, by form set
+CREATE TABLE a_tablefield (
+    "table"       citext NOT NULL,
+    "column"      citext NOT NULL,
+    property      text,
+    syncexception int DEFAULT 0,
+    setname       citext
+);
+-- the rows marked controlled, by table and identity value
+CREATE TABLE a_controlled (
+    "table"  citext NOT NULL,
+    recordid citext NOT NULL,
+    PRIMARY KEY ("table", recordid)
+);
+
+-- assets: as-is and to-be applications, their vulnerabilities, access log and model spec
+CREATE TABLE IF NOT EXISTS asset (assetid citext PRIMARY KEY);
+ALTER TABLE asset ADD COLUMN IF NOT EXISTS make citext, ADD COLUMN IF NOT EXISTS model citext;
+CREATE TABLE IF NOT EXISTS application (applicationid citext PRIMARY KEY);
+ALTER TABLE application ADD COLUMN IF NOT EXISTS appgroupid int;
+CREATE TABLE IF NOT EXISTS appgroup (appgroupid serial PRIMARY KEY);
+ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS appgroupname citext;
+CREATE TABLE IF NOT EXISTS appasis (applicationid citext);
+ALTER TABLE appasis ADD COLUMN IF NOT EXISTS vendor citext, ADD COLUMN IF NOT EXISTS version text;
+CREATE TABLE IF NOT EXISTS appastasis (assetid citext, applicationid citext);
+CREATE TABLE IF NOT EXISTS appasttobe (assetid citext, applicationid citext);
+CREATE TABLE appvulnerability (
+    applicationid citext NOT NULL,
+    cveid         citext NOT NULL,
+    severity      text,
+    title         text
+);
+CREATE TABLE assetaccesslog (
+    assetid    citext NOT NULL,
+    userid     citext,
+    accessedon timestamp DEFAULT localtimestamp
+);
+CREATE TABLE modelspec (
+    make          citext NOT NULL,
+    model         citext NOT NULL,
+    "type"        text,
+    teckwh        numeric,
+    dateavailable date,
+    PRIMARY KEY (make, model)
+);
+
+-- startup adverts and who dismissed them
+CREATE TABLE a_advert (
+    advertid  serial PRIMARY KEY,
+    title     text,
+    body      text,
+    url       text,
+    active    boolean DEFAULT true,
+    startdate date,
+    enddate   date,
+    "order"   int DEFAULT 0
+);
+CREATE TABLE a_advertdismissal (
+    advertid    int NOT NULL,
+    auth_user   citext NOT NULL,
+    dismissedon timestamp DEFAULT localtimestamp,
+    PRIMARY KEY (advertid, auth_user)
+);
+
+-- alerts, written by "alert-post"
+CREATE TABLE IF NOT EXISTS a_alert (alertid serial PRIMARY KEY);
+ALTER TABLE a_alert ADD COLUMN IF NOT EXISTS userid citext, ADD COLUMN IF NOT EXISTS title text,
+    ADD COLUMN IF NOT EXISTS message text, ADD COLUMN IF NOT EXISTS url text, ADD COLUMN IF NOT EXISTS sticky boolean,
+    ADD COLUMN IF NOT EXISTS created timestamp DEFAULT localtimestamp, ADD COLUMN IF NOT EXISTS readon timestamp;
+CREATE OR REPLACE FUNCTION "alert-post"(p_userid text, p_title text, p_message text, p_url text, p_sticky boolean)
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO a_alert (userid, title, message, url, sticky) VALUES (p_userid, p_title, p_message, p_url, p_sticky)
+$$;
+
+-- active external-threat scans: stored settings and authorized domains
+CREATE TABLE externalthreat_activesetting (
+    key   citext PRIMARY KEY,
+    value text
+);
+CREATE TABLE externalthreat_authorizeddomain (
+    domain citext PRIMARY KEY
+);
 
 
 

@@ -78,7 +78,17 @@ public static class CvComposition
 
 
         // ---- services that no controller calls (issue 11)
-
+        services.AddScoped<IRegisterRepository, RegisterRepository>();
+        services.AddScoped<IRegisterService, RegisterService>();
+        services.AddScoped<IEditService, global::Service.EditService>();
+        services.AddScoped<IAdminMenuService, global::Service.AdminMenuService>();
+        services.AddScoped<IAssetService, global::Service.AssetService>();
+        services.AddScoped<IAdvertRepository, AdvertRepository>();
+        services.AddScoped<IAdvertService, AdvertService>();
+        services.AddScoped<IAlertService, AlertService>();
+        // The probe tick reads one policy whose snapshot outlives each tick (an unreadable store keeps the prior one).
+        services.AddSingleton<IExternalThreatRepository, ExternalThreatRepository>();
+        services.AddSingleton<ActiveScanPolicy>();
 
 
 

@@ -49,9 +49,8 @@ public sealed class ActiveScanPolicy
             // The case-insensitive set makes a domain that is both stored and in appsettings
             // appear once.
             var domains = new HashSet<string>(ConfigDomains(), StringComparer.OrdinalIgnoreCase);
-            // Stored rows are trimmed and lowercased only; unlike config entries, a leading dot is
-            // not stripped here.
-            foreach (var d in rows) domains.Add(d.Domain.Trim().ToLowerInvariant());
+            // Stored rows are trimmed, lowercased and lose a leading dot, as config entries do.
+            foreach (var d in rows) domains.Add(d.Domain.Trim().TrimStart('.').ToLowerInvariant());
             // _snap is replaced only after both store reads succeed, so a throw in either leaves
             // the previous snapshot in place.
             _snap = new Snapshot(

@@ -251,10 +251,10 @@ public sealed class RegisterService : IRegisterService
         lines ??= new List<ProgressFeed>();
 
         var names = await _repo.GetCollectionNamesAsync(
-            lines.Select(l => l.CollectionId!.Value).Distinct().ToList(), ct);
+            lines.Where(l => l.CollectionId is not null).Select(l => l.CollectionId!.Value).Distinct().ToList(), ct);
 
         // A collection missing from the lookup shows a blank name and class rather than failing.
-        project.ProgressLines = lines.Select(l => new ProgressLineDto
+        project.ProgressLines = lines.Where(l => l.CollectionId is not null).Select(l => new ProgressLineDto
         {
             CollectionId = l.CollectionId!.Value,
             Label = l.Label,
