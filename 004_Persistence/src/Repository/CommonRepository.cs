@@ -20,9 +20,9 @@ public sealed class CommonRepository : ICommonRepository
     public CommonRepository(PgConnectionFactory pg) => _pg = pg;
 
     /// <summary>
-    /// The form: <c>formStructure</c> (each column with its Property) and <c>recordData</c> (the
-    /// row, empty for the new record "-1"). A named set shows only the columns listed for it.
-    /// Null when the table or the record does not exist.
+    /// The form: <c>formStructure</c> (each column with its Property, and the <c>lookupOptions</c>
+    /// a_lookup codes it with) and <c>recordData</c> (the row, empty for the new record "-1"). A
+    /// named set shows only the columns listed for it. Null when the table or the record does not exist.
     /// </summary>
     public async Task<string?> GetEditJsonAsync(string refId, string recordId, string userId, int roleId, string? setName)
     {
@@ -42,6 +42,14 @@ public sealed class CommonRepository : ICommonRepository
         if (!string.IsNullOrWhiteSpace(setName))
             columns = columns.Where(c => marks.ContainsKey(c.Name)).ToList();
 
+        // A column coded in a_lookup offers its values, in order.
+        var lookups = (await conn.QueryAsync<(string Column, string Value, string Label)>("""
+            SELECT "column"::text, lookup::text, coalesce(label, lookup::text) FROM a_lookup
+            WHERE  "table" = @table::citext AND coalesce(lookup, '') <> ''
+            ORDER  BY "order", lookupid
+            """, new { table = table.Name }))
+            .ToLookup(l => l.Column, StringComparer.OrdinalIgnoreCase);
+
         var data = new JsonObject();
         if (!NewCollectionRules.IsNewRecord(recordId))
         {
@@ -58,11 +66,18 @@ public sealed class CommonRepository : ICommonRepository
             ["table"] = table.Name,
             ["identityField"] = key ?? "",
             ["recordId"] = recordId ?? "",
-            ["formStructure"] = new JsonArray(columns.Select(c => (JsonNode)new JsonObject
+            ["formStructure"] = new JsonArray(columns.Select(c =>
             {
-                ["Column"] = c.Name,
-                ["Type"] = c.Type,
-                ["Property"] = marks.TryGetValue(c.Name, out var p) ? p : "",
+                var column = new JsonObject
+                {
+                    ["Column"] = c.Name,
+                    ["Type"] = c.Type,
+                    ["Property"] = marks.TryGetValue(c.Name, out var p) ? p : "",
+                };
+                if (lookups.Contains(c.Name))
+                    column["lookupOptions"] = new JsonArray(lookups[c.Name]
+                        .Select(l => (JsonNode)new JsonObject { ["value"] = l.Value, ["label"] = l.Label }).ToArray());
+                return (JsonNode)column;
             }).ToArray()),
             ["recordData"] = data,
         };
