@@ -278,6 +278,7 @@ CREATE TABLE IF NOT EXISTS a_appcriteria (
     appcriteriascope text
 );
 CREATE TABLE IF NOT EXISTS a_lookup (
+    lookupid serial PRIMARY KEY,
     "table"  citext,
     "column" citext,
     lookup   text,
