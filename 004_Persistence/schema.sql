@@ -148,7 +148,7 @@ CREATE TABLE IF NOT EXISTS a_pipe (
     sourcetable   citext,
     uploadcolumns text,
     targetlabel   citext,
-    priority      int DEFAULT 0,
+    priority      int,
     description   text
 );
 CREATE TABLE IF NOT EXISTS a_pipestep (
@@ -162,6 +162,47 @@ CREATE TABLE IF NOT EXISTS a_pipestep (
 
 
 
+
+-- File loads, their error logs and the archive folders that hold the loaded originals.
+CREATE TABLE IF NOT EXISTS filestore (
+    id            serial PRIMARY KEY,
+    filename      citext,
+    executiontime timestamp,
+    status        boolean,
+    tablename     citext,
+    rowcount      int,
+    sourcekey     text
+);
+CREATE TABLE IF NOT EXISTS upl_errorlog (
+    errormsg  text,
+    errordate timestamp,
+    event     text
+);
+CREATE TABLE IF NOT EXISTS ad_errorlog (
+    errormsg  text,
+    errordate timestamp,
+    event     text
+);
+INSERT INTO systemglobalproperties (propertyname, propertyvalue, propertytype, propertygroup) VALUES
+    ('UploadCompletePath', '/var/tmp/cv/uploadcomplete', 'String', 'System'),
+    ('UploadQueue', '/var/tmp/cv/uploadqueue', 'String', 'System')
+ON CONFLICT (propertyname) DO NOTHING;
+-- Sticky alerts to a user (shared with issues 6 and 11).
+CREATE TABLE IF NOT EXISTS a_alert (
+    alertid    serial PRIMARY KEY,
+    auth_user  citext,
+    title      text,
+    message    text,
+    url        text,
+    sticky     boolean DEFAULT false,
+    created    timestamp DEFAULT localtimestamp,
+    read       boolean DEFAULT false
+);
+CREATE OR REPLACE FUNCTION "alert-post"(p_user text, p_title text, p_message text, p_url text, p_sticky boolean)
+RETURNS int LANGUAGE sql AS $$
+    INSERT INTO a_alert (auth_user, title, message, url, sticky)
+    VALUES (p_user, p_title, p_message, p_url, p_sticky) RETURNING alertid
+$$;
 
 -- ================================================================ connector (issue 6) and Azure syncs (issue 13)
 

@@ -58,6 +58,8 @@ public static class CvComposition
         services.AddScoped<IPipeRepository, PipeRepository>();
         services.AddScoped<ICollectionService, CollectionService>();
         services.AddScoped<IPipeService, PipeService>();
+        services.AddScoped<IFileIngestionRepository, FileIngestionRepository>();
+        services.AddScoped<IFileService, FileService>();
 
 
 

@@ -19,7 +19,7 @@ public sealed class PipeRepository : IPipeRepository
             SELECT pipeid AS PipeId, coalesce(name::text, '') AS Name, coalesce(active, false) AS Active
             FROM   a_pipe
             WHERE  pipetype = @pipeType::citext
-            ORDER  BY coalesce(priority, 0), pipeid
+            ORDER  BY coalesce(priority, 100), pipeid
             """, new { pipeType }, cancellationToken: ct))).AsList();
     }
 
@@ -40,5 +40,17 @@ public sealed class PipeRepository : IPipeRepository
             ORDER  BY position, pipestepid
             """, new { pipeId }, cancellationToken: ct))).AsList();
         return (new PipeDto { PipeId = head.PipeId, SourceTable = head.SourceTable, Steps = steps }, head.Name);
+    }
+
+    public async Task<int?> FindActiveForSourceAsync(string sourceTable, CancellationToken ct = default)
+    {
+        await using var conn = _pg.Create();
+        await conn.OpenAsync(ct);
+        return await conn.ExecuteScalarAsync<int?>(new CommandDefinition("""
+            SELECT pipeid FROM a_pipe
+            WHERE  sourcetable = @sourceTable::citext AND coalesce(active, false)
+            ORDER  BY coalesce(priority, 100), pipeid
+            LIMIT  1
+            """, new { sourceTable }, cancellationToken: ct));
     }
 }
