@@ -157,6 +157,404 @@ $$;
 
 
 -- ================================================================ repositories nothing calls (issue 12)
+-- shared with other areas (created only when absent): collections, menu, app groups, events
+CREATE TABLE IF NOT EXISTS a_collectionclass (
+    collectionclassid     serial PRIMARY KEY,
+    name                  citext,
+    classref              citext,
+    defaultcollectiontype citext,
+    description           text
+);
+CREATE TABLE IF NOT EXISTS a_collection (
+    collectionid      serial PRIMARY KEY,
+    collectionclassid int,
+    cref              citext,
+    name              citext
+);
+CREATE TABLE IF NOT EXISTS a_collectionitem (
+    collectionitemid serial PRIMARY KEY,
+    collectionid     int,
+    itemid           citext
+);
+CREATE VIEW v_collectionitem AS
+    SELECT ci.collectionitemid, ci.collectionid, ci.itemid, c.cref, c.name, c.collectionclassid
+    FROM a_collectionitem ci JOIN a_collection c ON c.collectionid = ci.collectionid;
+CREATE TABLE IF NOT EXISTS a_menu (
+    menuid   serial PRIMARY KEY,
+    parentid int,
+    name     citext,
+    url      text,
+    "order"  int,
+    active   boolean
+);
+CREATE TABLE IF NOT EXISTS appgroup (
+    appgroupid serial PRIMARY KEY,
+    name       citext
+);
+ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS risk int;
+CREATE TABLE IF NOT EXISTS sys_event (
+    eventid   serial PRIMARY KEY,
+    eventtype citext,
+    setref    citext
+);
+CREATE FUNCTION try_to_int(p text) RETURNS int LANGUAGE sql IMMUTABLE AS
+$$ SELECT CASE WHEN p ~ '^\s*-?[0-9]{1,9}\s*$' THEN p::int END $$;
+
+-- A new class gets its reference from its name: "Refresh OS" becomes REFRESH_OS.
+CREATE FUNCTION cv_collectionclass_ref() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    IF coalesce(NEW.classref, '') = '' THEN
+        NEW.classref := upper(btrim(regexp_replace(NEW.name::text, '[^A-Za-z0-9]+', '_', 'g'), '_'));
+    END IF;
+    RETURN NEW;
+END $$;
+CREATE TRIGGER a_collectionclass_ref BEFORE INSERT ON a_collectionclass
+    FOR EACH ROW EXECUTE FUNCTION cv_collectionclass_ref();
+
+-- exposures: the definitions, their live rows, exclusions, actions and rate overrides
+CREATE TABLE exposure (
+    cref               citext PRIMARY KEY,
+    category           citext,
+    "type"             citext,
+    subtype            citext,
+    name               citext,
+    description        text,
+    itemvalue          numeric,
+    justification      text,
+    sql_list           text,
+    active             boolean DEFAULT true,
+    "order"            int,
+    informational      boolean,
+    actively_exploited boolean,
+    stated_savings     double precision,
+    items_label        text,
+    subject_noun       text,
+    item_noun          text
+);
+-- A finding's own row has itemid = cref; a subject's row has itemid = cref || '_' || subject.
+CREATE TABLE recommendations (
+    recommendationid serial PRIMARY KEY,
+    cref             citext,
+    itemid           citext,
+    priority         citext,
+    savings          double precision,
+    recommendation   text,
+    json             text,
+    dateadded        timestamp DEFAULT localtimestamp
+);
+CREATE TABLE exposure_suppression (
+    suppressionid bigserial PRIMARY KEY,
+    cref          citext NOT NULL,
+    itemid        citext NOT NULL DEFAULT '',
+    reason        text,
+    auth_user     citext,
+    savings       double precision,
+    dateadded     timestamp NOT NULL DEFAULT localtimestamp,
+    UNIQUE (cref, itemid)
+);
+CREATE TABLE exposure_actioned (
+    actionid  bigserial PRIMARY KEY,
+    cref      citext NOT NULL,
+    itemid    citext NOT NULL DEFAULT '',
+    reason    text,
+    auth_user citext,
+    savings   double precision,
+    dateadded timestamp NOT NULL DEFAULT localtimestamp,
+    UNIQUE (cref, itemid)
+);
+CREATE TABLE exposure_value_override (
+    cref      citext PRIMARY KEY,
+    itemvalue numeric,
+    auth_user citext,
+    updated   timestamp
+);
+-- One row per finding family (X_Summary and X_List share one), from the finding's own live row.
+CREATE VIEW v_exposure_finding AS
+    SELECT DISTINCT ON (regexp_replace(r.cref::text, '_(Summary|List)$', ''))
+           r.cref, e.category, e."type", e.subtype,
+           e."type"::text || ' - ' || regexp_replace(e.subtype::text, ' (Summary|List)$', '') AS finding,
+           r.recommendation, r.priority, r.savings, e.stated_savings, e.informational, e.actively_exploited,
+           coalesce((nullif(r.json, '')::jsonb ->> 'items')::bigint, (nullif(r.json, '')::jsonb ->> 'count')::bigint, 0) AS items,
+           (SELECT count(*) FROM recommendations s WHERE s.cref = r.cref AND s.itemid <> s.cref) AS subjects,
+           e.items_label, e.subject_noun, e.item_noun, r.dateadded
+    FROM recommendations r JOIN exposure e ON e.cref = r.cref
+    WHERE r.itemid = r.cref
+    ORDER BY regexp_replace(r.cref::text, '_(Summary|List)$', ''), r.cref;
+
+-- exposure assignments and the tasks sent from them (teams: a_collection of class -2326)
+CREATE TABLE a_exposureassignment (
+    assignmentid serial PRIMARY KEY,
+    level        citext NOT NULL,
+    category     citext NOT NULL DEFAULT '',
+    "type"       citext NOT NULL DEFAULT '',
+    cref         citext NOT NULL DEFAULT '',
+    subject      citext NOT NULL DEFAULT '',
+    assigneetype citext,
+    assigneeref  citext,
+    note         text,
+    auth_user    citext,
+    dateadded    timestamp DEFAULT localtimestamp,
+    UNIQUE (level, category, "type", cref, subject)
+);
+CREATE TABLE a_exposuretask (
+    taskid    serial PRIMARY KEY,
+    cref      citext NOT NULL,
+    subject   citext NOT NULL DEFAULT '',
+    userid    citext NOT NULL,
+    note      text,
+    auth_user citext,
+    sent      timestamp DEFAULT localtimestamp,
+    closed    timestamp
+);
+-- Who holds a finding (or one subject of it): the subject rule, else the finding rule, else the
+-- closest area rule. At most one row.
+CREATE FUNCTION cv_exposure_assignee(p_cref text, p_subject text)
+RETURNS TABLE (assignmentid int, level text, assigneetype text, assigneeref text, assigneename text)
+LANGUAGE sql STABLE AS $$
+    SELECT a.assignmentid, a.level::text, a.assigneetype::text, a.assigneeref::text,
+           CASE a.assigneetype
+                WHEN 'team' THEN (SELECT t.name::text FROM a_collection t
+                                   WHERE t.collectionid = try_to_int(a.assigneeref::text) AND t.collectionclassid = -2326)
+                ELSE coalesce((SELECT nullif(btrim(u.username::text), '') FROM "user" u
+                                WHERE u.userid = a.assigneeref LIMIT 1), a.assigneeref::text)
+           END
+    FROM a_exposureassignment a
+    WHERE (a.level = 'subject' AND coalesce(p_subject, '') <> '' AND a.subject = p_subject::citext
+           AND a.cref = regexp_replace(p_cref, '_(Summary|List)$', '')::citext)
+       OR (a.level = 'finding' AND a.cref = regexp_replace(p_cref, '_(Summary|List)$', '')::citext)
+       OR (a.level = 'area' AND EXISTS (
+              SELECT 1 FROM exposure e
+              WHERE regexp_replace(e.cref::text, '_(Summary|List)$', '')::citext = regexp_replace(p_cref, '_(Summary|List)$', '')::citext
+                AND (a.category = '' OR a.category = e.category) AND (a."type" = '' OR a."type" = e."type")))
+    ORDER BY CASE a.level WHEN 'subject' THEN 0 WHEN 'finding' THEN 1 ELSE 2 END,
+             (a.category = '')::int + (a."type" = '')::int, a.assignmentid
+    LIMIT 1
+$$;
+CREATE FUNCTION cv_exposure_task_state(p_cref text, p_subject text)
+RETURNS TABLE (opentasks int, lastsent timestamp, lastclosed timestamp)
+LANGUAGE sql STABLE AS $$
+    SELECT count(*) FILTER (WHERE t.closed IS NULL)::int, max(t.sent), max(t.closed)
+    FROM a_exposuretask t
+    WHERE t.cref = regexp_replace(p_cref, '_(Summary|List)$', '')::citext AND t.subject = coalesce(p_subject, '')::citext
+$$;
+-- Sends the task to each holder (the user, or every member of the team): "sent" when a task is
+-- written, "open" when one is already open. No rows when nobody holds it; P0002 when no exposure
+-- has that reference.
+CREATE FUNCTION cv_exposure_task_send(p_cref text, p_subject text, p_note text, p_author text)
+RETURNS TABLE (userid text, username text, outcome text)
+LANGUAGE plpgsql AS $$
+DECLARE
+    v_cref text := regexp_replace(p_cref, '_(Summary|List)$', '');
+    v_subject text := coalesce(p_subject, '');
+    a record;
+    u record;
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM exposure e
+                   WHERE regexp_replace(e.cref::text, '_(Summary|List)$', '')::citext = v_cref::citext) THEN
+        RAISE EXCEPTION 'There is no exposure %', p_cref USING ERRCODE = 'no_data_found';
+    END IF;
+    SELECT * INTO a FROM cv_exposure_assignee(v_cref, v_subject);
+    IF a.assignmentid IS NULL THEN RETURN; END IF;
+    FOR u IN
+        SELECT x.userid::text AS id, x.username::text AS name FROM "user" x
+        WHERE (a.assigneetype = 'user' AND x.userid = a.assigneeref::citext)
+           OR (a.assigneetype = 'team' AND x.userid IN (
+                  SELECT i.itemid FROM a_collectionitem i WHERE i.collectionid = try_to_int(a.assigneeref)))
+        ORDER BY x.userid
+    LOOP
+        userid := u.id;
+        username := u.name;
+        IF EXISTS (SELECT 1 FROM a_exposuretask t WHERE t.cref = v_cref::citext AND t.subject = v_subject::citext
+                     AND t.userid = u.id::citext AND t.closed IS NULL) THEN
+            outcome := 'open';
+        ELSE
+            INSERT INTO a_exposuretask (cref, subject, userid, note, auth_user)
+            VALUES (v_cref, v_subject, u.id, nullif(p_note, ''), p_author);
+            outcome := 'sent';
+        END IF;
+        RETURN NEXT;
+    END LOOP;
+END $$;
+
+-- flagged risks on a record (an app group's record is its appgroupid, table 'appgroup')
+CREATE TABLE a_flaggedrisk (
+    flaggedriskid serial PRIMARY KEY,
+    "table"       citext NOT NULL,
+    recordid      citext NOT NULL,
+    "type"        citext NOT NULL,
+    note          text,
+    raisedby      citext,
+    raised        timestamp DEFAULT localtimestamp,
+    status        citext DEFAULT 'open',
+    closedby      citext,
+    closed        timestamp,
+    closenote     text
+);
+CREATE VIEW v_flaggedrisk AS SELECT * FROM a_flaggedrisk;
+CREATE FUNCTION cv_flaggedrisk_raise(p_table text, p_recordid text, p_type text, p_note text, p_author text)
+RETURNS int LANGUAGE sql AS $$
+    INSERT INTO a_flaggedrisk ("table", recordid, "type", note, raisedby)
+    VALUES (p_table, p_recordid, p_type, p_note, p_author) RETURNING flaggedriskid
+$$;
+CREATE FUNCTION cv_flaggedrisk_close(p_table text, p_recordid text, p_id int, p_author text, p_note text)
+RETURNS boolean LANGUAGE sql AS $$
+    WITH c AS (
+        UPDATE a_flaggedrisk SET status = 'closed', closedby = p_author, closed = localtimestamp, closenote = p_note
+        WHERE flaggedriskid = p_id AND "table" = p_table::citext AND recordid = p_recordid::citext
+        RETURNING 1)
+    SELECT EXISTS (SELECT 1 FROM c)
+$$;
+-- An app group's risk: its open flagged risks.
+CREATE FUNCTION cv_risk_refresh_appgroup(p_appgroupid int) RETURNS text LANGUAGE sql AS $$
+    UPDATE appgroup g
+    SET risk = (SELECT count(*) FROM v_flaggedrisk f
+                WHERE f."table" = 'appgroup' AND f.recordid = g.appgroupid::text::citext
+                  AND lower(coalesce(f.status::text, 'open')) = 'open')
+    WHERE g.appgroupid = p_appgroupid
+    RETURNING 'App group ' || g.appgroupid || ': ' || g.risk || ' open flagged risk(s)'
+$$;
+
+-- M365 licensing names and product prices
+CREATE TABLE IF NOT EXISTS a_o365servicesfrendlynames (
+    id2                                   serial PRIMARY KEY,
+    product_display_name                  citext,
+    string_id                             citext,
+    guid                                  citext,
+    service_plan_name                     citext,
+    service_plan_id                       citext,
+    service_plans_included_friendly_names citext
+);
+CREATE TABLE IF NOT EXISTS o365_products (
+    id      text PRIMARY KEY,
+    product citext,
+    price   text,
+    units   text,
+    hide    boolean
+);
+
+-- gates
+CREATE TABLE cv_gatable (
+    gate_key    text PRIMARY KEY,
+    parent_key  text,
+    kind        text NOT NULL DEFAULT 'page',
+    section     text,
+    label       text NOT NULL DEFAULT '',
+    mutating    boolean NOT NULL DEFAULT false,
+    on_deny     text NOT NULL DEFAULT 'hidden',
+    teaser_text text,
+    menu_order  int,
+    menu_id     int
+);
+CREATE TABLE cv_gate_access (
+    gate_key  text NOT NULL,
+    mode      text NOT NULL,
+    role_slug text NOT NULL,
+    visible   boolean NOT NULL DEFAULT true,
+    PRIMARY KEY (gate_key, mode, role_slug)
+);
+CREATE TABLE cv_gate_requirement (
+    gate_key text PRIMARY KEY,
+    requires text NOT NULL DEFAULT '',
+    strict   boolean NOT NULL DEFAULT false
+);
+CREATE TABLE cv_gate_version (
+    singleton   int PRIMARY KEY DEFAULT 1,
+    version     bigint NOT NULL DEFAULT 0,
+    updated_utc timestamptz
+);
+INSERT INTO cv_gate_version (singleton, version, updated_utc) VALUES (1, 0, now());
+
+-- settings: the OS lifecycle list and refresh target, dashboards
+CREATE TABLE IF NOT EXISTS os (
+    os_id            serial PRIMARY KEY,
+    buildnumber      text,
+    os               citext,
+    "version"        citext,
+    insupport        boolean,
+    releasedate      date,
+    endofsupportdate date,
+    newdevicesonly   boolean
+);
+-- The newest released build still in support.
+CREATE FUNCTION cv_refresh_os_default_target() RETURNS int LANGUAGE sql STABLE AS $$
+    SELECT os_id FROM os
+    WHERE buildnumber ~ '^[0-9]{1,9}$' AND releasedate <= current_date AND coalesce(insupport, true)
+    ORDER BY buildnumber::int DESC, releasedate DESC, os_id DESC LIMIT 1
+$$;
+-- The chosen target (RefreshOS:TargetOs) while it is on the list, else the default; no row when neither.
+CREATE FUNCTION cv_refresh_os_target() RETURNS TABLE (target_os_id int, chosen boolean) LANGUAGE sql STABLE AS $$
+    SELECT o.os_id, true FROM os o WHERE o.os_id = try_to_int(getglobalproperty('RefreshOS:TargetOs'))
+    UNION ALL
+    SELECT cv_refresh_os_default_target(), false
+    WHERE cv_refresh_os_default_target() IS NOT NULL
+      AND NOT EXISTS (SELECT 1 FROM os o WHERE o.os_id = try_to_int(getglobalproperty('RefreshOS:TargetOs')))
+$$;
+-- Devices the refresh has sorted into one of its collections.
+CREATE VIEW v_refresh_os_device AS
+    SELECT DISTINCT itemid FROM v_collectionitem
+    WHERE cref IN ('REFRESH_OS_New', 'REFRESH_OS_Old', 'REFRESH_OS_Hardware', 'REFRESH_OS_Apps', 'REFRESH_OS_OOS');
+CREATE TABLE IF NOT EXISTS brivelin_dashboard (
+    brivelin_dashboardid serial PRIMARY KEY,
+    "type"               citext,
+    description          text,
+    json                 text,
+    title                citext,
+    requestdata          text,
+    reference            citext UNIQUE,
+    "role"               text
+);
+-- Adds a dashboard (id 0) or edits one; returns its id.
+CREATE FUNCTION jobsondashboardaddeditdo(p_id int, p_type text, p_description text, p_json text, p_title text,
+    p_requestdata text, p_reference text, p_role text) RETURNS int LANGUAGE plpgsql AS $$
+DECLARE v_id int := p_id;
+BEGIN
+    IF coalesce(p_id, 0) = 0 THEN
+        INSERT INTO brivelin_dashboard ("type", description, json, title, requestdata, reference, "role")
+        VALUES (p_type, p_description, p_json, p_title, p_requestdata, p_reference, p_role)
+        RETURNING brivelin_dashboardid INTO v_id;
+    ELSE
+        UPDATE brivelin_dashboard SET "type" = p_type, description = p_description, json = p_json, title = p_title,
+               requestdata = p_requestdata, reference = p_reference, "role" = p_role
+        WHERE brivelin_dashboardid = p_id;
+    END IF;
+    RETURN v_id;
+END $$;
+
+-- MSRC fixed revisions (also loaded by the reference data packages)
+CREATE TABLE ref_msrc_fix (
+    document_id        citext NOT NULL,
+    cve_id             citext NOT NULL,
+    product_id         citext NOT NULL,
+    product_name       citext,
+    cpe                citext,
+    release_line       citext,
+    fixed_build        citext,
+    fixed_revision     bigint,
+    kb                 citext,
+    restart_required   boolean,
+    url                citext,
+    supersedence       citext,
+    impact             citext,
+    severity           citext,
+    exploited          boolean,
+    publicly_disclosed boolean,
+    exploit_status     citext,
+    cvss_base          numeric,
+    title              citext,
+    document_release   timestamptz,
+    document_published timestamptz,
+    importedat         timestamptz DEFAULT now(),
+    PRIMARY KEY (document_id, cve_id, product_id)
+);
+
+-- view field patterns
+CREATE TABLE IF NOT EXISTS a_fieldpattern (
+    fieldpatternid serial PRIMARY KEY,
+    fieldname      citext,
+    style          citext,
+    fieldpattern   text,
+    fieldcondition text
+);
 
 
 

@@ -83,6 +83,15 @@ public static class CvComposition
 
 
         // ---- repositories that nothing calls, ViewRenderer (issue 12)
+        services.AddScoped<IExposureRepository, ExposureRepository>();
+        services.AddScoped<IExposureAssignmentRepository, ExposureAssignmentRepository>();
+        services.AddScoped<IFlaggedRiskRepository, FlaggedRiskRepository>();
+        services.AddScoped<IM365LicensingRepository, M365LicensingRepository>();
+        services.AddScoped<ILicenceRepository, LicenceRepository>();
+        services.AddScoped<IGateRepository, GateRepository>();
+        services.AddScoped<ISettingsRepository, SettingsRepository>();
+        services.AddScoped<IMsrcRepository, MsrcRepository>();
+        services.AddScoped<IViewRenderer, ViewRenderer>();
 
 
 

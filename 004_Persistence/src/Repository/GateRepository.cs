@@ -130,6 +130,7 @@ public sealed class GateRepository : IGateRepository
         var vis = (await conn.QueryAsync<(string GateKey, string RoleSlug)>(
             "SELECT gate_key AS GateKey, role_slug AS RoleSlug FROM cv_gate_access WHERE mode = @mode AND visible",
             new { mode })).ToList();
+        dto.Roles = vis.Select(a => a.RoleSlug).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var visByKey = vis.GroupBy(a => a.GateKey, StringComparer.OrdinalIgnoreCase)
                           .ToDictionary(g => g.Key, g => g.Select(x => x.RoleSlug).ToHashSet(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
 
@@ -154,8 +155,7 @@ public sealed class GateRepository : IGateRepository
                 GateKey = r.GateKey, Kind = r.Kind, ParentKey = r.ParentKey, Label = r.Label, Mutating = r.Mutating,
                 Requires = r.Requires, Strict = r.Strict, OnDeny = r.OnDeny, Depth = r.Depth, TeaserText = r.TeaserText,
             };
-            // Only roles in dto.Roles get a cell. A grant for any other slug is not carried over,
-            // and a listed role without a grant is false.
+            // Every role the mode grants gets a cell; a role without a grant on this row is false.
             foreach (var role in dto.Roles) row.Access[role] = roleSet?.Contains(role) ?? false;
             s.Rows.Add(row);
         }

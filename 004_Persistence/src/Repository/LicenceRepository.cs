@@ -37,14 +37,13 @@ public sealed class LicenceRepository : ILicenceRepository
                 "SELECT coalesce(getglobalproperty('SiteReference'), '') AS SiteReference", cancellationToken: ct))
             ?? "";
 
-        // ExpiryDate comes back as Postgres's text form of the date, whose layout follows the
-        // server's DateStyle setting.
+        // ExpiryDate comes back as DD/MM/YYYY, the form UpsertLicenceAsync parses.
         var licences = (await conn.QueryAsync<LicenceItemDto>(new CommandDefinition(
             """
             SELECT
                 coalesce(Site,       '')          AS Site,
                 coalesce(server,     '')          AS "Server",
-                coalesce(ExpiryDate::text, '')    AS ExpiryDate,
+                coalesce(to_char(ExpiryDate, 'DD/MM/YYYY'), '') AS ExpiryDate,
                 coalesce(LicenceKey, '')          AS LicenceKey
             FROM A_Licence
             WHERE Site = @site

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Application.Access;
 
 namespace Application.Dtos;
 
@@ -20,9 +19,8 @@ public sealed class GateAdminMatrixDto
 {
     public string Mode { get; set; } = "";
     public long Version { get; set; }
-    /// <summary>The role slugs that get a cell in every row: every role band.</summary>
-    public List<string> Roles { get; set; } =
-        [RoleBanding.AdminSlug, RoleBanding.EditorSlug, RoleBanding.UserSlug, RoleBanding.EndUserSlug];
+    /// <summary>The role slugs that get a cell in every row: those cv_gate_access grants in the mode.</summary>
+    public List<string> Roles { get; set; } = new();
     public List<GateAdminSectionDto> Sections { get; set; } = new();
 }
 
