@@ -53,6 +53,11 @@ public static class CvComposition
         services.AddScoped<IAssetRepository, AssetRepository>();
 
         // ---- /files (issue 5)
+        services.AddSingleton<IImportRunTracker, ImportRunTracker>();
+        services.AddScoped<IEventRepository, EventRepository>();
+        services.AddScoped<IPipeRepository, PipeRepository>();
+        services.AddScoped<ICollectionService, CollectionService>();
+        services.AddScoped<IPipeService, PipeService>();
 
 
 
@@ -63,11 +68,20 @@ public static class CvComposition
 
 
         // ---- /AppGroup and /Application (issue 7)
+        services.AddScoped<IAppGroupRepository, AppGroupRepository>();
+        services.AddScoped<IAppGroupService, AppGroupService>();
+        services.AddScoped<IApplicationRepository, ApplicationRepository>();
+        services.AddScoped<IApplicationService, ApplicationService>();
 
 
 
 
         // ---- /bit-conditions, /Bookmarks, /Clipboards (issue 8)
+        services.AddSingleton<ViewClipboardSources>();
+        services.AddScoped<IBitConditionRepository, BitConditionRepository>();
+        services.AddScoped<IBitConditionService, BitConditionService>();
+        services.AddScoped<IBookmarksService, BookmarksService>();
+        services.AddScoped<IClipboardsService, ClipboardsService>();
 
 
 
