@@ -410,27 +410,12 @@ CREATE TABLE a_bitconditionrun (
 
 
 -- ================================================================ repositories nothing calls (issue 12)
--- shared with other areas (created only when absent): collections, menu, app groups, events
-CREATE TABLE IF NOT EXISTS a_collectionclass (
-    collectionclassid     serial PRIMARY KEY,
-    name                  citext,
-    classref              citext,
-    defaultcollectiontype citext,
-    description           text
-);
-CREATE TABLE IF NOT EXISTS a_collection (
-    collectionid      serial PRIMARY KEY,
-    collectionclassid int,
-    cref              citext,
-    name              citext
-);
-CREATE TABLE IF NOT EXISTS a_collectionitem (
-    collectionitemid serial PRIMARY KEY,
-    collectionid     int,
-    itemid           citext
-);
+-- Shared: a_collectionclass, a_collection, a_collectionitem, appgroup and sys_event come from the
+-- sections above; a new class's default type and description, the collection items view, the menu.
+ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS defaultcollectiontype citext;
+ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS description text;
 CREATE VIEW v_collectionitem AS
-    SELECT ci.collectionitemid, ci.collectionid, ci.itemid, c.cref, c.name, c.collectionclassid
+    SELECT ci.collectionid, ci.itemid, c.cref, c.name, c.collectionclassid
     FROM a_collectionitem ci JOIN a_collection c ON c.collectionid = ci.collectionid;
 CREATE TABLE IF NOT EXISTS a_menu (
     menuid   serial PRIMARY KEY,
@@ -439,16 +424,6 @@ CREATE TABLE IF NOT EXISTS a_menu (
     url      text,
     "order"  int,
     active   boolean
-);
-CREATE TABLE IF NOT EXISTS appgroup (
-    appgroupid serial PRIMARY KEY,
-    name       citext
-);
-ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS risk int;
-CREATE TABLE IF NOT EXISTS sys_event (
-    eventid   serial PRIMARY KEY,
-    eventtype citext,
-    setref    citext
 );
 CREATE FUNCTION try_to_int(p text) RETURNS int LANGUAGE sql IMMUTABLE AS
 $$ SELECT CASE WHEN p ~ '^\s*-?[0-9]{1,9}\s*$' THEN p::int END $$;
@@ -629,7 +604,7 @@ BEGIN
     END LOOP;
 END $$;
 
--- flagged risks on a record (an app group's record is its appgroupid, table 'appgroup')
+-- flagged risks on a record
 CREATE TABLE a_flaggedrisk (
     flaggedriskid serial PRIMARY KEY,
     "table"       citext NOT NULL,
@@ -656,15 +631,6 @@ RETURNS boolean LANGUAGE sql AS $$
         WHERE flaggedriskid = p_id AND "table" = p_table::citext AND recordid = p_recordid::citext
         RETURNING 1)
     SELECT EXISTS (SELECT 1 FROM c)
-$$;
--- An app group's risk: its open flagged risks.
-CREATE FUNCTION cv_risk_refresh_appgroup(p_appgroupid int) RETURNS text LANGUAGE sql AS $$
-    UPDATE appgroup g
-    SET risk = (SELECT count(*) FROM v_flaggedrisk f
-                WHERE f."table" = 'appgroup' AND f.recordid = g.appgroupid::text::citext
-                  AND lower(coalesce(f.status::text, 'open')) = 'open')
-    WHERE g.appgroupid = p_appgroupid
-    RETURNING 'App group ' || g.appgroupid || ': ' || g.risk || ' open flagged risk(s)'
 $$;
 
 -- M365 licensing names and product prices

@@ -123,7 +123,10 @@ public class ReposTests : IClassFixture<ApiHost>
             INSERT INTO exposure (cref, subtype, description, "order", active) VALUES (@ta, 'Flagged Unsupported', ' Out of support. ', 1, true),
                 (@tb, null, null, null, true);
             INSERT INTO sys_event (eventtype, setref) VALUES ('Scheduled Exposure', 'cref:' || @ta);
-            INSERT INTO appgroup (name) VALUES (@ta) RETURNING appgroupid
+            INSERT INTO appgroup (appgroupid, appgroupname) SELECT coalesce(max(appgroupid), 0) + 1, @ta FROM appgroup;
+            INSERT INTO application (applicationid, appgroupid, risk)
+                SELECT @ta || n, (SELECT max(appgroupid) FROM appgroup), n FROM unnest(array[3, 7]) n;
+            SELECT max(appgroupid) FROM appgroup
             """, ("ta", ta), ("tb", tb));
         var repo = Repo<IFlaggedRiskRepository>();
         var rec = group.ToString();
@@ -137,13 +140,12 @@ public class ReposTests : IClassFixture<ApiHost>
         await repo.RaiseAsync("appgroup", rec, tb, null, "tester", Ct);
         Assert.Equal(("Unsupported", "tester", "open"), (first.Label, first.RaisedBy, first.Status));
         Assert.Equal(2, (await repo.GetAsync("appgroup", rec, Ct)).Count);
-        Assert.EndsWith(": 2 open flagged risk(s)", await repo.RefreshAppGroupRiskAsync(group, Ct));
 
         Assert.Null(await repo.CloseAsync("appgroup", rec + "0", first.Id, "closer", null, Ct));
         var closed = await repo.CloseAsync("appgroup", rec, first.Id, "closer", "vendor found", Ct);
         Assert.Equal(("closed", "closer", "vendor found"), (closed!.Status, closed.ClosedBy, closed.CloseNote));
-        Assert.EndsWith(": 1 open flagged risk(s)", await repo.RefreshAppGroupRiskAsync(group, Ct));
-        Assert.Equal(1, await IdAsync("SELECT risk FROM appgroup WHERE appgroupid = @g", ("g", group)));
+        Assert.Equal($"App group {group}: risk 7 from 2 application(s)", await repo.RefreshAppGroupRiskAsync(group, Ct));
+        Assert.Equal(7, await IdAsync("SELECT risk FROM appgroup WHERE appgroupid = @g", ("g", group)));
     }
 
     [Fact]
