@@ -216,18 +216,17 @@ ON CONFLICT (propertyname) DO NOTHING;
 -- Sticky alerts to a user (shared with issues 6 and 11).
 CREATE TABLE IF NOT EXISTS a_alert (
     alertid    serial PRIMARY KEY,
-    auth_user  citext,
+    userid     citext,
     title      text,
     message    text,
     url        text,
     sticky     boolean DEFAULT false,
     created    timestamp DEFAULT localtimestamp,
-    read       boolean DEFAULT false
+    readon     timestamp
 );
-CREATE OR REPLACE FUNCTION "alert-post"(p_user text, p_title text, p_message text, p_url text, p_sticky boolean)
-RETURNS int LANGUAGE sql AS $$
-    INSERT INTO a_alert (auth_user, title, message, url, sticky)
-    VALUES (p_user, p_title, p_message, p_url, p_sticky) RETURNING alertid
+CREATE OR REPLACE FUNCTION "alert-post"(p_userid text, p_title text, p_message text, p_url text, p_sticky boolean)
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO a_alert (userid, title, message, url, sticky) VALUES (p_userid, p_title, p_message, p_url, p_sticky)
 $$;
 
 -- ================================================================ connector (issue 6) and Azure syncs (issue 13)
@@ -446,7 +445,7 @@ CREATE TABLE a_bitconditionrun (
 CREATE TABLE IF NOT EXISTS a_collectionclass (collectionclassid serial PRIMARY KEY);
 ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS classref citext,
     ADD COLUMN IF NOT EXISTS description text, ADD COLUMN IF NOT EXISTS defaultcollectionid int,
-    ADD COLUMN IF NOT EXISTS defaultcollectiontype text;
+    ADD COLUMN IF NOT EXISTS defaultcollectiontype citext;
 CREATE TABLE IF NOT EXISTS a_collection (collectionid serial PRIMARY KEY);
 ALTER TABLE a_collection ADD COLUMN IF NOT EXISTS collectionclassid int, ADD COLUMN IF NOT EXISTS name citext,
     ADD COLUMN IF NOT EXISTS cref citext, ADD COLUMN IF NOT EXISTS "order" int, ADD COLUMN IF NOT EXISTS "type" text,
@@ -628,14 +627,6 @@ CREATE TABLE a_advertdismissal (
 );
 
 -- alerts, written by "alert-post"
-CREATE TABLE IF NOT EXISTS a_alert (alertid serial PRIMARY KEY);
-ALTER TABLE a_alert ADD COLUMN IF NOT EXISTS userid citext, ADD COLUMN IF NOT EXISTS title text,
-    ADD COLUMN IF NOT EXISTS message text, ADD COLUMN IF NOT EXISTS url text, ADD COLUMN IF NOT EXISTS sticky boolean,
-    ADD COLUMN IF NOT EXISTS created timestamp DEFAULT localtimestamp, ADD COLUMN IF NOT EXISTS readon timestamp;
-CREATE OR REPLACE FUNCTION "alert-post"(p_userid text, p_title text, p_message text, p_url text, p_sticky boolean)
-RETURNS void LANGUAGE sql AS $$
-    INSERT INTO a_alert (userid, title, message, url, sticky) VALUES (p_userid, p_title, p_message, p_url, p_sticky)
-$$;
 
 -- active external-threat scans: stored settings and authorized domains
 CREATE TABLE externalthreat_activesetting (
@@ -964,21 +955,6 @@ CREATE TABLE IF NOT EXISTS brivelin_dashboard (
     "role"               text
 );
 -- Adds a dashboard (id 0) or edits one; returns its id.
-CREATE FUNCTION jobsondashboardaddeditdo(p_id int, p_type text, p_description text, p_json text, p_title text,
-    p_requestdata text, p_reference text, p_role text) RETURNS int LANGUAGE plpgsql AS $$
-DECLARE v_id int := p_id;
-BEGIN
-    IF coalesce(p_id, 0) = 0 THEN
-        INSERT INTO brivelin_dashboard ("type", description, json, title, requestdata, reference, "role")
-        VALUES (p_type, p_description, p_json, p_title, p_requestdata, p_reference, p_role)
-        RETURNING brivelin_dashboardid INTO v_id;
-    ELSE
-        UPDATE brivelin_dashboard SET "type" = p_type, description = p_description, json = p_json, title = p_title,
-               requestdata = p_requestdata, reference = p_reference, "role" = p_role
-        WHERE brivelin_dashboardid = p_id;
-    END IF;
-    RETURN v_id;
-END $$;
 
 -- MSRC fixed revisions (also loaded by the reference data packages)
 CREATE TABLE ref_msrc_fix (
