@@ -205,6 +205,149 @@ RETURNS int LANGUAGE sql AS $$
 $$;
 
 -- ================================================================ connector (issue 6) and Azure syncs (issue 13)
+-- Connector run log and staging: one row per run and endpoint; the staged JSON is a text array.
+CREATE TABLE IF NOT EXISTS a_m365runlog (
+    runid           uuid NOT NULL,
+    endpoint        text NOT NULL,
+    startedutc      timestamp,
+    finishedutc     timestamp,
+    success         boolean,
+    rowcountout     int,
+    error           text,
+    progresscurrent int,
+    progresstotal   int,
+    source          text
+);
+CREATE TABLE IF NOT EXISTS stg_graphjson (
+    runid     uuid NOT NULL,
+    endpoint  text NOT NULL,
+    jsonvalue text,
+    UNIQUE (runid, endpoint)
+);
+-- Microsoft's licensing names (product, SKU part number, SKU guid and its service plans).
+CREATE TABLE IF NOT EXISTS a_o365servicesfrendlynames (
+    id2                                   serial PRIMARY KEY,
+    product_display_name                  citext,
+    string_id                             citext,
+    guid                                  text,
+    service_plan_name                     text,
+    service_plan_id                       text,
+    service_plans_included_friendly_names text
+);
+-- The M365 licence report, built from a run's staged endpoints.
+CREATE TABLE IF NOT EXISTS o365_subscribedskus (
+    runid uuid, skuid text, skupartnumber text, productname text,
+    consumedunits int, enabledunits int, suspendedunits int, warningunits int, capabilitystatus text
+);
+CREATE TABLE IF NOT EXISTS o365_users (
+    runid uuid, id text, userprincipalname citext, displayname text, createddatetime date
+);
+CREATE TABLE IF NOT EXISTS o365_licensedetails (
+    runid uuid, msid text, skuid text, skupartnumber text
+);
+CREATE TABLE IF NOT EXISTS o365_activeuserdetail (
+    runid uuid, userprincipalname citext, displayname text, isdeleted boolean, reportrefreshdate date,
+    exchangelastactivitydate date, onedrivelastactivitydate date, sharepointlastactivitydate date,
+    skypeforbusinesslastactivitydate date, yammerlastactivitydate date, teamslastactivitydate date
+);
+CREATE TABLE IF NOT EXISTS o365_appuserdetail (
+    runid uuid, userprincipalname citext, reportrefreshdate date, lastactivitydate date, lastactivationdate date,
+    windows boolean, mac boolean, mobile boolean, web boolean, outlook boolean, word boolean, excel boolean,
+    powerpoint boolean, onenote boolean, teams boolean
+);
+-- Replaces the report with the run's staged rows, one numbered section per endpoint; each section
+-- names itself in application_name ('M365 n/N label'), which the caller polls. Returns the sections.
+CREATE OR REPLACE FUNCTION o365_processdata_fromstaging(p_runid uuid) RETURNS int LANGUAGE plpgsql AS $$
+BEGIN
+    PERFORM set_config('application_name', 'M365 1/5 subscribed SKUs', true);
+    DELETE FROM o365_subscribedskus;
+    INSERT INTO o365_subscribedskus
+    SELECT p_runid, e->>'skuId', e->>'skuPartNumber',
+           (SELECT f.product_display_name FROM a_o365servicesfrendlynames f WHERE f.guid = e->>'skuId' LIMIT 1),
+           (e->>'consumedUnits')::int, (e#>>'{prepaidUnits,enabled}')::int,
+           (e#>>'{prepaidUnits,suspended}')::int, (e#>>'{prepaidUnits,warning}')::int, e->>'capabilityStatus'
+    FROM stg_graphjson s, jsonb_array_elements(s.jsonvalue::jsonb) e
+    WHERE s.runid = p_runid AND s.endpoint = 'subscribedSkus';
+
+    PERFORM set_config('application_name', 'M365 2/5 users', true);
+    DELETE FROM o365_users;
+    INSERT INTO o365_users
+    SELECT p_runid, e->>'id', e->>'userPrincipalName', e->>'displayName', (e->>'createdDateTime')::date
+    FROM stg_graphjson s, jsonb_array_elements(s.jsonvalue::jsonb) e
+    WHERE s.runid = p_runid AND s.endpoint = 'users';
+
+    PERFORM set_config('application_name', 'M365 3/5 licences assigned', true);
+    DELETE FROM o365_licensedetails;
+    INSERT INTO o365_licensedetails
+    SELECT p_runid, e->>'msid', e->>'skuId', e->>'skuPartNumber'
+    FROM stg_graphjson s, jsonb_array_elements(s.jsonvalue::jsonb) e
+    WHERE s.runid = p_runid AND s.endpoint = 'licenseDetails';
+
+    PERFORM set_config('application_name', 'M365 4/5 user activity', true);
+    DELETE FROM o365_activeuserdetail;
+    INSERT INTO o365_activeuserdetail
+    SELECT p_runid, e->>'userPrincipalName', e->>'displayName', (e->>'isDeleted')::boolean,
+           (e->>'reportRefreshDate')::date, (e->>'exchangeLastActivityDate')::date,
+           (e->>'oneDriveLastActivityDate')::date, (e->>'sharePointLastActivityDate')::date,
+           (e->>'skypeForBusinessLastActivityDate')::date, (e->>'yammerLastActivityDate')::date,
+           (e->>'teamsLastActivityDate')::date
+    FROM stg_graphjson s, jsonb_array_elements(s.jsonvalue::jsonb) e
+    WHERE s.runid = p_runid AND s.endpoint = 'activeUserDetail';
+
+    PERFORM set_config('application_name', 'M365 5/5 apps usage', true);
+    DELETE FROM o365_appuserdetail;
+    INSERT INTO o365_appuserdetail
+    SELECT p_runid, e->>'userPrincipalName', (e->>'reportRefreshDate')::date, (e->>'lastActivityDate')::date,
+           (e->>'lastActivationDate')::date, (d->>'windows')::boolean, (d->>'mac')::boolean,
+           (d->>'mobile')::boolean, (d->>'web')::boolean, (d->>'outlook')::boolean, (d->>'word')::boolean,
+           (d->>'excel')::boolean, (d->>'powerPoint')::boolean, (d->>'oneNote')::boolean, (d->>'teams')::boolean
+    FROM stg_graphjson s, jsonb_array_elements(s.jsonvalue::jsonb) e
+         LEFT JOIN LATERAL (SELECT e#>'{details,0}' AS d) x ON true
+    WHERE s.runid = p_runid AND s.endpoint = 'appUserDetail';
+    RETURN 5;
+END $$;
+-- Processes one connector run: builds the report from its staged rows.
+CREATE OR REPLACE FUNCTION connector_processrun(p_runid uuid) RETURNS int LANGUAGE sql AS
+$$ SELECT o365_processdata_fromstaging(p_runid) $$;
+
+-- Azure usage: the daily cost rows of each subscription billing month, and their monthly roll-up.
+CREATE TABLE IF NOT EXISTS azure_dailyusage (
+    subscriptionid         text NOT NULL,
+    subscriptionname       text,
+    billingperiodstartdate date NOT NULL,
+    date                   date,
+    resourceid             text,
+    resourcegroup          text,
+    resourcelocation       text,
+    metercategory          text,
+    metersubcategory       text,
+    metername              text,
+    quantity               double precision,
+    unitprice              double precision,
+    cost                   double precision
+);
+CREATE TABLE IF NOT EXISTS azure_monthlyusage (
+    subscriptionid         text,
+    billingperiodstartdate date,
+    resourceid             text,
+    metercategory          text,
+    quantity               double precision,
+    cost                   double precision,
+    days                   int
+);
+-- Rebuilds the monthly roll-up (per subscription month, resource and meter category) from the daily rows.
+CREATE OR REPLACE FUNCTION azure_processdailyusage() RETURNS int LANGUAGE plpgsql AS $$
+DECLARE n int;
+BEGIN
+    DELETE FROM azure_monthlyusage;
+    INSERT INTO azure_monthlyusage
+    SELECT subscriptionid, billingperiodstartdate, resourceid, metercategory,
+           sum(quantity), sum(cost), count(DISTINCT date)::int
+    FROM azure_dailyusage
+    GROUP BY subscriptionid, billingperiodstartdate, resourceid, metercategory;
+    GET DIAGNOSTICS n = ROW_COUNT;
+    RETURN n;
+END $$;
 
 
 

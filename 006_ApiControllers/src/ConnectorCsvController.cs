@@ -337,7 +337,7 @@ public sealed class ConnectorCsvController : ControllerBase
 			return Conflict(new { error = "An Azure usage file is already loading. Wait for it to finish, then try again." });
 
 		var user = User.Identity?.Name ?? "(unknown)";
-		string runId;
+		string runId, alertUser, loadedText;
 		AzureUsageImportResultDto loaded;
 		try
 		{
@@ -361,6 +361,11 @@ public sealed class ConnectorCsvController : ControllerBase
 				_log.LogError(ex, "Azure usage file {File} from {User} failed to load.", file.FileName, user);
 				throw;
 			}
+			// Passing the row count as both step and total shows the load as complete while the
+			// savings run.
+			_tracker.ReportStagingProgress(runId, "Working out the Azure savings", loaded.Rows, loaded.Rows);
+			alertUser = User.GetAuthUserId();
+			loadedText = $"{loaded.Rows:N0} cost row(s) loaded for {loaded.Months.Count} subscription month(s)";
 		}
 		catch
 		{
@@ -369,12 +374,6 @@ public sealed class ConnectorCsvController : ControllerBase
 		}
 		_log.LogInformation("Azure usage file {File} loaded by {User}: {Rows} row(s), {Months} subscription month(s).",
 			file.FileName, user, loaded.Rows, loaded.Months.Count);
-
-		// Passing the row count as both step and total shows the load as complete while the
-		// savings run.
-		_tracker.ReportStagingProgress(runId, "Working out the Azure savings", loaded.Rows, loaded.Rows);
-		var alertUser = User.GetAuthUserId();
-		var loadedText = $"{loaded.Rows:N0} cost row(s) loaded for {loaded.Months.Count} subscription month(s)";
 		_ = Task.Run(async () =>
 		{
 			try

@@ -65,6 +65,22 @@ public static class CvComposition
 
 
         // ---- /Connector and the Azure syncs (issues 6, 13)
+        services.AddScoped<IM365StagingRepository, M365StagingRepository>();
+        services.AddScoped<IM365CsvImportService, M365CsvImportService>();
+        services.AddScoped<IAzureUsageImportService, AzureUsageImportService>();
+        services.AddHttpClient<IM365GraphClient, M365GraphClient>();
+        services.AddScoped<IGraphEndpointSync, AzureAdvisorSync>();
+        services.AddScoped<IGraphEndpointSync, AzureAssessmentsSync>();
+        services.AddScoped<IGraphEndpointSync, AzureCostsSync>();
+        services.AddScoped<IGraphEndpointSync, AzureDisksSync>();
+        services.AddScoped<IGraphEndpointSync, AzureSnapshotsSync>();
+        services.AddScoped<IGraphEndpointSync, AzureNicsSync>();
+        services.AddScoped<IGraphEndpointSync, AzurePublicIpsSync>();
+        services.AddScoped<IGraphEndpointSync, AzureSecureScoresSync>();
+        services.AddScoped<IGraphEndpointSync, AzureResourcesSync>();
+        services.AddScoped<IGraphEndpointSync, AzureSecurityAlertsSync>();
+        services.AddScoped<IGraphEndpointSync, AzureVmsSync>();
+        services.AddScoped<IGraphEndpointSync, AzureVmStatusSync>();
 
 
 

@@ -1,3 +1,4 @@
+using System.Data;
 using Application.Dtos;
 
 namespace Application.RepositoryInterfaces;
@@ -33,4 +34,10 @@ public interface IM365StagingRepository
     Task<List<ConnectorEndpointStatusDto>> GetRunEndpointsAsync(Guid runId, CancellationToken ct = default);
 
     Task<List<O365SkuLookupDto>> GetO365SkuLookupAsync(CancellationToken ct = default);
+
+    /// <summary>Replaces one subscription month of azure_dailyusage with <paramref name="rows"/> (columns named as the table's).</summary>
+    Task ReplaceDailyUsageMonthAsync(string subscriptionId, DateTime billingPeriodStart, DataTable rows, CancellationToken ct = default);
+
+    /// <summary>Runs azure_processdailyusage() over the loaded daily usage.</summary>
+    Task ProcessAzureDailyUsageAsync(CancellationToken ct = default);
 }
