@@ -139,6 +139,16 @@ $$;
 
 
 -- ================================================================ desktop (issue 9)
+-- The release this database holds (one row, id 1): /desktop/content reads it, the release agent writes it.
+CREATE TABLE a_releasestate (
+    id             int PRIMARY KEY,
+    appliedversion text,
+    appliedgitsha  text,
+    appliedutc     timestamp,
+    appliedbybuild text
+);
+-- EntitlementRepository.GetCheckoutIdentityAsync takes the latest setup row.
+ALTER TABLE sys_setup ADD COLUMN IF NOT EXISTS setupid serial;
 
 
 
