@@ -147,8 +147,6 @@ CREATE TABLE a_releasestate (
     appliedutc     timestamp,
     appliedbybuild text
 );
--- EntitlementRepository.GetCheckoutIdentityAsync takes the latest setup row.
-ALTER TABLE sys_setup ADD COLUMN IF NOT EXISTS setupid serial;
 
 
 

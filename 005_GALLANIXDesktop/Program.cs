@@ -4,6 +4,8 @@ using Application.ServiceInterfaces;
 using DI;
 using GALLANIX.Desktop.Auth;
 using GALLANIX.Desktop.Identity;
+using GALLANIX.Desktop.Licensing;
+using GALLANIX.Desktop.Reference;
 using GALLANIX.Web.Shared;
 using Microsoft.AspNetCore.Authentication;
 using Service.Services;
@@ -17,6 +19,18 @@ builder.Services.AddSingleton<IDesktopInstallIdentity>(_ => new DesktopInstallId
 builder.Services.AddScoped<AuthService>();
 builder.Services.AddScoped<IAuthService>(sp => ActivatorUtilities.CreateInstance<DesktopAuthService>(
     sp, sp.GetRequiredService<AuthService>()));
+
+// Licence: activation, the heartbeat and checkout links. The licence service is built through its
+// own constructor so it keeps its DesktopProxy client.
+builder.Services.AddScoped<IEntitlementService, EntitlementService>();
+builder.Services.AddScoped(sp => new DesktopLicenceService(
+    sp.GetRequiredService<IDesktopInstallIdentity>(), sp.GetRequiredService<IEntitlementService>(),
+    sp.GetRequiredService<Application.RepositoryInterfaces.IEntitlementRepository>(),
+    sp.GetRequiredService<IConfiguration>(), sp.GetRequiredService<ILogger<DesktopLicenceService>>()));
+builder.Services.AddScoped<ICheckoutLinkSource>(sp => sp.GetRequiredService<DesktopLicenceService>());
+builder.Services.AddHostedService<DesktopLicenceHeartbeat>();
+builder.Services.AddSingleton<ICveFeedCredentials, DesktopCveFeedCredentials>();
+builder.Services.AddSingleton<IReleaseDataCheck, DesktopReleaseDataCheck>();
 
 // Every request is the local account, as a local Administrator.
 builder.Services.AddAuthentication(DesktopAuthenticationHandler.SchemeName)
