@@ -571,6 +571,14 @@ CREATE TABLE a_bitconditionrun (
 
 
 -- ================================================================ desktop (issue 9)
+-- The release this database holds (one row, id 1): /desktop/content reads it, the release agent writes it.
+CREATE TABLE a_releasestate (
+    id             int PRIMARY KEY,
+    appliedversion text,
+    appliedgitsha  text,
+    appliedutc     timestamp,
+    appliedbybuild text
+);
 
 
 
