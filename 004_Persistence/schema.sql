@@ -145,6 +145,65 @@ $$;
 
 
 -- ================================================================ release agent, reference data, integrity (issue 10)
+-- Shared with other areas (IF NOT EXISTS, so whichever section comes first makes the table).
+CREATE TABLE IF NOT EXISTS sys_event (eventid serial PRIMARY KEY);
+ALTER TABLE sys_event ADD COLUMN IF NOT EXISTS eventtype text,
+    ADD COLUMN IF NOT EXISTS description text, ADD COLUMN IF NOT EXISTS sql text,
+    ADD COLUMN IF NOT EXISTS targetcollectionref citext, ADD COLUMN IF NOT EXISTS lastrun timestamp,
+    ADD COLUMN IF NOT EXISTS error text;
+CREATE TABLE IF NOT EXISTS sys_agent (agentid serial PRIMARY KEY);
+ALTER TABLE sys_agent ADD COLUMN IF NOT EXISTS lastrun timestamp;
+CREATE TABLE IF NOT EXISTS a_tableedit (tableeditid serial PRIMARY KEY);
+ALTER TABLE a_tableedit ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
+    ADD COLUMN IF NOT EXISTS syncexception int;
+CREATE TABLE IF NOT EXISTS a_collectionclass (collectionclassid serial PRIMARY KEY);
+ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS classref citext;
+CREATE TABLE IF NOT EXISTS a_collection (collectionid serial PRIMARY KEY);
+ALTER TABLE a_collection ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS cref citext,
+    ADD COLUMN IF NOT EXISTS auth_user citext, ADD COLUMN IF NOT EXISTS itemcount int DEFAULT 0;
+CREATE TABLE IF NOT EXISTS appgroup (appgroupid serial PRIMARY KEY);
+ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS currentapplication citext DEFAULT '',
+    ADD COLUMN IF NOT EXISTS currentapplicationfixed boolean DEFAULT false,
+    ADD COLUMN IF NOT EXISTS onestate boolean DEFAULT false, ADD COLUMN IF NOT EXISTS risk int DEFAULT 0;
+CREATE TABLE IF NOT EXISTS cmdb_status_map (statusmapid serial PRIMARY KEY);
+CREATE TABLE IF NOT EXISTS jobson_object (jobson_objectid serial PRIMARY KEY);
+ALTER TABLE jobson_object ADD COLUMN IF NOT EXISTS jref citext, ADD COLUMN IF NOT EXISTS "json" text;
+CREATE TABLE IF NOT EXISTS a_lookup (lookupid serial PRIMARY KEY);
+ALTER TABLE a_lookup ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
+    ADD COLUMN IF NOT EXISTS "lookup" citext;
+CREATE TABLE IF NOT EXISTS a_tablepermit ("table" citext PRIMARY KEY);
+ALTER TABLE a_tablepermit ADD COLUMN IF NOT EXISTS valuecheck text, ADD COLUMN IF NOT EXISTS commenton boolean;
+CREATE OR REPLACE FUNCTION try_to_int(p text) RETURNS int LANGUAGE plpgsql IMMUTABLE AS
+$$ BEGIN RETURN p::int; EXCEPTION WHEN others THEN RETURN NULL; END $$;
+CREATE TABLE IF NOT EXISTS a_releasestate (id int PRIMARY KEY);
+ALTER TABLE a_releasestate ADD COLUMN IF NOT EXISTS appliedversion text, ADD COLUMN IF NOT EXISTS appliedgitsha text,
+    ADD COLUMN IF NOT EXISTS appliedutc timestamp, ADD COLUMN IF NOT EXISTS appliedbybuild text;
+-- The Microsoft fix catalogue that MsrcRepository loads.
+CREATE TABLE ref_msrc_fix (
+    document_id        citext NOT NULL,
+    cve_id             citext NOT NULL,
+    product_id         citext NOT NULL,
+    product_name       citext,
+    cpe                citext,
+    release_line       citext,
+    fixed_build        citext,
+    fixed_revision     bigint,
+    kb                 citext,
+    restart_required   boolean,
+    url                citext,
+    supersedence       citext,
+    impact             citext,
+    severity           citext,
+    exploited          boolean,
+    publicly_disclosed boolean,
+    exploit_status     citext,
+    cvss_base          numeric,
+    title              citext,
+    document_release   timestamptz,
+    document_published timestamptz,
+    importedat         timestamptz DEFAULT now(),
+    PRIMARY KEY (document_id, cve_id, product_id)
+);
 
 
 

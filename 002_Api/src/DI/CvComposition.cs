@@ -73,6 +73,13 @@ public static class CvComposition
 
 
         // ---- release agent, reference data, integrity checks (issue 10)
+        services.AddScoped<IMsrcRepository, MsrcRepository>();
+        services.AddSingleton<Application.Release.IReferenceDataPackageLoader, Api.HostedServices.MsrcPackageLoader>();
+        services.AddScoped<IIntegrityCheck, Persistence.Integrity.CrefIntegrityCheck>();
+        services.AddScoped<IIntegrityCheck, Persistence.Integrity.CrefUniquenessIntegrityCheck>();
+        services.AddScoped<IIntegrityCheck, Persistence.Integrity.ClassRefUniquenessIntegrityCheck>();
+        services.AddScoped<IIntegrityCheck, Persistence.Integrity.LookupIntegrityCheck>();
+        services.AddHostedService<Api.HostedServices.ReleaseAgent>();
 
 
 

@@ -98,7 +98,7 @@ public sealed class ManifestColumn {
     public bool    Nullable        { get; set; }
     public string? Default         { get; set; }
     public bool    Identity        { get; set; }
-    public string? IdentityKind    { get; set; }               // "identity" | "serial"
+    public string? IdentityKind    { get; set; }               // "a" (always) | "d" (by default), as pg_attribute.attidentity
     public bool    Computed        { get; set; }
     /// <summary>
     /// Like the object Order, a missing column Order reads as 0 and ties with explicit zeros.
