@@ -219,11 +219,6 @@ ALTER TABLE sys_agent ADD COLUMN IF NOT EXISTS lastrun timestamp;
 CREATE TABLE IF NOT EXISTS a_tableedit (tableeditid serial PRIMARY KEY);
 ALTER TABLE a_tableedit ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
     ADD COLUMN IF NOT EXISTS syncexception int;
-CREATE TABLE IF NOT EXISTS a_collectionclass (collectionclassid serial PRIMARY KEY);
-ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS classref citext;
-CREATE TABLE IF NOT EXISTS a_collection (collectionid serial PRIMARY KEY);
-ALTER TABLE a_collection ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS cref citext,
-    ADD COLUMN IF NOT EXISTS auth_user citext, ADD COLUMN IF NOT EXISTS itemcount int DEFAULT 0;
 CREATE TABLE IF NOT EXISTS appgroup (appgroupid serial PRIMARY KEY);
 ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS currentapplication citext DEFAULT '',
     ADD COLUMN IF NOT EXISTS currentapplicationfixed boolean DEFAULT false,
@@ -238,9 +233,6 @@ CREATE TABLE IF NOT EXISTS a_tablepermit ("table" citext PRIMARY KEY);
 ALTER TABLE a_tablepermit ADD COLUMN IF NOT EXISTS valuecheck text, ADD COLUMN IF NOT EXISTS commenton boolean;
 CREATE OR REPLACE FUNCTION try_to_int(p text) RETURNS int LANGUAGE plpgsql IMMUTABLE AS
 $$ BEGIN RETURN p::int; EXCEPTION WHEN others THEN RETURN NULL; END $$;
-CREATE TABLE IF NOT EXISTS a_releasestate (id int PRIMARY KEY);
-ALTER TABLE a_releasestate ADD COLUMN IF NOT EXISTS appliedversion text, ADD COLUMN IF NOT EXISTS appliedgitsha text,
-    ADD COLUMN IF NOT EXISTS appliedutc timestamp, ADD COLUMN IF NOT EXISTS appliedbybuild text;
 -- The Microsoft fix catalogue that MsrcRepository loads.
 CREATE TABLE ref_msrc_fix (
     document_id        citext NOT NULL,
