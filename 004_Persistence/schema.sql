@@ -859,8 +859,6 @@ CREATE TABLE IF NOT EXISTS a_menu (
     "order"  int,
     active   boolean
 );
-CREATE FUNCTION try_to_int(p text) RETURNS int LANGUAGE sql IMMUTABLE AS
-$$ SELECT CASE WHEN p ~ '^\s*-?[0-9]{1,9}\s*$' THEN p::int END $$;
 
 -- A new class gets its reference from its name: "Refresh OS" becomes REFRESH_OS.
 CREATE FUNCTION cv_collectionclass_ref() RETURNS trigger LANGUAGE plpgsql AS $$
@@ -1155,34 +1153,6 @@ CREATE TABLE IF NOT EXISTS brivelin_dashboard (
     requestdata          text,
     reference            citext UNIQUE,
     "role"               text
-);
--- Adds a dashboard (id 0) or edits one; returns its id.
-
--- MSRC fixed revisions (also loaded by the reference data packages)
-CREATE TABLE ref_msrc_fix (
-    document_id        citext NOT NULL,
-    cve_id             citext NOT NULL,
-    product_id         citext NOT NULL,
-    product_name       citext,
-    cpe                citext,
-    release_line       citext,
-    fixed_build        citext,
-    fixed_revision     bigint,
-    kb                 citext,
-    restart_required   boolean,
-    url                citext,
-    supersedence       citext,
-    impact             citext,
-    severity           citext,
-    exploited          boolean,
-    publicly_disclosed boolean,
-    exploit_status     citext,
-    cvss_base          numeric,
-    title              citext,
-    document_release   timestamptz,
-    document_published timestamptz,
-    importedat         timestamptz DEFAULT now(),
-    PRIMARY KEY (document_id, cve_id, product_id)
 );
 
 -- view field patterns
