@@ -1,8 +1,6 @@
-using API.Authorization;
 using Application.Edition;
 using DI;
 using DI.Auth;
-using GALLANIX.Web.Shared;
 using Microsoft.AspNetCore.Authentication;
 using Stubs.WindowsSignIn;
 
@@ -17,14 +15,7 @@ builder.Services.AddSingleton<Application.ServiceInterfaces.ICveFeedCredentials,
 builder.Services.AddAuthentication(WindowsSignInStandIn.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, WindowsSignInStandIn>(WindowsSignInStandIn.SchemeName, null);
 builder.Services.AddScoped<IClaimsTransformation, CvClaimsTransformation>();
-builder.Services.AddCvPolicies();
-builder.Services.AddControllers(o => o.Filters.Add<EndUserScopeFilter>())
-    .AddApplicationPart(typeof(Api.Controllers.BookmarksController).Assembly);
+builder.Services.AddCvControllers();
 
-var app = builder.Build();
-app.UseCvHostHardening();
-app.UseAuthentication();
-app.UseAuthorization();
-app.MapControllers();
-app.Run();
+builder.Build().UseCvHost().Run();
 

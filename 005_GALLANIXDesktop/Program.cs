@@ -1,4 +1,3 @@
-using API.Authorization;
 using Application.Edition;
 using Application.ServiceInterfaces;
 using DI;
@@ -6,7 +5,6 @@ using GALLANIX.Desktop.Auth;
 using GALLANIX.Desktop.Identity;
 using GALLANIX.Desktop.Licensing;
 using GALLANIX.Desktop.Reference;
-using GALLANIX.Web.Shared;
 using Microsoft.AspNetCore.Authentication;
 using Service.Services;
 
@@ -35,14 +33,6 @@ builder.Services.AddSingleton<IReleaseDataCheck, DesktopReleaseDataCheck>();
 // Every request is the local account, as a local Administrator.
 builder.Services.AddAuthentication(DesktopAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, DesktopAuthenticationHandler>(DesktopAuthenticationHandler.SchemeName, null);
-builder.Services.AddCvPolicies();
-builder.Services.AddControllers(o => o.Filters.Add<EndUserScopeFilter>())
-    .AddApplicationPart(typeof(Api.Controllers.BookmarksController).Assembly)
-    .AddApplicationPart(typeof(DesktopEdition).Assembly);
+builder.Services.AddCvControllers().AddApplicationPart(typeof(DesktopEdition).Assembly);
 
-var app = builder.Build();
-app.UseCvHostHardening();
-app.UseAuthentication();
-app.UseAuthorization();
-app.MapControllers();
-app.Run();
+builder.Build().UseCvHost().Run();

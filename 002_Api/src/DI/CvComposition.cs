@@ -5,6 +5,7 @@ using Application.UnitOfWorkInterfaces;
 using API.Authorization;
 using API.Extensions;
 using DI.Auth;
+using GALLANIX.Web.Shared;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Persistance.Models;
@@ -61,9 +62,6 @@ public static class CvComposition
         services.AddScoped<IFileIngestionRepository, FileIngestionRepository>();
         services.AddScoped<IFileService, FileService>();
 
-
-
-
         // ---- /Connector and the Azure syncs (issues 6, 13)
         services.AddScoped<IM365StagingRepository, M365StagingRepository>();
         services.AddScoped<IM365CsvImportService, M365CsvImportService>();
@@ -82,17 +80,11 @@ public static class CvComposition
         services.AddScoped<IGraphEndpointSync, AzureVmsSync>();
         services.AddScoped<IGraphEndpointSync, AzureVmStatusSync>();
 
-
-
-
         // ---- /AppGroup and /Application (issue 7)
         services.AddScoped<IAppGroupRepository, AppGroupRepository>();
         services.AddScoped<IAppGroupService, AppGroupService>();
         services.AddScoped<IApplicationRepository, ApplicationRepository>();
         services.AddScoped<IApplicationService, ApplicationService>();
-
-
-
 
         // ---- /bit-conditions, /Bookmarks, /Clipboards (issue 8)
         services.AddSingleton<ViewClipboardSources>();
@@ -100,9 +92,6 @@ public static class CvComposition
         services.AddScoped<IBitConditionService, BitConditionService>();
         services.AddScoped<IBookmarksService, BookmarksService>();
         services.AddScoped<IClipboardsService, ClipboardsService>();
-
-
-
 
         // ---- release agent, reference data, integrity checks (issue 10)
         services.AddScoped<IMsrcRepository, MsrcRepository>();
@@ -112,9 +101,6 @@ public static class CvComposition
         services.AddScoped<IIntegrityCheck, Persistence.Integrity.ClassRefUniquenessIntegrityCheck>();
         services.AddScoped<IIntegrityCheck, Persistence.Integrity.LookupIntegrityCheck>();
         services.AddHostedService<Api.HostedServices.ReleaseAgent>();
-
-
-
 
         // ---- services that no controller calls (issue 11)
         services.AddScoped<IRegisterRepository, RegisterRepository>();
@@ -129,8 +115,6 @@ public static class CvComposition
         services.AddSingleton<IExternalThreatRepository, ExternalThreatRepository>();
         services.AddSingleton<ActiveScanPolicy>();
 
-
-
         // ---- repositories that nothing calls, ViewRenderer (issue 12)
         services.AddScoped<IExposureRepository, ExposureRepository>();
         services.AddScoped<IExposureAssignmentRepository, ExposureAssignmentRepository>();
@@ -139,16 +123,28 @@ public static class CvComposition
         services.AddScoped<ILicenceRepository, LicenceRepository>();
         services.AddScoped<IGateRepository, GateRepository>();
         services.AddScoped<ISettingsRepository, SettingsRepository>();
-        services.AddScoped<IMsrcRepository, MsrcRepository>();
         services.AddScoped<IViewRenderer, ViewRenderer>();
-
-
-
 
         return services;
     }
 
-    /// <summary>The web API's sign-in policies, from the RoleId claim that CvClaimsTransformation gives.</summary>
+    /// <summary>The 006 controllers behind the sign-in policies, with EndUserScopeFilter on every action.</summary>
+    public static IMvcBuilder AddCvControllers(this IServiceCollection services)
+        => services.AddCvPolicies()
+            .AddControllers(o => o.Filters.Add<EndUserScopeFilter>())
+            .AddApplicationPart(typeof(Api.Controllers.BookmarksController).Assembly);
+
+    /// <summary>The request pipeline both programs run: hardening, sign-in, policies, controllers.</summary>
+    public static WebApplication UseCvHost(this WebApplication app)
+    {
+        app.UseCvHostHardening();
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapControllers();
+        return app;
+    }
+
+    /// <summary>The sign-in policies, from the RoleId claim of the signed-in account.</summary>
     public static IServiceCollection AddCvPolicies(this IServiceCollection services)
     {
         services.AddAuthorization(o =>
