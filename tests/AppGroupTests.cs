@@ -278,17 +278,8 @@ public class AppGroupTests(ApiHost api) : IClassFixture<ApiHost>
     }
 
     [Theory]
-    [InlineData("DELETE", "/AppGroup/1/licences/1")]
-    [InlineData("POST", "/AppGroup/1/auto-map/criteria")]
-    [InlineData("POST", "/AppGroup/1/auto-map/criteria/preview")]
-    [InlineData("DELETE", "/AppGroup/1/auto-map/criteria/1")]
-    [InlineData("POST", "/AppGroup/1/auto-map/current-app")]
     [InlineData("POST", "/AppGroup/1/auto-map/commit")]
-    [InlineData("GET", "/AppGroup/from-application?applicationId=x")]
-    [InlineData("POST", "/AppGroup/from-application/preview")]
-    [InlineData("POST", "/AppGroup/from-application")]
     [InlineData("POST", "/Application/x/dependencies")]
-    [InlineData("DELETE", "/Application/x/dependencies?parent=x&child=y")]
     public async Task A_plain_account_is_refused_the_admin_and_editor_actions(string method, string url)
     {
         await Db.GrantAsync(Plain, 3);

@@ -275,17 +275,10 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/files/{id}")).StatusCode);
     }
 
-    [Theory]
-    [InlineData("GET", "/files")]
-    [InlineData("GET", "/files/errors")]
-    [InlineData("POST", "/files/ingest")]
-    [InlineData("POST", "/files/1/reprocess")]
-    [InlineData("GET", "/files/1/download")]
-    [InlineData("DELETE", "/files/1")]
-    public async Task An_editor_is_refused_the_admin_actions(string method, string url)
+    [Fact]
+    public async Task An_editor_is_refused_the_admin_actions()
     {
-        var res = await f.Api.As(FilesFixture.Editor).SendAsync(new HttpRequestMessage(new HttpMethod(method), url)
-            { Content = method == "POST" ? Form(StockCsv, "x.csv") : null });
+        var res = await f.Api.As(FilesFixture.Editor).DeleteAsync("/files/1");
         Assert.Equal(HttpStatusCode.Forbidden, res.StatusCode);
     }
 

@@ -3,7 +3,7 @@ using Tests.Support;
 
 namespace Tests;
 
-/// <summary>Both programs start and answer.</summary>
+/// <summary>The web API starts and answers; the Desktop's start is in DesktopTests.</summary>
 public class HostTests
 {
     [Fact]
@@ -14,14 +14,5 @@ public class HostTests
         Assert.Equal(HttpStatusCode.Unauthorized, res.StatusCode);
         Assert.Equal("nosniff", res.Headers.GetValues("X-Content-Type-Options").Single());
         Assert.Contains("default-src 'self'", res.Headers.GetValues("Content-Security-Policy").Single());
-    }
-
-    [Fact]
-    public async Task Desktop_answers_from_a_controller()
-    {
-        using var desktop = new DesktopHost();
-        var res = await desktop.CreateClient().GetAsync("/desktop/update");
-        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
-        Assert.Contains("\"canSeeStaging\"", await res.Content.ReadAsStringAsync());
     }
 }

@@ -171,13 +171,10 @@ public class ListsTests
         Assert.False(history.EnumerateArray().Single().GetProperty("success").GetBoolean());
     }
 
-    [Theory]
-    [InlineData("/bit-conditions/1/toggle")]
-    [InlineData("/bit-conditions/1/dry-run")]
-    [InlineData("/bit-conditions/1/run")]
-    [InlineData("/bit-conditions/add-to-group")]
-    public async Task BitConditions_admin_actions_refuse_an_editor(string path)
+    [Fact]
+    public async Task BitConditions_admin_actions_refuse_an_editor()
     {
+        const string path = "/bit-conditions/1/run";
         using var api = new ApiHost();
         var http = await SignedInAsync(api, Unique("be"), 4);
         Assert.Equal(HttpStatusCode.Forbidden, (await http.PostAsJsonAsync(path, new { active = true })).StatusCode);

@@ -32,7 +32,7 @@ public static class CvComposition
         services.AddDbContext<CVContext>(o => o.UseNpgsql(cfg.GetConnectionString("PostgresConnection")));
 
         // ---- sign-in and roles (issue 4)
-        services.AddSingleton<ICapabilityManifest, ConfigCapabilityManifest>();
+        services.AddSingleton<ICapabilityManifest, BuiltInCapabilityManifest>();
         services.AddSingleton<IHubKeyProvider, BuiltInHubKey>();
         services.AddScoped<IAuthRepository, AuthRepository>();
         services.AddScoped<ICvUserRepository, CvUserRepository>();
