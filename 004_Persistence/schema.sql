@@ -115,13 +115,17 @@ $$;
 
 
 -- ================================================================ shared by several areas
+-- Collections: classes, collections and their items. A clipboard is a collection of the
 -- '_ClipBoards' class with an owner in auth_user; a bit condition keeps one collection (its group).
-CREATE TABLE IF NOT EXISTS a_collectionclass (
-    collectionclassid serial PRIMARY KEY,
-    name              citext,
-    classref          citext
+CREATE TABLE a_collectionclass (
+    collectionclassid     serial PRIMARY KEY,
+    name                  citext,
+    classref              citext,
+    description           text,
+    defaultcollectionid   int,
+    defaultcollectiontype citext
 );
-CREATE TABLE IF NOT EXISTS a_collection (
+CREATE TABLE a_collection (
     collectionid      serial PRIMARY KEY,
     collectionclassid int,
     name              citext,
@@ -131,18 +135,17 @@ CREATE TABLE IF NOT EXISTS a_collection (
     visible           boolean DEFAULT true,
     ignore            boolean DEFAULT false,
     colour            text,
-    "order"           int DEFAULT 0
+    "order"           int DEFAULT 0,
+    "type"            text,
+    description       text
 );
-CREATE TABLE IF NOT EXISTS a_collectionitem (
+CREATE TABLE a_collectionitem (
     collectionid int NOT NULL,
     itemid       citext NOT NULL,
     PRIMARY KEY (collectionid, itemid)
 );
-
-
--- ================================================================ files (issue 5)
--- Collection events: an event runs its sql; each run is logged in sys_eventlog (shared with issues 6, 7, 10).
-CREATE TABLE IF NOT EXISTS sys_event (
+-- Collection events: an event runs its sql; each run is logged in sys_eventlog.
+CREATE TABLE sys_event (
     eventid             serial PRIMARY KEY,
     collectionid        int,
     eventtype           citext,
@@ -150,12 +153,12 @@ CREATE TABLE IF NOT EXISTS sys_event (
     description         text,
     "order"             int,
     setref              citext,
-    targetcollectionref text,
+    targetcollectionref citext,
     sql                 text,
     lastrun             timestamp,
     error               text
 );
-CREATE TABLE IF NOT EXISTS sys_eventlog (
+CREATE TABLE sys_eventlog (
     eventlogid serial PRIMARY KEY,
     eventid    int,
     trigger    text,
@@ -166,7 +169,7 @@ CREATE TABLE IF NOT EXISTS sys_eventlog (
     durationms int
 );
 -- Pipes: a load target (sourcetable, uploadcolumns, targetlabel) and ordered steps, each an event (E) or a collection's events (C).
-CREATE TABLE IF NOT EXISTS a_pipe (
+CREATE TABLE a_pipe (
     pipeid        serial PRIMARY KEY,
     name          citext,
     pipetype      citext,
@@ -177,44 +180,15 @@ CREATE TABLE IF NOT EXISTS a_pipe (
     priority      int,
     description   text
 );
-CREATE TABLE IF NOT EXISTS a_pipestep (
+CREATE TABLE a_pipestep (
     pipestepid serial PRIMARY KEY,
     pipeid     int NOT NULL,
     position   int NOT NULL,
     targettype text DEFAULT 'E',
     targetid   int NOT NULL
 );
-
-
-
-
-
--- File loads, their error logs and the archive folders that hold the loaded originals.
-CREATE TABLE IF NOT EXISTS filestore (
-    id            serial PRIMARY KEY,
-    filename      citext,
-    executiontime timestamp,
-    status        boolean,
-    tablename     citext,
-    rowcount      int,
-    sourcekey     text
-);
-CREATE TABLE IF NOT EXISTS upl_errorlog (
-    errormsg  text,
-    errordate timestamp,
-    event     text
-);
-CREATE TABLE IF NOT EXISTS ad_errorlog (
-    errormsg  text,
-    errordate timestamp,
-    event     text
-);
-INSERT INTO systemglobalproperties (propertyname, propertyvalue, propertytype, propertygroup) VALUES
-    ('UploadCompletePath', '/var/tmp/cv/uploadcomplete', 'String', 'System'),
-    ('UploadQueue', '/var/tmp/cv/uploadqueue', 'String', 'System')
-ON CONFLICT (propertyname) DO NOTHING;
--- Sticky alerts to a user (shared with issues 6 and 11).
-CREATE TABLE IF NOT EXISTS a_alert (
+-- Sticky alerts to a user, written by "alert-post".
+CREATE TABLE a_alert (
     alertid    serial PRIMARY KEY,
     userid     citext,
     title      text,
@@ -224,14 +198,116 @@ CREATE TABLE IF NOT EXISTS a_alert (
     created    timestamp DEFAULT localtimestamp,
     readon     timestamp
 );
-CREATE OR REPLACE FUNCTION "alert-post"(p_userid text, p_title text, p_message text, p_url text, p_sticky boolean)
+CREATE FUNCTION "alert-post"(p_userid text, p_title text, p_message text, p_url text, p_sticky boolean)
 RETURNS void LANGUAGE sql AS $$
     INSERT INTO a_alert (userid, title, message, url, sticky) VALUES (p_userid, p_title, p_message, p_url, p_sticky)
 $$;
+CREATE TABLE a_lookup (
+    lookupid serial PRIMARY KEY,
+    "table"  citext,
+    "column" citext,
+    lookup   citext,
+    label    text,
+    "order"  int
+);
+CREATE TABLE a_tablepermit (
+    "table"    citext PRIMARY KEY,
+    valuecheck text,
+    commenton  boolean
+);
+CREATE FUNCTION try_to_int(p text) RETURNS int LANGUAGE plpgsql IMMUTABLE AS
+$$ BEGIN RETURN p::int; EXCEPTION WHEN others THEN RETURN NULL; END $$;
+
+-- App groups and the managed catalogue: one row per application, with the group it is mapped to (0: none).
+CREATE TABLE appgroup (
+    appgroupid              int PRIMARY KEY,
+    appgroupname            citext UNIQUE,
+    appgrouptype            int DEFAULT 0,
+    autogenerated           boolean DEFAULT false,
+    currentapplication      citext DEFAULT '',
+    currentapplicationfixed boolean DEFAULT false,
+    onestate                boolean DEFAULT false,
+    risk                    int DEFAULT 0,
+    licencetype             citext,
+    licencetracking         citext
+);
+CREATE TABLE application (
+    applicationid citext PRIMARY KEY,
+    name          citext,
+    version       citext,
+    packageid     citext,
+    appgroupid    int DEFAULT 0,
+    component     boolean DEFAULT false,
+    risk          int DEFAULT 0
+);
+-- The applications as discovered, with their vendors.
+CREATE TABLE appasis (
+    applicationid citext,
+    vendor        citext,
+    version       text
+);
+-- Installs: as they are (asis) and as they are to be (tobe), one row per device and application.
+CREATE TABLE appastasis (
+    assetid       citext,
+    applicationid citext
+);
+CREATE TABLE appasttobe (
+    assetid       citext,
+    applicationid citext
+);
+
+-- Microsoft's licensing names (product, SKU part number, SKU guid and its service plans).
+CREATE TABLE a_o365servicesfrendlynames (
+    id2                                   serial PRIMARY KEY,
+    product_display_name                  citext,
+    string_id                             citext,
+    guid                                  citext,
+    service_plan_name                     citext,
+    service_plan_id                       citext,
+    service_plans_included_friendly_names citext
+);
+-- Dashboards, by reference.
+CREATE TABLE brivelin_dashboard (
+    brivelin_dashboardid serial PRIMARY KEY,
+    "type"               citext,
+    description          text,
+    json                 text,
+    title                citext,
+    requestdata          text,
+    reference            citext UNIQUE,
+    "role"               text
+);
+
+
+-- ================================================================ files (issue 5)
+-- File loads, their error logs and the archive folders that hold the loaded originals.
+CREATE TABLE filestore (
+    id            serial PRIMARY KEY,
+    filename      citext,
+    executiontime timestamp,
+    status        boolean,
+    tablename     citext,
+    rowcount      int,
+    sourcekey     text
+);
+CREATE TABLE upl_errorlog (
+    errormsg  text,
+    errordate timestamp,
+    event     text
+);
+CREATE TABLE ad_errorlog (
+    errormsg  text,
+    errordate timestamp,
+    event     text
+);
+INSERT INTO systemglobalproperties (propertyname, propertyvalue, propertytype, propertygroup) VALUES
+    ('UploadCompletePath', '/var/tmp/cv/uploadcomplete', 'String', 'System'),
+    ('UploadQueue', '/var/tmp/cv/uploadqueue', 'String', 'System')
+ON CONFLICT (propertyname) DO NOTHING;
 
 -- ================================================================ connector (issue 6) and Azure syncs (issue 13)
 -- Connector run log and staging: one row per run and endpoint; the staged JSON is a text array.
-CREATE TABLE IF NOT EXISTS a_m365runlog (
+CREATE TABLE a_m365runlog (
     runid           uuid NOT NULL,
     endpoint        text NOT NULL,
     startedutc      timestamp,
@@ -243,46 +319,36 @@ CREATE TABLE IF NOT EXISTS a_m365runlog (
     progresstotal   int,
     source          text
 );
-CREATE TABLE IF NOT EXISTS stg_graphjson (
+CREATE TABLE stg_graphjson (
     runid     uuid NOT NULL,
     endpoint  text NOT NULL,
     jsonvalue text,
     UNIQUE (runid, endpoint)
 );
--- Microsoft's licensing names (product, SKU part number, SKU guid and its service plans).
-CREATE TABLE IF NOT EXISTS a_o365servicesfrendlynames (
-    id2                                   serial PRIMARY KEY,
-    product_display_name                  citext,
-    string_id                             citext,
-    guid                                  text,
-    service_plan_name                     text,
-    service_plan_id                       text,
-    service_plans_included_friendly_names text
-);
 -- The M365 licence report, built from a run's staged endpoints.
-CREATE TABLE IF NOT EXISTS o365_subscribedskus (
+CREATE TABLE o365_subscribedskus (
     runid uuid, skuid text, skupartnumber text, productname text,
     consumedunits int, enabledunits int, suspendedunits int, warningunits int, capabilitystatus text
 );
-CREATE TABLE IF NOT EXISTS o365_users (
+CREATE TABLE o365_users (
     runid uuid, id text, userprincipalname citext, displayname text, createddatetime date
 );
-CREATE TABLE IF NOT EXISTS o365_licensedetails (
+CREATE TABLE o365_licensedetails (
     runid uuid, msid text, skuid text, skupartnumber text
 );
-CREATE TABLE IF NOT EXISTS o365_activeuserdetail (
+CREATE TABLE o365_activeuserdetail (
     runid uuid, userprincipalname citext, displayname text, isdeleted boolean, reportrefreshdate date,
     exchangelastactivitydate date, onedrivelastactivitydate date, sharepointlastactivitydate date,
     skypeforbusinesslastactivitydate date, yammerlastactivitydate date, teamslastactivitydate date
 );
-CREATE TABLE IF NOT EXISTS o365_appuserdetail (
+CREATE TABLE o365_appuserdetail (
     runid uuid, userprincipalname citext, reportrefreshdate date, lastactivitydate date, lastactivationdate date,
     windows boolean, mac boolean, mobile boolean, web boolean, outlook boolean, word boolean, excel boolean,
     powerpoint boolean, onenote boolean, teams boolean
 );
 -- Replaces the report with the run's staged rows, one numbered section per endpoint; each section
 -- names itself in application_name ('M365 n/N label'), which the caller polls. Returns the sections.
-CREATE OR REPLACE FUNCTION o365_processdata_fromstaging(p_runid uuid) RETURNS int LANGUAGE plpgsql AS $$
+CREATE FUNCTION o365_processdata_fromstaging(p_runid uuid) RETURNS int LANGUAGE plpgsql AS $$
 BEGIN
     PERFORM set_config('application_name', 'M365 1/5 subscribed SKUs', true);
     DELETE FROM o365_subscribedskus;
@@ -332,11 +398,11 @@ BEGIN
     RETURN 5;
 END $$;
 -- Processes one connector run: builds the report from its staged rows.
-CREATE OR REPLACE FUNCTION connector_processrun(p_runid uuid) RETURNS int LANGUAGE sql AS
+CREATE FUNCTION connector_processrun(p_runid uuid) RETURNS int LANGUAGE sql AS
 $$ SELECT o365_processdata_fromstaging(p_runid) $$;
 
 -- Azure usage: the daily cost rows of each subscription billing month, and their monthly roll-up.
-CREATE TABLE IF NOT EXISTS azure_dailyusage (
+CREATE TABLE azure_dailyusage (
     subscriptionid         text NOT NULL,
     subscriptionname       text,
     billingperiodstartdate date NOT NULL,
@@ -351,7 +417,7 @@ CREATE TABLE IF NOT EXISTS azure_dailyusage (
     unitprice              double precision,
     cost                   double precision
 );
-CREATE TABLE IF NOT EXISTS azure_monthlyusage (
+CREATE TABLE azure_monthlyusage (
     subscriptionid         text,
     billingperiodstartdate date,
     resourceid             text,
@@ -361,7 +427,7 @@ CREATE TABLE IF NOT EXISTS azure_monthlyusage (
     days                   int
 );
 -- Rebuilds the monthly roll-up (per subscription month, resource and meter category) from the daily rows.
-CREATE OR REPLACE FUNCTION azure_processdailyusage() RETURNS int LANGUAGE plpgsql AS $$
+CREATE FUNCTION azure_processdailyusage() RETURNS int LANGUAGE plpgsql AS $$
 DECLARE n int;
 BEGIN
     DELETE FROM azure_monthlyusage;
@@ -379,7 +445,7 @@ END $$;
 
 
 -- ================================================================ appgroup and application (issue 7)
-CREATE TABLE IF NOT EXISTS a_appgrouptype (
+CREATE TABLE a_appgrouptype (
     appgrouptype     int PRIMARY KEY,
     appgrouptypename citext,
     appgrouptypedesc text,
@@ -387,19 +453,7 @@ CREATE TABLE IF NOT EXISTS a_appgrouptype (
     maptobe          boolean DEFAULT false,
     "primary"        boolean DEFAULT false
 );
-CREATE TABLE IF NOT EXISTS appgroup (
-    appgroupid              int PRIMARY KEY,
-    appgroupname            citext UNIQUE,
-    appgrouptype            int DEFAULT 0,
-    autogenerated           boolean DEFAULT false,
-    currentapplication      citext DEFAULT '',
-    currentapplicationfixed boolean DEFAULT false,
-    onestate                boolean DEFAULT false,
-    risk                    int DEFAULT 0,
-    licencetype             citext,
-    licencetracking         citext
-);
-CREATE TABLE IF NOT EXISTS licence (
+CREATE TABLE licence (
     licenceid   serial PRIMARY KEY,
     appgroupid  int,
     name        citext,
@@ -408,42 +462,19 @@ CREATE TABLE IF NOT EXISTS licence (
     cost        numeric,
     description text
 );
--- The managed catalogue: one row per application, with the group it is mapped to (0: none).
-CREATE TABLE IF NOT EXISTS application (
-    applicationid citext PRIMARY KEY,
-    name          citext,
-    version       citext,
-    packageid     citext,
-    appgroupid    int DEFAULT 0,
-    component     boolean DEFAULT false,
-    risk          int DEFAULT 0
-);
--- The applications as discovered, and the summary of them, with their vendors.
-CREATE TABLE IF NOT EXISTS appasis (
-    applicationid citext,
-    vendor        citext
-);
-CREATE TABLE IF NOT EXISTS s_app_asis (
+-- The summary of the applications as discovered, with their vendors.
+CREATE TABLE s_app_asis (
     applicationid citext PRIMARY KEY,
     vendor        citext
 );
--- Installs: as they are (asis) and as they are to be (tobe), one row per device and application.
-CREATE TABLE IF NOT EXISTS appastasis (
-    assetid       citext,
-    applicationid citext
-);
-CREATE TABLE IF NOT EXISTS appasttobe (
-    assetid       citext,
-    applicationid citext
-);
-CREATE TABLE IF NOT EXISTS s_applicationtobeinstallcount (
+CREATE TABLE s_applicationtobeinstallcount (
     applicationid citext PRIMARY KEY,
     count         int,
     appgroupid    int,
     vendor        citext
 );
 -- Links between applications: the parent needs the child.
-CREATE TABLE IF NOT EXISTS appdependency (
+CREATE TABLE appdependency (
     parentapplicationid citext,
     childapplicationid  citext,
     relationship        citext,
@@ -451,7 +482,7 @@ CREATE TABLE IF NOT EXISTS appdependency (
     created             timestamp DEFAULT localtimestamp,
     PRIMARY KEY (parentapplicationid, childapplicationid)
 );
-CREATE TABLE IF NOT EXISTS a_appcriteria (
+CREATE TABLE a_appcriteria (
     appcriteriaid    serial PRIMARY KEY,
     appgroupid       int,
     appcriteriatype  text,
@@ -459,14 +490,6 @@ CREATE TABLE IF NOT EXISTS a_appcriteria (
     altlogicgroup    int DEFAULT 0,
     nominate         text DEFAULT '',
     appcriteriascope text
-);
-CREATE TABLE IF NOT EXISTS a_lookup (
-    lookupid serial PRIMARY KEY,
-    "table"  citext,
-    "column" citext,
-    lookup   text,
-    label    text,
-    "order"  int
 );
 -- Match types: {X} stands for the term.
 INSERT INTO a_lookup ("table", "column", lookup, label, "order") VALUES
@@ -479,7 +502,7 @@ INSERT INTO a_lookup ("table", "column", lookup, label, "order") VALUES
 -- A group's criteria as one where clause over a."applicationid" and a."vendor": the rules of a
 -- branch (altlogicgroup) joined with AND, the branches with OR; nominated rules are left out.
 -- '' when the group has none.
-CREATE OR REPLACE FUNCTION rationalise_critera(p_appgroupid int) RETURNS text LANGUAGE sql STABLE AS $$
+CREATE FUNCTION rationalise_critera(p_appgroupid int) RETURNS text LANGUAGE sql STABLE AS $$
     SELECT coalesce(' ( ' || string_agg(branch, ' OR ' ORDER BY alg) || ' ) ', '')
     FROM (
         SELECT coalesce(c.altlogicgroup, 0) AS alg,
@@ -496,7 +519,7 @@ $$;
 
 -- The applications a group's criteria match, with their group, vendor and install count, most
 -- installed first.
-CREATE OR REPLACE FUNCTION sys_rationalise_form(p_appgroupid int)
+CREATE FUNCTION sys_rationalise_form(p_appgroupid int)
 RETURNS TABLE (applicationid citext, packageid citext, appgroupid int, vendor citext, installcount int)
 LANGUAGE plpgsql STABLE AS $$
 DECLARE
@@ -517,7 +540,7 @@ END
 $$;
 
 -- Sets a group's risk to the highest risk of its members; returns what it did.
-CREATE OR REPLACE FUNCTION cv_risk_refresh_appgroup(p_appgroupid int) RETURNS text LANGUAGE plpgsql AS $$
+CREATE FUNCTION cv_risk_refresh_appgroup(p_appgroupid int) RETURNS text LANGUAGE plpgsql AS $$
 DECLARE
     r int;
     n int;
@@ -533,7 +556,6 @@ $$;
 
 
 -- ================================================================ bit conditions, bookmarks, clipboards (issue 8)
--- Collections (shared): classes, collections and their items. A clipboard is a collection of the
 INSERT INTO a_collectionclass (name, classref)
 SELECT 'Clipboards', '_ClipBoards' WHERE NOT EXISTS (SELECT 1 FROM a_collectionclass WHERE classref = '_ClipBoards');
 
@@ -585,31 +607,26 @@ CREATE TABLE a_releasestate (
 
 
 -- ================================================================ release agent, reference data, integrity (issue 10)
--- Shared with other areas (IF NOT EXISTS, so whichever section comes first makes the table).
-CREATE TABLE IF NOT EXISTS sys_event (eventid serial PRIMARY KEY);
-ALTER TABLE sys_event ADD COLUMN IF NOT EXISTS eventtype text,
-    ADD COLUMN IF NOT EXISTS description text, ADD COLUMN IF NOT EXISTS sql text,
-    ADD COLUMN IF NOT EXISTS targetcollectionref citext, ADD COLUMN IF NOT EXISTS lastrun timestamp,
-    ADD COLUMN IF NOT EXISTS error text;
-CREATE TABLE IF NOT EXISTS sys_agent (agentid serial PRIMARY KEY);
-ALTER TABLE sys_agent ADD COLUMN IF NOT EXISTS lastrun timestamp;
-CREATE TABLE IF NOT EXISTS a_tableedit (tableeditid serial PRIMARY KEY);
-ALTER TABLE a_tableedit ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
-    ADD COLUMN IF NOT EXISTS syncexception int;
-CREATE TABLE IF NOT EXISTS appgroup (appgroupid serial PRIMARY KEY);
-ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS currentapplication citext DEFAULT '',
-    ADD COLUMN IF NOT EXISTS currentapplicationfixed boolean DEFAULT false,
-    ADD COLUMN IF NOT EXISTS onestate boolean DEFAULT false, ADD COLUMN IF NOT EXISTS risk int DEFAULT 0;
-CREATE TABLE IF NOT EXISTS cmdb_status_map (statusmapid serial PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS jobson_object (jobson_objectid serial PRIMARY KEY);
-ALTER TABLE jobson_object ADD COLUMN IF NOT EXISTS jref citext, ADD COLUMN IF NOT EXISTS "json" text;
-CREATE TABLE IF NOT EXISTS a_lookup (lookupid serial PRIMARY KEY);
-ALTER TABLE a_lookup ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
-    ADD COLUMN IF NOT EXISTS "lookup" citext;
-CREATE TABLE IF NOT EXISTS a_tablepermit ("table" citext PRIMARY KEY);
-ALTER TABLE a_tablepermit ADD COLUMN IF NOT EXISTS valuecheck text, ADD COLUMN IF NOT EXISTS commenton boolean;
-CREATE OR REPLACE FUNCTION try_to_int(p text) RETURNS int LANGUAGE plpgsql IMMUTABLE AS
-$$ BEGIN RETURN p::int; EXCEPTION WHEN others THEN RETURN NULL; END $$;
+-- Tables the release applier keeps its own rules for (site columns, site rows, sync exceptions).
+CREATE TABLE sys_agent (
+    agentid serial PRIMARY KEY,
+    lastrun timestamp
+);
+CREATE TABLE a_tableedit (
+    tableeditid   serial PRIMARY KEY,
+    "table"       citext,
+    "column"      citext,
+    syncexception int
+);
+CREATE TABLE cmdb_status_map (
+    statusmapid serial PRIMARY KEY
+);
+-- Task and menu definitions, whose buttons the CREF check reads.
+CREATE TABLE jobson_object (
+    jobson_objectid serial PRIMARY KEY,
+    jref            citext,
+    "json"          text
+);
 -- The Microsoft fix catalogue that MsrcRepository loads.
 CREATE TABLE ref_msrc_fix (
     document_id        citext NOT NULL,
@@ -642,52 +659,62 @@ CREATE TABLE ref_msrc_fix (
 
 
 -- ================================================================ services no controller calls (issue 11)
--- Shared tables are made only if absent and given the columns these jobs read, so another
--- section's definition of the same table composes with this one.
-CREATE TABLE IF NOT EXISTS a_collectionclass (collectionclassid serial PRIMARY KEY);
-ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS name citext, ADD COLUMN IF NOT EXISTS classref citext,
-    ADD COLUMN IF NOT EXISTS description text, ADD COLUMN IF NOT EXISTS defaultcollectionid int,
-    ADD COLUMN IF NOT EXISTS defaultcollectiontype citext;
-CREATE TABLE IF NOT EXISTS a_collection (collectionid serial PRIMARY KEY);
-ALTER TABLE a_collection ADD COLUMN IF NOT EXISTS collectionclassid int, ADD COLUMN IF NOT EXISTS name citext,
-    ADD COLUMN IF NOT EXISTS cref citext, ADD COLUMN IF NOT EXISTS "order" int, ADD COLUMN IF NOT EXISTS "type" text,
-    ADD COLUMN IF NOT EXISTS description text;
-CREATE TABLE IF NOT EXISTS a_collectionitem (collectionid int NOT NULL, itemid citext NOT NULL);
-CREATE TABLE IF NOT EXISTS a_lookup (lookupid serial PRIMARY KEY);
-ALTER TABLE a_lookup ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "column" citext,
-    ADD COLUMN IF NOT EXISTS lookup citext, ADD COLUMN IF NOT EXISTS label text, ADD COLUMN IF NOT EXISTS "order" int;
-CREATE TABLE IF NOT EXISTS a_tablepermit ("table" citext PRIMARY KEY);
-ALTER TABLE a_tablepermit ADD COLUMN IF NOT EXISTS commenton boolean, ADD COLUMN IF NOT EXISTS valuecheck text;
-CREATE TABLE IF NOT EXISTS button (buttonid serial PRIMARY KEY);
-ALTER TABLE button ADD COLUMN IF NOT EXISTS buttontitle text, ADD COLUMN IF NOT EXISTS label text,
-    ADD COLUMN IF NOT EXISTS icon text, ADD COLUMN IF NOT EXISTS class text, ADD COLUMN IF NOT EXISTS url text,
-    ADD COLUMN IF NOT EXISTS batch boolean, ADD COLUMN IF NOT EXISTS active boolean, ADD COLUMN IF NOT EXISTS context text,
-    ADD COLUMN IF NOT EXISTS contextid int, ADD COLUMN IF NOT EXISTS "type" text, ADD COLUMN IF NOT EXISTS "order" int;
-CREATE TABLE IF NOT EXISTS a_dashboard (dashboardid serial PRIMARY KEY);
-ALTER TABLE a_dashboard ADD COLUMN IF NOT EXISTS reference citext;
-CREATE TABLE IF NOT EXISTS a_dashboarditem (dashboarditemid serial PRIMARY KEY);
-ALTER TABLE a_dashboarditem ADD COLUMN IF NOT EXISTS dashboardid int, ADD COLUMN IF NOT EXISTS itemid int,
-    ADD COLUMN IF NOT EXISTS itemtype citext;
-CREATE TABLE IF NOT EXISTS a_menuuserpin (menuuserpinid serial PRIMARY KEY);
-ALTER TABLE a_menuuserpin ADD COLUMN IF NOT EXISTS authuserid citext, ADD COLUMN IF NOT EXISTS name text,
-    ADD COLUMN IF NOT EXISTS url text;
-CREATE TABLE IF NOT EXISTS brivelin_dashboard (brivelin_dashboardid serial PRIMARY KEY);
-ALTER TABLE brivelin_dashboard ADD COLUMN IF NOT EXISTS "type" text, ADD COLUMN IF NOT EXISTS description text,
-    ADD COLUMN IF NOT EXISTS json text, ADD COLUMN IF NOT EXISTS title text, ADD COLUMN IF NOT EXISTS requestdata text,
-    ADD COLUMN IF NOT EXISTS reference citext, ADD COLUMN IF NOT EXISTS "role" text;
-CREATE TABLE IF NOT EXISTS brivelin_dashboard_version (versionid serial PRIMARY KEY);
-ALTER TABLE brivelin_dashboard_version ADD COLUMN IF NOT EXISTS brivelin_dashboardid int, ADD COLUMN IF NOT EXISTS json text,
-    ADD COLUMN IF NOT EXISTS summary text, ADD COLUMN IF NOT EXISTS savedby text,
-    ADD COLUMN IF NOT EXISTS savedon timestamp DEFAULT localtimestamp;
-CREATE TABLE IF NOT EXISTS brivelin_dashboard_draft (brivelin_dashboardid int PRIMARY KEY);
-ALTER TABLE brivelin_dashboard_draft ADD COLUMN IF NOT EXISTS json text, ADD COLUMN IF NOT EXISTS basehash text;
-CREATE TABLE IF NOT EXISTS contact (contactid serial PRIMARY KEY);
-ALTER TABLE contact ADD COLUMN IF NOT EXISTS itemid citext, ADD COLUMN IF NOT EXISTS itemtype text;
-CREATE TABLE IF NOT EXISTS a_binarystore (binarystoreid serial PRIMARY KEY);
-ALTER TABLE a_binarystore ADD COLUMN IF NOT EXISTS "table" citext, ADD COLUMN IF NOT EXISTS "type" text,
-    ADD COLUMN IF NOT EXISTS recordid citext;
+CREATE TABLE button (
+    buttonid    serial PRIMARY KEY,
+    buttontitle text,
+    label       text,
+    icon        text,
+    class       text,
+    url         text,
+    batch       boolean,
+    active      boolean,
+    context     text,
+    contextid   int,
+    "type"      text,
+    "order"     int
+);
+CREATE TABLE a_dashboard (
+    dashboardid serial PRIMARY KEY,
+    reference   citext
+);
+CREATE TABLE a_dashboarditem (
+    dashboarditemid serial PRIMARY KEY,
+    dashboardid     int,
+    itemid          int,
+    itemtype        citext
+);
+CREATE TABLE a_menuuserpin (
+    menuuserpinid serial PRIMARY KEY,
+    authuserid    citext,
+    name          text,
+    url           text
+);
+CREATE TABLE brivelin_dashboard_version (
+    versionid            serial PRIMARY KEY,
+    brivelin_dashboardid int,
+    json                 text,
+    summary              text,
+    savedby              text,
+    savedon              timestamp DEFAULT localtimestamp
+);
+CREATE TABLE brivelin_dashboard_draft (
+    brivelin_dashboardid int PRIMARY KEY,
+    json                 text,
+    basehash             text
+);
+CREATE TABLE contact (
+    contactid serial PRIMARY KEY,
+    itemid    citext,
+    itemtype  text
+);
+CREATE TABLE a_binarystore (
+    binarystoreid serial PRIMARY KEY,
+    "table"       citext,
+    "type"        text,
+    recordid      citext
+);
 -- Adds a dashboard (id 0) or changes one, and answers its id.
-CREATE OR REPLACE FUNCTION jobsondashboardaddeditdo(p_id int, p_type text, p_description text, p_json text,
+CREATE FUNCTION jobsondashboardaddeditdo(p_id int, p_type text, p_description text, p_json text,
     p_title text, p_requestdata text, p_reference text, p_role text) RETURNS int LANGUAGE plpgsql AS $$
 BEGIN
     IF coalesce(p_id, 0) = 0 THEN
@@ -780,16 +807,11 @@ CREATE TABLE a_controlled (
 );
 
 -- assets: as-is and to-be applications, their vulnerabilities, access log and model spec
-CREATE TABLE IF NOT EXISTS asset (assetid citext PRIMARY KEY);
-ALTER TABLE asset ADD COLUMN IF NOT EXISTS make citext, ADD COLUMN IF NOT EXISTS model citext;
-CREATE TABLE IF NOT EXISTS application (applicationid citext PRIMARY KEY);
-ALTER TABLE application ADD COLUMN IF NOT EXISTS appgroupid int;
-CREATE TABLE IF NOT EXISTS appgroup (appgroupid serial PRIMARY KEY);
-ALTER TABLE appgroup ADD COLUMN IF NOT EXISTS appgroupname citext;
-CREATE TABLE IF NOT EXISTS appasis (applicationid citext);
-ALTER TABLE appasis ADD COLUMN IF NOT EXISTS vendor citext, ADD COLUMN IF NOT EXISTS version text;
-CREATE TABLE IF NOT EXISTS appastasis (assetid citext, applicationid citext);
-CREATE TABLE IF NOT EXISTS appasttobe (assetid citext, applicationid citext);
+CREATE TABLE asset (
+    assetid citext PRIMARY KEY,
+    make    citext,
+    model   citext
+);
 CREATE TABLE appvulnerability (
     applicationid citext NOT NULL,
     cveid         citext NOT NULL,
@@ -828,8 +850,6 @@ CREATE TABLE a_advertdismissal (
     PRIMARY KEY (advertid, auth_user)
 );
 
--- alerts, written by "alert-post"
-
 -- active external-threat scans: stored settings and authorized domains
 CREATE TABLE externalthreat_activesetting (
     key   citext PRIMARY KEY,
@@ -844,14 +864,11 @@ CREATE TABLE externalthreat_authorizeddomain (
 
 
 -- ================================================================ repositories nothing calls (issue 12)
--- Shared: a_collectionclass, a_collection, a_collectionitem, appgroup and sys_event come from the
--- sections above; a new class's default type and description, the collection items view, the menu.
-ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS defaultcollectiontype citext;
-ALTER TABLE a_collectionclass ADD COLUMN IF NOT EXISTS description text;
+-- The collection items view and the menu.
 CREATE VIEW v_collectionitem AS
     SELECT ci.collectionid, ci.itemid, c.cref, c.name, c.collectionclassid
     FROM a_collectionitem ci JOIN a_collection c ON c.collectionid = ci.collectionid;
-CREATE TABLE IF NOT EXISTS a_menu (
+CREATE TABLE a_menu (
     menuid   serial PRIMARY KEY,
     parentid int,
     name     citext,
@@ -1065,17 +1082,8 @@ RETURNS boolean LANGUAGE sql AS $$
     SELECT EXISTS (SELECT 1 FROM c)
 $$;
 
--- M365 licensing names and product prices
-CREATE TABLE IF NOT EXISTS a_o365servicesfrendlynames (
-    id2                                   serial PRIMARY KEY,
-    product_display_name                  citext,
-    string_id                             citext,
-    guid                                  citext,
-    service_plan_name                     citext,
-    service_plan_id                       citext,
-    service_plans_included_friendly_names citext
-);
-CREATE TABLE IF NOT EXISTS o365_products (
+-- M365 product prices
+CREATE TABLE o365_products (
     id      text PRIMARY KEY,
     product citext,
     price   text,
@@ -1115,8 +1123,8 @@ CREATE TABLE cv_gate_version (
 );
 INSERT INTO cv_gate_version (singleton, version, updated_utc) VALUES (1, 0, now());
 
--- settings: the OS lifecycle list and refresh target, dashboards
-CREATE TABLE IF NOT EXISTS os (
+-- settings: the OS lifecycle list and refresh target
+CREATE TABLE os (
     os_id            serial PRIMARY KEY,
     buildnumber      text,
     os               citext,
@@ -1144,19 +1152,9 @@ $$;
 CREATE VIEW v_refresh_os_device AS
     SELECT DISTINCT itemid FROM v_collectionitem
     WHERE cref IN ('REFRESH_OS_New', 'REFRESH_OS_Old', 'REFRESH_OS_Hardware', 'REFRESH_OS_Apps', 'REFRESH_OS_OOS');
-CREATE TABLE IF NOT EXISTS brivelin_dashboard (
-    brivelin_dashboardid serial PRIMARY KEY,
-    "type"               citext,
-    description          text,
-    json                 text,
-    title                citext,
-    requestdata          text,
-    reference            citext UNIQUE,
-    "role"               text
-);
 
 -- view field patterns
-CREATE TABLE IF NOT EXISTS a_fieldpattern (
+CREATE TABLE a_fieldpattern (
     fieldpatternid serial PRIMARY KEY,
     fieldname      citext,
     style          citext,
