@@ -246,14 +246,17 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
     }
 
     [Fact]
-    public async Task Reprocess_reloads_the_archived_original_into_the_same_table()
+    public async Task Reprocess_reloads_the_archived_original_into_its_known_table_and_runs_the_pipe()
     {
-        var (id, stem) = await IngestArchivedAsync(StockCsv);
+        var stem = "files_re_" + Sfx();
         var archive = (await Db.ScalarAsync<string>("SELECT fnglobalproperty('UploadCompletePath')"))!;
-        await File.AppendAllTextAsync(Path.Combine(archive, stem + ".csv"), "SN-3,Ready\n");
+        Directory.CreateDirectory(archive);
+        await File.WriteAllBytesAsync(Path.Combine(archive, stem + ".csv"), [.. StockCsv, .. "SN-3,Ready\n"u8.ToArray()]);
+        var id = await Db.ScalarAsync<int>("INSERT INTO filestore (filename, tablename) VALUES (@f, 'TMP_Stock') RETURNING id", ("f", stem));
         var res = await Json(await f.Api.As(FilesFixture.Admin).PostAsync($"/files/{id}/reprocess", null));
         Assert.Equal(3, (int)res["rowsLoaded"]!);
-        Assert.Equal(3, await Db.ScalarAsync<int>($"SELECT count(*)::int FROM tmp_{stem}"));
+        Assert.True((bool)res["eventFired"]!);
+        Assert.Equal(3, await Db.ScalarAsync<int>("SELECT count(*)::int FROM tmp_stock WHERE status IS NOT NULL"));
     }
 
     [Fact]

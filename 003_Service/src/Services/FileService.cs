@@ -64,8 +64,13 @@ public sealed class FileService : IFileService
         string origin, string userId, CancellationToken ct = default)
     {
         var result = await _repo.IngestAsync(fileName, content, length, ct);
-        if (!result.Success || !fireEvent) return result;
+        return !result.Success || !fireEvent ? result : await RunPipeAsync(result, origin, userId, ct);
+    }
 
+    /// <summary>Runs the active pipe of the loaded table, if any, in the request, and reports it on the result.</summary>
+    private async Task<FileIngestResultDto> RunPipeAsync(FileIngestResultDto result, string origin, string userId,
+        CancellationToken ct)
+    {
         var pipeId = await _pipeRepo.FindActiveForSourceAsync(result.TableName, ct);
         if (pipeId is null) return result;
         var run = await _pipes.RunPipeNowAsync(pipeId.Value, origin, ct, author: userId);
@@ -152,12 +157,11 @@ public sealed class FileService : IFileService
         if (table is null || original is null)
             return new FileIngestResultDto { Errors = { "Original file not found in the archive folder." } };
 
-        // The archived original is loaded again into the table that the FileStore row names.
-        var name = table.StartsWith("TMP_", StringComparison.OrdinalIgnoreCase)
-            ? table[4..] + Path.GetExtension(original.Value.baseName)
-            : original.Value.baseName;
+        // The archived original is loaded again into the table that the FileStore row names, replacing its rows.
         await using var file = File.OpenRead(original.Value.filepath);
-        return await IngestAsync(name, file, file.Length, true, origin, userId, ct);
+        var result = await _repo.IngestAsync(file, original.Value.baseName, table, file.Length, false, null,
+            int.TryParse(userId, out var by) ? by : null, ct);
+        return result.Success ? await RunPipeAsync(result, origin, userId, ct) : result;
     }
 
     public async Task<(string FullPath, string FileName)?> ResolveOriginalFileAsync(int id, CancellationToken ct = default)

@@ -1309,6 +1309,118 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         return result;
     }
 
+    public async Task<FileIngestResultDto> IngestAsync(
+        Stream content, string fileName, string sourceTable, long length, bool append, string? existingBatchId,
+        int? uploadedBy, CancellationToken ct)
+    {
+        // Null names become empty strings, so the result is always safe to serialise.
+        var result = new FileIngestResultDto { FileName = fileName ?? "", SourceTable = sourceTable ?? "" };
+
+        await using var conn = _pg.Create();
+        await conn.OpenAsync(ct);
+        var vocab = await LoadUploadVocabularyAsync(conn, sourceTable, ct);
+        if (vocab is null)
+        {
+            result.Errors.Add($"'{sourceTable}' has no known destination — use the raw ingest instead.");
+            return result;
+        }
+        result.TargetLabel = vocab.TargetLabel;
+        return await ProcessTableAsync(content, fileName, sourceTable, length, vocab,
+            append, existingBatchId, uploadedBy, result, ct);
+    }
+
+    /// <summary>
+    /// Loads a file into its known source table: each header that names an upload column, or an alias of one,
+    /// feeds that column. The table is rebuilt from the vocabulary's columns unless <paramref name="append"/>,
+    /// which adds to it (creating it when absent); the load is registered in <c>filestore</c>.
+    /// </summary>
+    private async Task<FileIngestResultDto> ProcessTableAsync(Stream content, string fileName, string sourceTable, long length,
+        UploadVocabulary vocab, bool append, string? existingBatchId, int? uploadedBy, FileIngestResultDto result,
+        CancellationToken ct)
+    {
+        if (content is null || length == 0) { result.Errors.Add("file required"); return result; }
+        if (!sourceTable.StartsWith(TmpPrefix, StringComparison.OrdinalIgnoreCase) || sourceTable.Length > 63)
+        { result.Errors.Add("sourceTable must be a TMP_ staging table."); return result; }
+        var safeName = Path.GetFileName(fileName ?? "");
+
+        List<string> cols; List<List<string>> rows; string note;
+        try { (cols, rows, _, note) = await ReadTableAsync(content, safeName, ct); }
+        catch (InvalidDataException e) { result.Errors.Add(e.Message); return result; }
+        catch (Exception e) { result.Errors.Add("CSV parse failed: " + e.Message); return result; }
+        if (cols.Count == 0) { result.Errors.Add("no columns found in the file header row"); return result; }
+        var repaired = RepairOverlongRows(cols.Count, rows);
+
+        // Ignored headers feed nothing; the rest feed the upload column they name or alias.
+        var headers = NormaliseHeaders(cols);
+        var byHeader = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var h in headers)
+            if (!vocab.IgnoreHeaders.Contains(h) && vocab.AliasMap.TryGetValue(h, out var col))
+                byHeader[h] = new List<string> { col };
+        var (keep, bulkCols) = SelectColumns(headers, byHeader);
+        if (bulkCols.Count == 0) { result.Errors.Add("No columns mapped — nothing to load."); return result; }
+        var missing = ImportRequirements.MissingMessage(sourceTable, vocab.OrderedCols, bulkCols);
+        if (missing != null) { result.Errors.Add(missing); return result; }
+
+        result.TableName = sourceTable;
+        result.ColumnCount = bulkCols.Count;
+        var tbl = QuoteIdent(sourceTable);
+
+        await using var conn = _pg.Create();
+        await conn.OpenAsync(ct);
+        // One transaction: a failed load leaves the table as it was and no filestore row.
+        await using var tx = await conn.BeginTransactionAsync(ct);
+        try
+        {
+            if (!append) await DropStagingAsync(conn, tbl, ct);
+            var create = new StringBuilder($"CREATE TABLE IF NOT EXISTS {tbl} ( \"importid\" integer GENERATED ALWAYS AS IDENTITY");
+            foreach (var c in vocab.OrderedCols.Where(c => !c.Equals("importid", StringComparison.OrdinalIgnoreCase)))
+                create.Append($", {QuoteIdent(c)} text NULL");
+            create.Append(" );");
+            await using (var createCmd = new NpgsqlCommand(create.ToString(), conn))
+                await createCmd.ExecuteNonQueryAsync(ct);
+
+            await using (var importer = await conn.BeginBinaryImportAsync(
+                $"COPY {tbl} ({string.Join(", ", bulkCols.Select(QuoteIdent))}) FROM STDIN (FORMAT BINARY)", ct))
+            {
+                foreach (var row in rows)
+                {
+                    await importer.StartRowAsync(ct);
+                    // A row shorter than the header, or a null cell, becomes NULL.
+                    foreach (var i in keep)
+                        if (i < row.Count && row[i] is not null)
+                            await importer.WriteAsync(row[i], NpgsqlDbType.Text, ct);
+                        else
+                            await importer.WriteNullAsync(ct);
+                }
+                await importer.CompleteAsync(ct);
+            }
+
+            var itemLabel = Path.GetFileNameWithoutExtension(safeName).Replace(" ", "_").Trim();
+            await using (var stamp = new NpgsqlCommand(
+                @"INSERT INTO filestore (filename, executiontime, status, tablename, rowcount)
+                  VALUES (@FileName, now(), true, @TableName, @RowCount);", conn))
+            {
+                stamp.Parameters.AddWithValue("@FileName", itemLabel.Length > 0 ? itemLabel : sourceTable);
+                stamp.Parameters.AddWithValue("@TableName", sourceTable);
+                stamp.Parameters.AddWithValue("@RowCount", rows.Count);
+                await stamp.ExecuteNonQueryAsync(ct);
+            }
+            await tx.CommitAsync(ct);
+        }
+        catch (Exception e)
+        {
+            result.Errors.Add(BulkCopyError.Describe(e));
+            return result;
+        }
+
+        result.Success = true;
+        result.RowsLoaded = rows.Count;
+        result.Message = $"{(append ? "Appended" : "Loaded")} {rows.Count} row(s) into {sourceTable} " +
+                         $"({bulkCols.Count} mapped column(s), {vocab.OrderedCols.Count} expected column(s) present)." +
+                         OverlongNote(repaired.repaired, repaired.overlong) + note;
+        return result;
+    }
+
     public async Task<FileParseResponseDto> ParseAsync(
         Stream? content, string? fileName, string? sourceTable, long length, CancellationToken ct)
     {

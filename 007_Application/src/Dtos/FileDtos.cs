@@ -41,6 +41,8 @@ public sealed class FileIngestResultDto
     public bool Success { get; set; }
     public string FileName { get; set; } = "";
     public string TableName { get; set; } = "";
+    public string SourceTable { get; set; } = "";
+    public string TargetLabel { get; set; } = "";
     public int ColumnCount { get; set; }
     public int RowsLoaded { get; set; }
     public string Message { get; set; } = "";

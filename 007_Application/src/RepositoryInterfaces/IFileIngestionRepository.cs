@@ -12,6 +12,10 @@ public interface IFileIngestionRepository
     /// <summary>Raw CSV load into <c>TMP_&lt;file stem&gt;</c>, logged in FileStore.</summary>
     Task<FileIngestResultDto> IngestAsync(string fileName, Stream content, long length, CancellationToken ct = default);
 
+    /// <summary>A file loaded into its known source table under the table's upload columns, logged in FileStore.</summary>
+    Task<FileIngestResultDto> IngestAsync(Stream content, string fileName, string sourceTable, long length, bool append,
+        string? existingBatchId, int? uploadedBy, CancellationToken ct);
+
     Task<FileParseResponseDto> ParseAsync(Stream? content, string? fileName, string? sourceTable, long length, CancellationToken ct);
 
     Task<DataUploadValueCheckResponseDto> CheckUploadValuesAsync(Stream content, long length, string sourceTable, string fileName,
