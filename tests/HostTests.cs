@@ -1,4 +1,6 @@
 using System.Net;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Tests.Support;
 
 namespace Tests;
@@ -14,5 +16,22 @@ public class HostTests
         Assert.Equal(HttpStatusCode.Unauthorized, res.StatusCode);
         Assert.Equal("nosniff", res.Headers.GetValues("X-Content-Type-Options").Single());
         Assert.Contains("default-src 'self'", res.Headers.GetValues("Content-Security-Policy").Single());
+    }
+}
+
+public class ErrorHandlerTests
+{
+    [Fact]
+    public async Task An_unhandled_error_answers_500_with_the_envelope_and_no_details()
+    {
+        using var api = new ApiHost().WithWebHostBuilder(b => b.UseSetting(
+            "ConnectionStrings:PostgresConnection", "Host=127.0.0.1;Port=1;Database=cv;Username=cv;Password=cv;Timeout=2"));
+        var client = api.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Windows-User", "corp\\nobody");
+        var res = await client.GetAsync("/Bookmarks");
+        Assert.Equal(HttpStatusCode.InternalServerError, res.StatusCode);
+        Assert.Equal("nosniff", res.Headers.GetValues("X-Content-Type-Options").Single());
+        Assert.Equal("""{"success":false,"message":"An unexpected error occurred.","data":null}""",
+            await res.Content.ReadAsStringAsync());
     }
 }
