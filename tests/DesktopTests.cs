@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Stubs.HubFeed;
 using Stubs.LicenceServer;
 using Tests.Support;
+using static Tests.Support.Responses;
 
 namespace Tests;
 
@@ -41,12 +42,6 @@ public sealed class DesktopTests : IDisposable
         {
             foreach (var (k, v) in settings) b.UseSetting(k, v);
         });
-
-    private static async Task<JsonElement> JsonAsync(HttpResponseMessage res)
-    {
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
 
     /// <summary>Puts a release of <paramref name="version"/> naming <paramref name="file"/> on a channel of the feed.</summary>
     private void Release(string channel, string version, string file, byte[] bytes)

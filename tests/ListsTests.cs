@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Persistence;
 using Tests.Support;
+using static Tests.Support.Responses;
 
 namespace Tests;
 
@@ -16,12 +17,6 @@ public class ListsTests
     {
         await Db.GrantAsync(user, role);
         return api.As(user);
-    }
-
-    private static async Task<JsonElement> JsonAsync(HttpResponseMessage res)
-    {
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     /// <summary>A collection with items; a clipboard when it has an owner.</summary>

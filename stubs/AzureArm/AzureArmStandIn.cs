@@ -10,12 +10,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs.AzureArm;
 
@@ -32,10 +27,7 @@ public sealed class AzureArmStandIn : IAsyncDisposable
     {
         _folder = Path.GetFullPath(folder);
         _pageSize = pageSize;
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        _app = builder.Build();
+        _app = StandInServer.Create(0);
         _app.MapPost("/subscriptions/{sub}/providers/Microsoft.CostManagement/query", CostQueryAsync);
         _app.MapGet("/{**path}", (HttpContext http, string? path) => List(http, path ?? ""));
     }
@@ -44,7 +36,7 @@ public sealed class AzureArmStandIn : IAsyncDisposable
     {
         var standIn = new AzureArmStandIn(folder, pageSize);
         await standIn._app.StartAsync();
-        standIn.BaseAddress = standIn._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        standIn.BaseAddress = StandInServer.Address(standIn._app);
         return standIn;
     }
 

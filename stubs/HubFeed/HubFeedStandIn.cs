@@ -6,13 +6,8 @@
 // name holds "staging") needs the site token and a live dev key, which this stand-in can't check and
 // may not fake: it refuses every request for it (401 without a bearer and a dev key, 403 with them).
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs.HubFeed;
 
@@ -38,10 +33,7 @@ public sealed class HubFeedStandIn : IAsyncDisposable
     public static async Task<HubFeedStandIn> StartAsync(string folder, int port = 0)
     {
         var root = Path.GetFullPath(folder);
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInServer.Create(port);
 
         app.MapGet("/releases/{channel}/latest/manifest.json", (string channel, HttpRequest req) =>
             Serve(root, channel, "manifest.json", "application/json", req));
@@ -49,9 +41,7 @@ public sealed class HubFeedStandIn : IAsyncDisposable
             Serve(root, channel, path, "application/octet-stream", req));
 
         await app.StartAsync();
-        var url = app.Services.GetRequiredService<IServer>().Features
-            .Get<IServerAddressesFeature>()!.Addresses.First().TrimEnd('/');
-        return new HubFeedStandIn(app, root, url);
+        return new HubFeedStandIn(app, root, StandInServer.Address(app));
     }
 
     /// <summary>By hand: args are the folder and the port (default 5180); runs until stopped.</summary>

@@ -2,13 +2,8 @@
 // always refuses: GET /entitlement/current and GET /checkout/links answer 401 without a bearer token
 // and 403 with one, since it can vouch for no registration. It counts the requests it refused.
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs.LicenceServer;
 
@@ -29,18 +24,14 @@ public sealed class LicenceServerStandIn : IAsyncDisposable
     /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (0: any free port).</summary>
     public static async Task<LicenceServerStandIn> StartAsync(int port = 0)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInServer.Create(port);
         var server = new LicenceServerStandIn(app);
 
         app.MapGet("/entitlement/current", server.Refuse);
         app.MapGet("/checkout/links", server.Refuse);
 
         await app.StartAsync();
-        server.Url = app.Services.GetRequiredService<IServer>().Features
-            .Get<IServerAddressesFeature>()!.Addresses.First().TrimEnd('/');
+        server.Url = StandInServer.Address(app);
         return server;
     }
 

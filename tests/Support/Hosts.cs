@@ -52,3 +52,13 @@ public static class Db
             INSERT INTO a_user (auth_user, barea, granted, name, roleid, maxroleid, actor) VALUES (@u, '%', true, @u, @r, @m, @a)
             """, ("u", authUser.ToUpperInvariant()), ("r", roleId), ("m", maxRoleId ?? roleId), ("a", actor));
 }
+
+public static class Responses
+{
+    /// <summary>A successful answer's JSON body; a failed answer fails the test with its status and body.</summary>
+    public static async Task<System.Text.Json.JsonElement> JsonAsync(HttpResponseMessage res)
+    {
+        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
+        return await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<System.Text.Json.JsonElement>(res.Content);
+    }
+}

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Globalization;
 using System.Text;
+using Application.Common.Helper;
 using Application.Dtos;
 using Application.RepositoryInterfaces;
 using Application.ServiceInterfaces;
@@ -57,8 +58,8 @@ public sealed class AzureUsageImportService : IAzureUsageImportService
         if (!records.MoveNext() || records.Current.All(string.IsNullOrWhiteSpace))
             throw new InvalidOperationException("The Azure usage file has no header row.");
 
-        var header = records.Current.Select(Norm).ToList();
-        var at = Columns.Select(c => c.Headers.Select(h => header.IndexOf(Norm(h))).FirstOrDefault(i => i >= 0, -1)).ToArray();
+        var header = records.Current.Select(ColumnMatcher.Normalise).ToList();
+        var at = Columns.Select(c => c.Headers.Select(h => header.IndexOf(ColumnMatcher.Normalise(h))).FirstOrDefault(i => i >= 0, -1)).ToArray();
         var iSub = Array.FindIndex(Columns, c => c.Column == "subscriptionid");
         var iDate = Array.FindIndex(Columns, c => c.Column == "date");
         var iStart = Array.FindIndex(Columns, c => c.Column == "billingperiodstartdate");
@@ -138,7 +139,4 @@ public sealed class AzureUsageImportService : IAzureUsageImportService
             return double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : DBNull.Value;
         return v;
     }
-
-    /// <summary>Letters and digits only, lower-cased.</summary>
-    private static string Norm(string s) => new(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 }

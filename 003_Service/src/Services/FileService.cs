@@ -114,7 +114,7 @@ public sealed class FileService : IFileService
         // The pipe's events become the run's numbered steps, in the order the pipe runs them.
         var steps = (await _pipes.GetAsync(pipeId.Value, ct))?.Steps ?? [];
         var plan = await _events.GetChainEventPlanAsync(steps.OrderBy(s => s.Position)
-            .Select(s => (char.ToUpperInvariant((s.TargetType ?? "E").FirstOrDefault('E')), s.TargetId)).ToList(), ct);
+            .Select(s => (PipeStepDto.Kind(s.TargetType), s.TargetId)).ToList(), ct);
         _tracker.BeginChainSteps(runId, plan.Select(p => (p.TargetType, p.TargetId, p.Label)).ToList());
 
         // The request is answered before the pipe runs, so the run takes its own scope and no request token.

@@ -53,7 +53,7 @@ public sealed class PipeService : IPipeService
         foreach (var step in run.Steps)
         {
             if (ct.IsCancellationRequested) { status = "stopped"; break; }
-            var type = char.ToUpperInvariant((step.TargetType ?? "E").FirstOrDefault('E'));
+            var type = PipeStepDto.Kind(step.TargetType);
             string? error = null;
             lock (run)
             {

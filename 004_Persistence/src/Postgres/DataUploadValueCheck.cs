@@ -32,17 +32,17 @@ internal static class DataUploadValueCheck
         foreach (var column in columns)
         {
             if (!lists.TryGetValue(column, out var list)) continue;
-            var col = Quote(column.ToLowerInvariant());
+            var col = PgIdent.Quote(column.ToLowerInvariant());
             var missing = (await conn.QueryAsync<(string Value, int Rows)>(new CommandDefinition(
                 $"SELECT s.v, s.n FROM (SELECT btrim({col}) AS v, count(*)::int AS n FROM {stagingTable} " +
                 $"WHERE coalesce(btrim({col}), '') <> '' GROUP BY 1) s " +
-                $"WHERE NOT EXISTS (SELECT 1 FROM public.{Quote(list.Table)} r WHERE r.{Quote(list.Column)}::text = s.v) " +
+                $"WHERE NOT EXISTS (SELECT 1 FROM public.{PgIdent.Quote(list.Table)} r WHERE r.{PgIdent.Quote(list.Column)}::text = s.v) " +
                 "ORDER BY s.n DESC, s.v", cancellationToken: ct))).ToList();
             if (missing.Count == 0) continue;
 
             var approved = (await conn.QueryAsync<string>(new CommandDefinition(
-                $"SELECT DISTINCT {Quote(list.Column)}::text FROM public.{Quote(list.Table)} " +
-                $"WHERE {Quote(list.Column)} IS NOT NULL LIMIT {MaxNearCandidates + 1}", cancellationToken: ct))).ToList();
+                $"SELECT DISTINCT {PgIdent.Quote(list.Column)}::text FROM public.{PgIdent.Quote(list.Table)} " +
+                $"WHERE {PgIdent.Quote(list.Column)} IS NOT NULL LIMIT {MaxNearCandidates + 1}", cancellationToken: ct))).ToList();
             var canMatch = approved.Count <= MaxNearCandidates;
 
             var values = missing.Select(m =>
@@ -75,7 +75,7 @@ internal static class DataUploadValueCheck
         foreach (var r in resolutions ?? new List<DataUploadValueResolutionDto>())
         {
             if (r is null || !checkedCols.Contains(r.Column ?? "")) continue;
-            var col = Quote(r.Column!.ToLowerInvariant());
+            var col = PgIdent.Quote(r.Column!.ToLowerInvariant());
             var sql = (r.Action ?? "").ToLowerInvariant() switch
             {
                 "replace" => $"UPDATE {stagingTable} SET {col} = @target WHERE btrim({col}) = @value",
@@ -115,5 +115,4 @@ internal static class DataUploadValueCheck
     }
 
     /// <summary>A catalogue name as a quoted identifier, case kept.</summary>
-    private static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 }

@@ -4,6 +4,7 @@ using Application.Edit;
 using Application.RepositoryInterfaces;
 using Dapper;
 using Npgsql;
+using Persistence.Postgres;
 
 namespace Persistence.Repository;
 
@@ -55,7 +56,7 @@ public sealed class CommonRepository : ICommonRepository
         {
             if (key is null) return null;
             var row = await conn.ExecuteScalarAsync<string?>(
-                $"SELECT row_to_json(t)::text FROM {table.Quoted} t WHERE t.{Quote(key)}::text = @recordId LIMIT 1",
+                $"SELECT row_to_json(t)::text FROM {table.Quoted} t WHERE t.{PgIdent.Quote(key)}::text = @recordId LIMIT 1",
                 new { recordId = recordId?.Trim() ?? "" });
             if (row is null) return null;
             data = (JsonObject)JsonNode.Parse(row)!;
@@ -123,7 +124,7 @@ public sealed class CommonRepository : ICommonRepository
         var field = await IdentityFieldAsync(conn, table.Name, await ColumnsAsync(conn, table.Name), identityField)
             ?? throw new ArgumentException($"The table {table.Name} has no key to delete by.");
         await using var tx = await conn.BeginTransactionAsync();
-        await conn.ExecuteAsync($"DELETE FROM {table.Quoted} WHERE {Quote(field)}::text = @recordId", new { recordId }, tx);
+        await conn.ExecuteAsync($"DELETE FROM {table.Quoted} WHERE {PgIdent.Quote(field)}::text = @recordId", new { recordId }, tx);
         await conn.ExecuteAsync("DELETE FROM a_controlled WHERE \"table\" = @table::citext AND recordid = @recordId::citext",
             new { table = table.Name, recordId }, tx);
         await tx.CommitAsync();
@@ -167,14 +168,14 @@ public sealed class CommonRepository : ICommonRepository
         {
             var sql = set.Count == 0
                 ? $"INSERT INTO {table.Quoted} DEFAULT VALUES"
-                : $"INSERT INTO {table.Quoted} ({string.Join(", ", set.Select(s => Quote(s.Column)))}) VALUES ({string.Join(", ", set.Select(s => s.Expression))})";
+                : $"INSERT INTO {table.Quoted} ({string.Join(", ", set.Select(s => PgIdent.Quote(s.Column)))}) VALUES ({string.Join(", ", set.Select(s => s.Expression))})";
             await conn.ExecuteAsync(sql, p);
         }
         else if (set.Count > 0 && field is not null)
         {
             p.Add("id", id);
             await conn.ExecuteAsync(
-                $"UPDATE {table.Quoted} SET {string.Join(", ", set.Select(s => Quote(s.Column) + " = " + s.Expression))} WHERE {Quote(field)}::text = @id",
+                $"UPDATE {table.Quoted} SET {string.Join(", ", set.Select(s => PgIdent.Quote(s.Column) + " = " + s.Expression))} WHERE {PgIdent.Quote(field)}::text = @id",
                 p);
         }
     }
@@ -199,7 +200,7 @@ public sealed class CommonRepository : ICommonRepository
         var table = await TableAsync(conn, tableRef) ?? throw new ArgumentException($"There is no table {tableRef}.");
         var key = await PrimaryKeyAsync(conn, table.Name) ?? throw new ArgumentException($"The table {table.Name} has no key.");
         await conn.ExecuteAsync(
-            $"INSERT INTO a_controlled (\"table\", recordid) SELECT @table, t.{Quote(key)}::text FROM {table.Quoted} t ON CONFLICT DO NOTHING",
+            $"INSERT INTO a_controlled (\"table\", recordid) SELECT @table, t.{PgIdent.Quote(key)}::text FROM {table.Quoted} t ON CONFLICT DO NOTHING",
             new { table = table.Name });
     }
 
@@ -255,5 +256,4 @@ public sealed class CommonRepository : ICommonRepository
         => payload.FirstOrDefault(kv => string.Equals(kv.Key, key, StringComparison.OrdinalIgnoreCase)).Value;
 
     /// <summary>A catalogue name, quoted for SQL.</summary>
-    private static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 }

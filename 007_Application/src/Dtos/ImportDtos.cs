@@ -49,6 +49,9 @@ public sealed class PipeStepDto
     /// <summary>Target kind letter, e.g. <c>E</c> for an event.</summary>
     public string? TargetType { get; set; }
     public int TargetId { get; set; }
+
+    /// <summary>A step's kind letter, upper-cased: the first letter of its type, <c>E</c> when it has none.</summary>
+    public static char Kind(string? targetType) => char.ToUpperInvariant((targetType ?? "E").FirstOrDefault('E'));
 }
 
 /// <summary>One run of a pipe and its steps.</summary>
