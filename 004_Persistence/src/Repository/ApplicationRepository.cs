@@ -1,6 +1,7 @@
 using Application.Dtos;
 using Application.RepositoryInterfaces;
 using Dapper;
+using Npgsql;
 
 namespace Persistence.Repository;
 
@@ -53,9 +54,7 @@ public sealed class ApplicationRepository : IApplicationRepository
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
 
-        var id = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-            "SELECT applicationid::text FROM application WHERE applicationid = @app::citext",
-            new { app = applicationId }, cancellationToken: ct));
+        var id = await CatalogueIdAsync(conn, applicationId, ct);
         if (id is null) return null;
 
         // The table name is one of the two above, never the caller's text.
@@ -77,9 +76,7 @@ public sealed class ApplicationRepository : IApplicationRepository
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
 
-        var id = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-            "SELECT applicationid::text FROM application WHERE applicationid = @app::citext",
-            new { app = applicationId }, cancellationToken: ct));
+        var id = await CatalogueIdAsync(conn, applicationId, ct);
         if (id is null) return null;
 
         var rows = (await conn.QueryAsync<ApplicationDependencyRowDto>(new CommandDefinition(
@@ -130,4 +127,10 @@ public sealed class ApplicationRepository : IApplicationRepository
             "DELETE FROM appdependency WHERE parentapplicationid = @parent::citext AND childapplicationid = @child::citext",
             new { parent = parentApplicationId, child = childApplicationId }, cancellationToken: ct));
     }
+
+    /// <summary>The application's id as the catalogue spells it, or null when it is not there.</summary>
+    private static Task<string?> CatalogueIdAsync(NpgsqlConnection conn, string applicationId, CancellationToken ct)
+        => conn.ExecuteScalarAsync<string?>(new CommandDefinition(
+            "SELECT applicationid::text FROM application WHERE applicationid = @app::citext",
+            new { app = applicationId }, cancellationToken: ct));
 }
