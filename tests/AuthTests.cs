@@ -25,6 +25,13 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/files/targets")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/files")).StatusCode);
 
+        // A role granted under a lower-case account, as the A_User edit form stores it, is found.
+        await Db.ExecAsync("""
+            DELETE FROM a_user WHERE auth_user = @u;
+            INSERT INTO a_user (auth_user, barea, granted, name, roleid, maxroleid, actor) VALUES (@u, '%', true, @u, 5, 5, false)
+            """, ("u", "corp\\auth_lower"));
+        Assert.Equal(HttpStatusCode.OK, (await api.As("Corp\\Auth_Lower").GetAsync("/files")).StatusCode);
+
         // A granted account with role 0, and an account nobody granted, are End Users.
         foreach (var who in new[] { "corp\\auth_enduser", "corp\\auth_stranger" })
         {

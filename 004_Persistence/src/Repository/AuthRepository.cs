@@ -13,8 +13,8 @@ namespace Persistence.Repository;
 
 /// <summary>
 /// Reads and writes sign-in, role, licence, entitlement and per-user dev key state. AUTH_USER
-/// values are always upper-cased before they reach SQL, so lookups match however Windows cased the
-/// name.
+/// values are upper-cased before they reach SQL, and A_User lookups bind them as citext, so they
+/// match however Windows or the row cased the name.
 /// </summary>
 public sealed class AuthRepository : IAuthRepository
 {
@@ -24,6 +24,13 @@ public sealed class AuthRepository : IAuthRepository
     public AuthRepository(PgConnectionFactory pg, IMemoryCache cache) { _pg = pg; _cache = cache; }
 
     private NpgsqlConnection Conn() => _pg.Create();
+
+    // Binds the account as citext, so `A_User.AUTH_USER = @AuthUser` compares without case.
+    private sealed record Citext(string Value) : SqlMapper.ICustomQueryParameter
+    {
+        public void AddParameter(System.Data.IDbCommand command, string name) =>
+            command.Parameters.Add(new NpgsqlParameter(name, NpgsqlTypes.NpgsqlDbType.Citext) { Value = Value });
+    }
 
     private sealed class EntitlementRow
     {
@@ -81,7 +88,7 @@ public sealed class AuthRepository : IAuthRepository
 
         // Only granted users match. With no row, the user is treated as role 0 with max 0, not
         // granted and not an actor.
-        var row = await conn.QueryFirstOrDefaultAsync<UserRow>(userSql, new { AuthUser = authUser });
+        var row = await conn.QueryFirstOrDefaultAsync<UserRow>(userSql, new { AuthUser = new Citext(authUser) });
 
         if (row is not null)
         {
@@ -92,7 +99,7 @@ public sealed class AuthRepository : IAuthRepository
                 WHERE AUTH_USER = @AuthUser AND Granted = true
                   AND (LastAccess IS NULL OR LastAccess < localtimestamp - interval '1 minute')
                 """;
-            await conn.ExecuteAsync(touchSql, new { AuthUser = authUser });
+            await conn.ExecuteAsync(touchSql, new { AuthUser = new Citext(authUser) });
         }
 
         const string expirySql = """
@@ -239,7 +246,7 @@ public sealed class AuthRepository : IAuthRepository
                     UPDATE A_UserKey SET reverted_utc = now()
                     WHERE AUTH_USER = @AuthUser AND kind = 'dev' AND reverted_utc IS NULL;
                     """;
-                await conn.ExecuteAsync(revertSql, new { R = rRole, Mr = rMax, Ac = rActor, AuthUser = authUser });
+                await conn.ExecuteAsync(revertSql, new { R = rRole, Mr = rMax, Ac = rActor, AuthUser = new Citext(authUser) });
                 // The local values are updated so the clamp below works on the restored role and
                 // max. This is why the revert must run first.
                 roleId = rRole; roleMax = rMax; actorBase = rActor;
@@ -252,7 +259,7 @@ public sealed class AuthRepository : IAuthRepository
         if (roleId > roleMax && !isDev)
         {
             const string clampSql = "UPDATE A_User SET RoleID = @Max WHERE AUTH_USER = @AuthUser";
-            await conn.ExecuteAsync(clampSql, new { Max = roleMax, AuthUser = authUser });
+            await conn.ExecuteAsync(clampSql, new { Max = roleMax, AuthUser = new Citext(authUser) });
             roleId = roleMax;
             const string roleSql = "SELECT coalesce(Name, 'End User') FROM A_Role WHERE RoleID = @Id";
             roleName = await conn.ExecuteScalarAsync<string>(roleSql, new { Id = roleId }) ?? "End User";
@@ -365,7 +372,7 @@ public sealed class AuthRepository : IAuthRepository
             SET    RoleID = @NewRoleId
             WHERE  AUTH_USER = @AuthUser
             """;
-        await conn.ExecuteAsync(sql, new { NewRoleId = newRoleId, AuthUser = authUser });
+        await conn.ExecuteAsync(sql, new { NewRoleId = newRoleId, AuthUser = new Citext(authUser) });
     }
 
     public async Task<bool> IsMasterSiteAsync(CancellationToken ct)
@@ -520,7 +527,7 @@ public sealed class AuthRepository : IAuthRepository
             var (rRole, rMax, rActor) = RevertTargetFrom(row?.PayloadB64);
             await conn.ExecuteAsync(
                 "UPDATE A_User SET RoleID = @R, MaxRoleID = @Mr, Actor = @Ac WHERE AUTH_USER = @AuthUser",
-                new { R = rRole, Mr = rMax, Ac = rActor, AuthUser = authUser });
+                new { R = rRole, Mr = rMax, Ac = rActor, AuthUser = new Citext(authUser) });
         }
 
         return rows > 0;
