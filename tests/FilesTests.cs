@@ -78,6 +78,18 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
         return ms.ToArray();
     }
 
+    /// <summary>The import run, polled until it ends.</summary>
+    private static async Task<JsonNode> RunAsync(HttpClient http, string runId)
+    {
+        var run = await Json(await http.GetAsync($"/files/import-runs/{runId}"));
+        for (var i = 0; i < 300 && (string)run["status"]! == "running"; i++)
+        {
+            await Task.Delay(100);
+            run = await Json(await http.GetAsync($"/files/import-runs/{runId}"));
+        }
+        return run;
+    }
+
     /// <summary>Loads a raw CSV as the admin, puts its original in the archive folder and returns its FileStore id.</summary>
     private async Task<(int Id, string Stem)> IngestArchivedAsync(byte[] csv)
     {
@@ -161,12 +173,7 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
         Assert.Equal(2, (int)res["rowsLoaded"]!);
         Assert.True((bool)res["eventFired"]!);
 
-        var run = await Json(await editor.GetAsync($"/files/import-runs/{runId}"));
-        for (var i = 0; i < 300 && (string)run["status"]! == "running"; i++)
-        {
-            await Task.Delay(100);
-            run = await Json(await editor.GetAsync($"/files/import-runs/{runId}"));
-        }
+        var run = await RunAsync(editor, runId);
         Assert.Equal("succeeded", (string)run["status"]!);
         Assert.Equal("succeeded", (string)run["steps"]![0]!["status"]!);
         Assert.Equal("count TMP_Stock", (string)run["steps"]![0]!["label"]!);
@@ -205,7 +212,7 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
     {
         var stem = "files_fail_" + Sfx();
         var c = Random.Shared.Next(1_000_000, int.MaxValue - 3);
-        await PipeAsync("TMP_" + stem, "", "", $"UPDATE tmp_{stem} SET b = b || '1'");
+        await PipeAsync("TMP_" + stem, "a,b", "", $"UPDATE tmp_{stem} SET b = b || '1'");
         await Db.ExecAsync($"""
             INSERT INTO sys_event (collectionid, eventtype, active, "order", sql) VALUES
                 (@c, 'Upload', true, 2, 'UPDATE tmp_{stem} SET b = b || ''3'''), (@c, 'Upload', false, 0, 'SELECT 1/0'),
@@ -214,9 +221,12 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
             INSERT INTO a_pipestep (pipeid, position, targettype, targetid)
             SELECT pipeid, s.pos, 'C', @c + s.pos - 2 FROM a_pipe, (VALUES (2), (3), (4)) s(pos) WHERE sourcetable = @t;
             """, ("t", "TMP_" + stem), ("c", c));
-        var res = await Json(await f.Api.As(FilesFixture.Admin).PostAsync("/files/ingest", Form(Encoding.UTF8.GetBytes("A,B\n1,x\n"), stem + ".csv")));
-        Assert.True((bool)res["eventFailed"]!);
-        Assert.Contains("nosuch", (string)res["errors"]![0]!);
+        var admin = f.Api.As(FilesFixture.Admin);
+        await Json(await admin.PostAsync("/files/ingest-mapped", Form(Encoding.UTF8.GetBytes("A,B\n1,x\n"), stem + ".csv",
+            ("sourceTable", "TMP_" + stem), ("mappings", """[{"header":"A","column":"a"},{"header":"B","column":"b"}]"""), ("clientRunId", stem))));
+        var run = await RunAsync(admin, stem);
+        Assert.Equal("failed", (string)run["status"]!);
+        Assert.Contains(run["steps"]!.AsArray(), s => (string)s!["status"]! == "failed" && ((string)s["error"]!).Contains("nosuch"));
         Assert.Equal("x123", await Db.ScalarAsync<string>($"SELECT b FROM tmp_{stem}"));
         Assert.Equal(1, await Db.ScalarAsync<int>("SELECT count(*)::int FROM sys_eventlog l JOIN sys_event e USING (eventid) WHERE e.collectionid = @c1 AND NOT l.success AND l.author = @u",
             ("c1", c + 1), ("u", FilesFixture.Admin.ToUpperInvariant())));

@@ -49,7 +49,7 @@ public sealed class ImportRunTracker : IImportRunTracker
     public void Complete(string runId, FileIngestResultDto result) =>
         Update(runId, r =>
         {
-            r.Status = result.Success ? "succeeded" : "failed";
+            r.Status = result.Success && !result.EventFailed ? "succeeded" : "failed";
             r.EndedUtc = DateTime.UtcNow;
         });
 
