@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 
 namespace Stubs.AzureArm;
 
@@ -41,6 +42,9 @@ public sealed class AzureArmStandIn : IAsyncDisposable
     }
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
+
+    /// <summary>By hand: waits until Ctrl+C or SIGTERM stops the stand-in.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     private IResult List(HttpContext http, string path)
     {

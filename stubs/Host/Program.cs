@@ -18,7 +18,7 @@ switch (args.FirstOrDefault())
         await using (var arm = await AzureArmStandIn.StartAsync(args[1]))
         {
             Console.WriteLine($"Azure Resource Manager stand-in serving {args[1]} at {arm.BaseAddress}");
-            await Task.Delay(Timeout.Infinite);
+            await arm.WaitForShutdownAsync();
         }
         return 0;
     default:
