@@ -151,7 +151,7 @@ public class ConnectorTests
     };
 
     /// <summary>A folder listing <paramref name="listed"/> subscriptions, with data for <paramref name="present"/> only:
-    /// two items an endpoint, three resources (two pages), and cost rows of which two resources fall in the window.</summary>
+    /// two items an endpoint, three resources (two pages), and cost rows of which three resources (two pages) fall in the window.</summary>
     private static string ArmFolder(string[] listed, string[] present)
     {
         var dir = Directory.CreateTempSubdirectory("arm-").FullName;
@@ -171,6 +171,7 @@ public class ConnectorTests
                 new { date = day, cost = 1.5, resourceId = "/r1", resourceType = "vm" },
                 new { date = day, cost = 2.0, resourceId = "/r1", resourceType = "vm" },
                 new { date = day, cost = 4.0, resourceId = "/r2", resourceType = "disk" },
+                new { date = day, cost = 0.5, resourceId = "/r4", resourceType = "ip" },
                 new { date = DateTime.UtcNow.AddDays(-90).ToString("yyyy-MM-dd"), cost = 9.0, resourceId = "/r3", resourceType = "vm" },
             });
         }
@@ -203,7 +204,7 @@ public class ConnectorTests
             foreach (var sync in syncs)
             {
                 var count = await sync.SyncAsync(runId, "token");
-                Assert.True(count == (sync.Endpoint == "azureResources" ? 6 : 4), $"{sync.Endpoint}: {count}");
+                Assert.True(count == (sync.Endpoint is "azureResources" or "azureCosts" ? 6 : 4), $"{sync.Endpoint}: {count}");
                 Assert.Equal(count, JsonNode.Parse((await repo.GetGraphJsonAsync(runId, sync.Endpoint))!)!.AsArray().Count);
             }
             var costs = JsonNode.Parse((await repo.GetGraphJsonAsync(runId, "azureCosts"))!)!.AsArray();
@@ -219,7 +220,7 @@ public class ConnectorTests
         {
             var syncs = sp.GetServices<IGraphEndpointSync>().ToDictionary(s => s.Endpoint);
             Assert.Equal(2, await syncs["azureVms"].SyncAsync(runId, "token"));
-            Assert.Equal(2, await syncs["azureCosts"].SyncAsync(runId, "token"));
+            Assert.Equal(3, await syncs["azureCosts"].SyncAsync(runId, "token"));
             var ex = await Assert.ThrowsAsync<HttpRequestException>(() => syncs["defenderForCloudAssessments"].SyncAsync(runId, "token"));
             Assert.Equal(HttpStatusCode.NotFound, ex.StatusCode);
             Assert.Contains("SubscriptionNotFound", ex.Message);

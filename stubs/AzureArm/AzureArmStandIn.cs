@@ -3,7 +3,8 @@
 // array in <folder>/a/b/c.json page by page ({"value": [...], "nextLink": ...}, pageSize items a page);
 // a POST to /subscriptions/{id}/providers/Microsoft.CostManagement/query sums the cost rows of
 // <folder>/subscriptions/{id}/costs.json ([{date, cost, resourceId, resourceType, ...}]) in the body's
-// timePeriod, grouped by the body's grouping dimensions. A request without a bearer token gets 401; a
+// timePeriod, grouped by the body's grouping dimensions, a page of rows at a time (properties.nextLink, to
+// be POSTed the same body). A request without a bearer token gets 401; a
 // path with no file gets 404 (SubscriptionNotFound when the subscription has no folder), each with an
 // ARM error body. Point the setting AzureArm:BaseAddress at BaseAddress.
 using System.Globalization;
@@ -87,9 +88,13 @@ public sealed class AzureArmStandIn : IAsyncDisposable
         }
 
         var columns = new JsonArray(new[] { "Cost" }.Concat(groups).Select(n => (JsonNode)new JsonObject { ["name"] = n }).ToArray());
-        var outRows = new JsonArray(sums.Values.Select(v =>
+        var skip = int.TryParse(http.Request.Query["$skiptoken"], out var s) ? s : 0;
+        var outRows = new JsonArray(sums.Values.Skip(skip).Take(_pageSize).Select(v =>
             (JsonNode)new JsonArray(new JsonNode?[] { JsonValue.Create(v.Cost) }.Concat(v.Keys.Select(k => (JsonNode?)JsonValue.Create(k))).ToArray())).ToArray());
-        return Results.Text(new JsonObject { ["properties"] = new JsonObject { ["columns"] = columns, ["rows"] = outRows } }.ToJsonString(), "application/json");
+        var properties = new JsonObject { ["columns"] = columns, ["rows"] = outRows };
+        if (skip + _pageSize < sums.Count)
+            properties["nextLink"] = $"{BaseAddress}/subscriptions/{sub}/providers/Microsoft.CostManagement/query?api-version={http.Request.Query["api-version"]}&$skiptoken={skip + _pageSize}";
+        return Results.Text(new JsonObject { ["properties"] = properties }.ToJsonString(), "application/json");
     }
 
     private static IResult? Refused(HttpContext http) =>

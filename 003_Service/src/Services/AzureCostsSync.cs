@@ -33,31 +33,37 @@ public sealed class AzureCostsSync : AzureArmPerSubscriptionSync
             "grouping": [ { "type": "Dimension", "name": "ResourceId" },
                           { "type": "Dimension", "name": "ResourceType" } ] } }
         """;
-        var raw = await Graph.PostObjectAsync(
-            $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.CostManagement/query?api-version=2023-03-01",
-            body, accessToken, ct);
-
         var items = new List<JsonNode>();
-        // A response without properties.rows yields an empty list for this subscription, not an
-        // error.
-        if (raw is { } r
-            && r.TryGetProperty("properties", out var props)
-            && props.TryGetProperty("rows", out var rows)
-            && rows.ValueKind == JsonValueKind.Array)
+        // A long result comes a page at a time: each page's properties.nextLink is POSTed the same
+        // body for the next page of rows.
+        for (string? url = $"https://management.azure.com/subscriptions/{subscriptionId}/providers/Microsoft.CostManagement/query?api-version=2023-03-01";
+             !string.IsNullOrEmpty(url); )
         {
-            foreach (var row in rows.EnumerateArray())
+            var raw = await Graph.PostObjectAsync(url, body, accessToken, ct);
+            url = raw is { } page && page.TryGetProperty("properties", out var pageProps)
+                  && pageProps.TryGetProperty("nextLink", out var next) && next.ValueKind == JsonValueKind.String
+                  ? next.GetString() : null;
+            // A response without properties.rows yields an empty list for this subscription, not an
+            // error.
+            if (raw is { } r
+                && r.TryGetProperty("properties", out var props)
+                && props.TryGetProperty("rows", out var rows)
+                && rows.ValueKind == JsonValueKind.Array)
             {
-                // Non-array rows are skipped rather than failing the subscription.
-                if (row.ValueKind != JsonValueKind.Array) continue;
-                var cells = row.EnumerateArray().ToList();
-                // Positions follow the query: Cost first, then the two groupings in order. Cost
-                // keeps its raw JSON number; missing cells become null.
-                items.Add(new JsonObject
+                foreach (var row in rows.EnumerateArray())
                 {
-                    ["cost"]         = cells.Count > 0 ? JsonNode.Parse(cells[0].GetRawText()) : null,
-                    ["resourceId"]   = cells.Count > 1 ? cells[1].GetString() : null,
-                    ["resourceType"] = cells.Count > 2 ? cells[2].GetString() : null,
-                });
+                    // Non-array rows are skipped rather than failing the subscription.
+                    if (row.ValueKind != JsonValueKind.Array) continue;
+                    var cells = row.EnumerateArray().ToList();
+                    // Positions follow the query: Cost first, then the two groupings in order. Cost
+                    // keeps its raw JSON number; missing cells become null.
+                    items.Add(new JsonObject
+                    {
+                        ["cost"]         = cells.Count > 0 ? JsonNode.Parse(cells[0].GetRawText()) : null,
+                        ["resourceId"]   = cells.Count > 1 ? cells[1].GetString() : null,
+                        ["resourceType"] = cells.Count > 2 ? cells[2].GetString() : null,
+                    });
+                }
             }
         }
         return items;

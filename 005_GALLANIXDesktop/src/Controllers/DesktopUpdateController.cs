@@ -145,8 +145,9 @@ public sealed class DesktopUpdateController : ControllerBase
             SELECT appliedversion, appliedgitsha, appliedutc, appliedbybuild
               FROM a_releasestate WHERE id = 1 AND to_regclass('public.a_releasestate') IS NOT NULL
             """;
-        // With no row, every tuple field is null.
-        var row = await conn.QuerySingleOrDefaultAsync<(string? v, string? sha, DateTime? utc, string? by)>(sql);
+        // With no row, or no table yet (a missing table fails the query as it is planned), every tuple field is null.
+        var row = await conn.ExecuteScalarAsync<bool>("SELECT to_regclass('public.a_releasestate') IS NOT NULL")
+            ? await conn.QuerySingleOrDefaultAsync<(string? v, string? sha, DateTime? utc, string? by)>(sql) : default;
 
         // A blank or whitespace-only property comes back as null.
         var upgradeError = await conn.ExecuteScalarAsync<string>(

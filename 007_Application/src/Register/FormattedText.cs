@@ -23,7 +23,7 @@ public static class FormattedText
     private static readonly Regex LineBreak = new(@"<br\b[^>]*>", Ci);
     private static readonly Regex ListItem = new(@"<li\b[^>]*>", Ci);
     private static readonly Regex BlockStart = new(@"<(p|div|ul|ol|h[1-6]|blockquote)\b[^>]*>", Ci);
-    private static readonly Regex Tag = new(@"<[^>]*>", RegexOptions.CultureInvariant);
+    private static readonly Regex Tag = new(@"<[a-z!/][^>]*>", Ci);
     private static readonly Regex LineEndGap = new(@"[ \t\xA0]+\n", RegexOptions.CultureInvariant);
     private static readonly Regex BlankLines = new(@"\n{3,}", RegexOptions.CultureInvariant);
 

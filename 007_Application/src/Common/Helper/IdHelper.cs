@@ -14,15 +14,16 @@ public static class IdHelper
    public static string GenerateAssetTransactionId(int branchCode, DateTime branchCurrentWorkingDate)
    {
       // Branch codes below 10000 take the branch working date; others use today's date. Both end
-      // with the clock time down to milliseconds.
+      // with the clock time down to milliseconds, all from one reading of the clock.
+      var now = DateTime.Now;
       return branchCode < 10000
          ? "6-" + branchCode.ToString().PadLeft(5, '0')
              + "-" + branchCurrentWorkingDate.Year.ToString()
              + branchCurrentWorkingDate.Month.ToString().PadLeft(2, '0') + branchCurrentWorkingDate.Day.ToString().PadLeft(2, '0')
-             + "-" + DateTime.Now.ToString("HHmmssfff")
+             + "-" + now.ToString("HHmmssfff")
          : "6-" + branchCode.ToString().PadLeft(5, '0')
-             + "-" + DateTime.Now.Year.ToString()
-             + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0')
-             + "-" + DateTime.Now.ToString("HHmmssfff");
+             + "-" + now.Year.ToString()
+             + now.Month.ToString().PadLeft(2, '0') + now.Day.ToString().PadLeft(2, '0')
+             + "-" + now.ToString("HHmmssfff");
    }
 }
