@@ -243,6 +243,15 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
     }
 
     [Fact]
+    public async Task History_finds_the_table_of_a_file_named_in_accented_letters()
+    {
+        var stem = "Élèves_" + Sfx();
+        await Json(await f.Api.As(FilesFixture.Admin).PostAsync("/files/ingest", Form(StockCsv, stem + ".csv")));
+        var list = (await Json(await f.Api.As(FilesFixture.Admin).GetAsync("/files"))).AsArray();
+        Assert.True((bool)list.Single(r => (string)r!["fileName"]! == stem)!["tableExists"]!);
+    }
+
+    [Fact]
     public async Task Errors_list_both_logs_newest_first()
     {
         var s = Sfx();

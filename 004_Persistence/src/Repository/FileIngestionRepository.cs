@@ -51,12 +51,13 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                           && await ColExistsAsync(conn, "a_pipe", "sourcetable", ct);
         // One row per file name, newest run wins. Multiple historical FileStore rows can exist for the
         // same file; showing them all was confusing users. The newest row is kept purely for ordering.
+        // TableExists looks the table up as QuoteIdent named it: lower-cased and quoted.
         var sql = mappingJoin
             ? @"SELECT * FROM (
                     SELECT DISTINCT ON (lower(coalesce(f.filename,'')))
                         f.id AS Id, f.filename AS FileName, coalesce(f.tablename,'') AS TableName,
                         f.executiontime AS ExecutionTime, f.status AS Status,
-                        CASE WHEN to_regclass(f.tablename) IS NOT NULL THEN true ELSE false END AS TableExists,
+                        CASE WHEN to_regclass(quote_ident(lower(f.tablename))) IS NOT NULL THEN true ELSE false END AS TableExists,
                         coalesce(m.active,false) AS MappingActive,
                         NULL::int AS MapEventId, NULL::int AS MapClassId
                     FROM filestore f
@@ -69,7 +70,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                     SELECT DISTINCT ON (lower(coalesce(f.filename,'')))
                         f.id AS Id, f.filename AS FileName, coalesce(f.tablename,'') AS TableName,
                         f.executiontime AS ExecutionTime, f.status AS Status,
-                        CASE WHEN to_regclass(f.tablename) IS NOT NULL THEN true ELSE false END AS TableExists,
+                        CASE WHEN to_regclass(quote_ident(lower(f.tablename))) IS NOT NULL THEN true ELSE false END AS TableExists,
                         false AS MappingActive,
                         NULL::int AS MapEventId, NULL::int AS MapClassId
                     FROM filestore f
