@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using Application.RepositoryInterfaces;
+using Microsoft.Extensions.DependencyInjection;
+using Persistence.Repository;
 using Tests.Support;
 
 namespace Tests;
@@ -285,6 +288,21 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
         var res = await f.Api.As(FilesFixture.Admin).GetAsync($"/files/{id}/download");
         Assert.Equal(StockCsv, await res.Content.ReadAsByteArrayAsync());
         Assert.Equal(stem + ".csv", res.Content.Headers.ContentDisposition!.FileName);
+    }
+
+    [Fact]
+    public async Task Download_serves_the_file_of_the_exact_stem_not_a_longer_name()
+    {
+        var (id, stem) = await IngestArchivedAsync(StockCsv);
+        var archive = (await Db.ScalarAsync<string>("SELECT fnglobalproperty('UploadCompletePath')"))!;
+        var queue = Path.Combine((await Db.ScalarAsync<string>("SELECT fnglobalproperty('UploadQueue')"))!, "uploaded");
+        Directory.CreateDirectory(queue);
+        File.Move(Path.Combine(archive, stem + ".csv"), Path.Combine(queue, stem + ".csv"));
+        await File.WriteAllTextAsync(Path.Combine(archive, stem + "_2.csv"), "other\n");
+        var res = await f.Api.As(FilesFixture.Admin).GetAsync($"/files/{id}/download");
+        Assert.Equal(StockCsv, await res.Content.ReadAsByteArrayAsync());
+        var repo = (FileIngestionRepository)f.Api.Services.CreateScope().ServiceProvider.GetRequiredService<IFileIngestionRepository>();
+        Assert.Equal(Path.Combine(queue, stem + ".csv"), (await repo.ResolveOriginalFileAsync(id))!.Value.FullPath);
     }
 
     [Fact]

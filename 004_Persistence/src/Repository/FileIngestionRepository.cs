@@ -367,8 +367,10 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         {
             if (!Directory.Exists(folder)) continue;
             // FileStore.FileName drops the ".csv" extension while the archived file keeps it,
-            // so glob with a trailing wildcard and let the caller use the matched path as-is.
-            var hits = Directory.EnumerateFiles(folder, stem + "*").ToList();
+            // so glob with a trailing wildcard, keep only the files of exactly that stem and let
+            // the caller use the matched path as-is.
+            var hits = Directory.EnumerateFiles(folder, stem + "*")
+                .Where(p => Path.GetFileNameWithoutExtension(p).Equals(stem, StringComparison.OrdinalIgnoreCase)).ToList();
             if (hits.Count == 0) continue;
             var path = hits[0];
             var ext = Path.GetExtension(path);
@@ -1622,11 +1624,11 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                 continue;
 
             // Only this directory's files are ranked. The first directory in settings order with
-            // any match wins, even if a later one holds a newer file. Matching is a
-            // case-insensitive substring test.
+            // any match wins, even if a later one holds a newer file. A file matches when its name
+            // without the extension is the stored filename, case ignored.
             var latestFile = Directory
                 .EnumerateFiles(dir)
-                .Where(f => Path.GetFileName(f).Contains(baseName, StringComparison.OrdinalIgnoreCase))
+                .Where(f => Path.GetFileNameWithoutExtension(f).Equals(baseName, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .FirstOrDefault();
 
