@@ -306,6 +306,19 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
     }
 
     [Fact]
+    public async Task Append_rows_tags_them_with_the_collector_and_replaces_them_on_a_reupload()
+    {
+        var table = "TMP_files_app_" + Sfx();
+        var repo = (FileIngestionRepository)f.Api.Services.CreateScope().ServiceProvider.GetRequiredService<IFileIngestionRepository>();
+        for (var i = 0; i < 2; i++)
+        {
+            var res = await repo.AppendRowsAsync(table, new MemoryStream(StockCsv), StockCsv.Length, "collectorid", "c1");
+            Assert.True(res.Success, string.Join(" ", res.Errors));
+        }
+        Assert.Equal("c1,c1", await Db.ScalarAsync<string>($"SELECT string_agg(collectorid, ',') FROM {table.ToLowerInvariant()}"));
+    }
+
+    [Fact]
     public async Task Delete_drops_the_row_and_its_table()
     {
         var (id, stem) = await IngestArchivedAsync(StockCsv);

@@ -847,6 +847,10 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
 
         var columns = NormaliseHeaders(header);
         if (columns.Count == 0) { result.Errors.Add("no columns found in the file header row"); return result; }
+        // Every copied row carries the collector id in the collector column, which the staging
+        // table gains like any new column, so the delete below finds this collector's earlier rows.
+        var collectorIdx = columns.FindIndex(c => c.Equals(collectorColumn, StringComparison.OrdinalIgnoreCase));
+        if (collectorIdx < 0) { columns.Add(collectorColumn!); collectorIdx = columns.Count - 1; }
 
         result.TableName = tableName;
         result.ColumnCount = columns.Count;
@@ -914,7 +918,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                     {
                         // Short rows are padded with NULL; cells beyond the header count are
                         // dropped.
-                        if (i < row.Count && row[i] is not null)
+                        if (i == collectorIdx)
+                            await importer.WriteAsync(collectorId!, NpgsqlTypes.NpgsqlDbType.Text, ct);
+                        else if (i < row.Count && row[i] is not null)
                             await importer.WriteAsync(row[i], NpgsqlTypes.NpgsqlDbType.Text, ct);
                         else
                             await importer.WriteNullAsync(ct);
