@@ -99,7 +99,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             TableExists = r.TableExists,
             // FileStore.FileName drops the ".csv" extension while the archived file keeps it, so match on the stem.
             FileExists = !string.IsNullOrWhiteSpace(r.FileName)
-                         && stems.Any(s => s.StartsWith(r.FileName, StringComparison.OrdinalIgnoreCase)),
+                         && stems.Any(s => s.Equals(r.FileName, StringComparison.OrdinalIgnoreCase)),
             MappingActive = r.MappingActive,
             MappedTarget = r.MapEventId.HasValue ? $"Event {r.MapEventId}"
                          : r.MapClassId.HasValue ? $"Class {r.MapClassId}" : ""
@@ -132,7 +132,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         // PostgreSQL cuts identifiers longer than 63 bytes without an error, so two long file
         // names could end up on the same table. Rejecting the name here keeps one file per staging
         // table.
-        if (tableName.Length > 63) { resp.Errors.Add("file name too long — '" + tableName + "' exceeds 63 characters"); return resp; }
+        if (Encoding.UTF8.GetByteCount(tableName) > 63) { resp.Errors.Add("file name too long — '" + tableName + "' exceeds 63 bytes"); return resp; }
 
         var tableQuoted = QuoteIdent(tableName);
 
@@ -330,9 +330,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
         var table = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            "SELECT tablename FROM filestore WHERE id = @id", new { id }, cancellationToken: ct));
-        // A NULL tablename means no FileStore row matched. An empty tablename still deletes the
-        // row, just without a drop.
+            "SELECT coalesce(tablename, '') FROM filestore WHERE id = @id", new { id }, cancellationToken: ct));
+        // A null result means no FileStore row matched. An empty or NULL tablename still deletes
+        // the row, just without a drop.
         if (table is null) return false;   // not a FileStore row (e.g. a SQL-pipeline upload) — nothing to delete
 
         // The table is dropped before the log row is deleted, so a failed drop leaves the row in
@@ -835,9 +835,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         if (string.IsNullOrWhiteSpace(tableName)) { result.Errors.Add("table name required"); return result; }
         if (string.IsNullOrWhiteSpace(collectorColumn)) { result.Errors.Add("collector column required"); return result; }
         if (string.IsNullOrWhiteSpace(collectorId)) { result.Errors.Add("collectorId required"); return result; }
-        // PostgreSQL silently truncates identifiers longer than 63 characters, so a longer name
+        // PostgreSQL silently truncates identifiers longer than 63 bytes, so a longer name
         // would create or match a different table than the one named here.
-        if (tableName.Length > 63) { result.Errors.Add($"staging table '{tableName}' exceeds 63 characters"); return result; }
+        if (Encoding.UTF8.GetByteCount(tableName) > 63) { result.Errors.Add($"staging table '{tableName}' exceeds 63 bytes"); return result; }
 
         // parse the CSV
         List<string> header;
@@ -1064,8 +1064,8 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         }
         // PostgreSQL truncates identifiers longer than 63 bytes, so a longer name would
         // silently address a different table from the one the caller named.
-        if (sourceTable.Length > 63)
-        { result.Errors.Add("staging table '" + sourceTable + "' exceeds 63 characters"); return result; }
+        if (Encoding.UTF8.GetByteCount(sourceTable) > 63)
+        { result.Errors.Add("staging table '" + sourceTable + "' exceeds 63 bytes"); return result; }
 
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
@@ -1348,7 +1348,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         CancellationToken ct)
     {
         if (content is null || length == 0) { result.Errors.Add("file required"); return result; }
-        if (!sourceTable.StartsWith(TmpPrefix, StringComparison.OrdinalIgnoreCase) || sourceTable.Length > 63)
+        if (!sourceTable.StartsWith(TmpPrefix, StringComparison.OrdinalIgnoreCase) || Encoding.UTF8.GetByteCount(sourceTable) > 63)
         { result.Errors.Add("sourceTable must be a TMP_ staging table."); return result; }
         var safeName = Path.GetFileName(fileName ?? "");
 
