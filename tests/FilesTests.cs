@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using Application.RepositoryInterfaces;
+using Microsoft.Extensions.DependencyInjection;
+using Persistence.Repository;
 using Tests.Support;
 
 namespace Tests;
@@ -243,6 +246,15 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
     }
 
     [Fact]
+    public async Task History_finds_the_table_of_a_file_named_in_accented_letters()
+    {
+        var stem = "Élèves_" + Sfx();
+        await Json(await f.Api.As(FilesFixture.Admin).PostAsync("/files/ingest", Form(StockCsv, stem + ".csv")));
+        var list = (await Json(await f.Api.As(FilesFixture.Admin).GetAsync("/files"))).AsArray();
+        Assert.True((bool)list.Single(r => (string)r!["fileName"]! == stem)!["tableExists"]!);
+    }
+
+    [Fact]
     public async Task Errors_list_both_logs_newest_first()
     {
         var s = Sfx();
@@ -276,6 +288,34 @@ public class FilesTests(FilesFixture f) : IClassFixture<FilesFixture>
         var res = await f.Api.As(FilesFixture.Admin).GetAsync($"/files/{id}/download");
         Assert.Equal(StockCsv, await res.Content.ReadAsByteArrayAsync());
         Assert.Equal(stem + ".csv", res.Content.Headers.ContentDisposition!.FileName);
+    }
+
+    [Fact]
+    public async Task Download_serves_the_file_of_the_exact_stem_not_a_longer_name()
+    {
+        var (id, stem) = await IngestArchivedAsync(StockCsv);
+        var archive = (await Db.ScalarAsync<string>("SELECT fnglobalproperty('UploadCompletePath')"))!;
+        var queue = Path.Combine((await Db.ScalarAsync<string>("SELECT fnglobalproperty('UploadQueue')"))!, "uploaded");
+        Directory.CreateDirectory(queue);
+        File.Move(Path.Combine(archive, stem + ".csv"), Path.Combine(queue, stem + ".csv"));
+        await File.WriteAllTextAsync(Path.Combine(archive, stem + "_2.csv"), "other\n");
+        var res = await f.Api.As(FilesFixture.Admin).GetAsync($"/files/{id}/download");
+        Assert.Equal(StockCsv, await res.Content.ReadAsByteArrayAsync());
+        var repo = (FileIngestionRepository)f.Api.Services.CreateScope().ServiceProvider.GetRequiredService<IFileIngestionRepository>();
+        Assert.Equal(Path.Combine(queue, stem + ".csv"), (await repo.ResolveOriginalFileAsync(id))!.Value.FullPath);
+    }
+
+    [Fact]
+    public async Task Append_rows_tags_them_with_the_collector_and_replaces_them_on_a_reupload()
+    {
+        var table = "TMP_files_app_" + Sfx();
+        var repo = (FileIngestionRepository)f.Api.Services.CreateScope().ServiceProvider.GetRequiredService<IFileIngestionRepository>();
+        for (var i = 0; i < 2; i++)
+        {
+            var res = await repo.AppendRowsAsync(table, new MemoryStream(StockCsv), StockCsv.Length, "collectorid", "c1");
+            Assert.True(res.Success, string.Join(" ", res.Errors));
+        }
+        Assert.Equal("c1,c1", await Db.ScalarAsync<string>($"SELECT string_agg(collectorid, ',') FROM {table.ToLowerInvariant()}"));
     }
 
     [Fact]

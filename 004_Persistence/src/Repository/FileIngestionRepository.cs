@@ -51,12 +51,13 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                           && await ColExistsAsync(conn, "a_pipe", "sourcetable", ct);
         // One row per file name, newest run wins. Multiple historical FileStore rows can exist for the
         // same file; showing them all was confusing users. The newest row is kept purely for ordering.
+        // TableExists looks the table up as QuoteIdent named it: lower-cased and quoted.
         var sql = mappingJoin
             ? @"SELECT * FROM (
                     SELECT DISTINCT ON (lower(coalesce(f.filename,'')))
                         f.id AS Id, f.filename AS FileName, coalesce(f.tablename,'') AS TableName,
                         f.executiontime AS ExecutionTime, f.status AS Status,
-                        CASE WHEN to_regclass(f.tablename) IS NOT NULL THEN true ELSE false END AS TableExists,
+                        CASE WHEN to_regclass(quote_ident(lower(f.tablename))) IS NOT NULL THEN true ELSE false END AS TableExists,
                         coalesce(m.active,false) AS MappingActive,
                         NULL::int AS MapEventId, NULL::int AS MapClassId
                     FROM filestore f
@@ -69,7 +70,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                     SELECT DISTINCT ON (lower(coalesce(f.filename,'')))
                         f.id AS Id, f.filename AS FileName, coalesce(f.tablename,'') AS TableName,
                         f.executiontime AS ExecutionTime, f.status AS Status,
-                        CASE WHEN to_regclass(f.tablename) IS NOT NULL THEN true ELSE false END AS TableExists,
+                        CASE WHEN to_regclass(quote_ident(lower(f.tablename))) IS NOT NULL THEN true ELSE false END AS TableExists,
                         false AS MappingActive,
                         NULL::int AS MapEventId, NULL::int AS MapClassId
                     FROM filestore f
@@ -98,7 +99,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             TableExists = r.TableExists,
             // FileStore.FileName drops the ".csv" extension while the archived file keeps it, so match on the stem.
             FileExists = !string.IsNullOrWhiteSpace(r.FileName)
-                         && stems.Any(s => s.StartsWith(r.FileName, StringComparison.OrdinalIgnoreCase)),
+                         && stems.Any(s => s.Equals(r.FileName, StringComparison.OrdinalIgnoreCase)),
             MappingActive = r.MappingActive,
             MappedTarget = r.MapEventId.HasValue ? $"Event {r.MapEventId}"
                          : r.MapClassId.HasValue ? $"Class {r.MapClassId}" : ""
@@ -131,7 +132,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         // PostgreSQL cuts identifiers longer than 63 bytes without an error, so two long file
         // names could end up on the same table. Rejecting the name here keeps one file per staging
         // table.
-        if (tableName.Length > 63) { resp.Errors.Add("file name too long — '" + tableName + "' exceeds 63 characters"); return resp; }
+        if (Encoding.UTF8.GetByteCount(tableName) > 63) { resp.Errors.Add("file name too long — '" + tableName + "' exceeds 63 bytes"); return resp; }
 
         var tableQuoted = QuoteIdent(tableName);
 
@@ -329,9 +330,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
         var table = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            "SELECT tablename FROM filestore WHERE id = @id", new { id }, cancellationToken: ct));
-        // A NULL tablename means no FileStore row matched. An empty tablename still deletes the
-        // row, just without a drop.
+            "SELECT coalesce(tablename, '') FROM filestore WHERE id = @id", new { id }, cancellationToken: ct));
+        // A null result means no FileStore row matched. An empty or NULL tablename still deletes
+        // the row, just without a drop.
         if (table is null) return false;   // not a FileStore row (e.g. a SQL-pipeline upload) — nothing to delete
 
         // The table is dropped before the log row is deleted, so a failed drop leaves the row in
@@ -366,8 +367,10 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         {
             if (!Directory.Exists(folder)) continue;
             // FileStore.FileName drops the ".csv" extension while the archived file keeps it,
-            // so glob with a trailing wildcard and let the caller use the matched path as-is.
-            var hits = Directory.EnumerateFiles(folder, stem + "*").ToList();
+            // so glob with a trailing wildcard, keep only the files of exactly that stem and let
+            // the caller use the matched path as-is.
+            var hits = Directory.EnumerateFiles(folder, stem + "*")
+                .Where(p => Path.GetFileNameWithoutExtension(p).Equals(stem, StringComparison.OrdinalIgnoreCase)).ToList();
             if (hits.Count == 0) continue;
             var path = hits[0];
             var ext = Path.GetExtension(path);
@@ -832,9 +835,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         if (string.IsNullOrWhiteSpace(tableName)) { result.Errors.Add("table name required"); return result; }
         if (string.IsNullOrWhiteSpace(collectorColumn)) { result.Errors.Add("collector column required"); return result; }
         if (string.IsNullOrWhiteSpace(collectorId)) { result.Errors.Add("collectorId required"); return result; }
-        // PostgreSQL silently truncates identifiers longer than 63 characters, so a longer name
+        // PostgreSQL silently truncates identifiers longer than 63 bytes, so a longer name
         // would create or match a different table than the one named here.
-        if (tableName.Length > 63) { result.Errors.Add($"staging table '{tableName}' exceeds 63 characters"); return result; }
+        if (Encoding.UTF8.GetByteCount(tableName) > 63) { result.Errors.Add($"staging table '{tableName}' exceeds 63 bytes"); return result; }
 
         // parse the CSV
         List<string> header;
@@ -844,6 +847,10 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
 
         var columns = NormaliseHeaders(header);
         if (columns.Count == 0) { result.Errors.Add("no columns found in the file header row"); return result; }
+        // Every copied row carries the collector id in the collector column, which the staging
+        // table gains like any new column, so the delete below finds this collector's earlier rows.
+        var collectorIdx = columns.FindIndex(c => c.Equals(collectorColumn, StringComparison.OrdinalIgnoreCase));
+        if (collectorIdx < 0) { columns.Add(collectorColumn!); collectorIdx = columns.Count - 1; }
 
         result.TableName = tableName;
         result.ColumnCount = columns.Count;
@@ -911,7 +918,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                     {
                         // Short rows are padded with NULL; cells beyond the header count are
                         // dropped.
-                        if (i < row.Count && row[i] is not null)
+                        if (i == collectorIdx)
+                            await importer.WriteAsync(collectorId!, NpgsqlTypes.NpgsqlDbType.Text, ct);
+                        else if (i < row.Count && row[i] is not null)
                             await importer.WriteAsync(row[i], NpgsqlTypes.NpgsqlDbType.Text, ct);
                         else
                             await importer.WriteNullAsync(ct);
@@ -1055,8 +1064,8 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         }
         // PostgreSQL truncates identifiers longer than 63 bytes, so a longer name would
         // silently address a different table from the one the caller named.
-        if (sourceTable.Length > 63)
-        { result.Errors.Add("staging table '" + sourceTable + "' exceeds 63 characters"); return result; }
+        if (Encoding.UTF8.GetByteCount(sourceTable) > 63)
+        { result.Errors.Add("staging table '" + sourceTable + "' exceeds 63 bytes"); return result; }
 
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
@@ -1339,7 +1348,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         CancellationToken ct)
     {
         if (content is null || length == 0) { result.Errors.Add("file required"); return result; }
-        if (!sourceTable.StartsWith(TmpPrefix, StringComparison.OrdinalIgnoreCase) || sourceTable.Length > 63)
+        if (!sourceTable.StartsWith(TmpPrefix, StringComparison.OrdinalIgnoreCase) || Encoding.UTF8.GetByteCount(sourceTable) > 63)
         { result.Errors.Add("sourceTable must be a TMP_ staging table."); return result; }
         var safeName = Path.GetFileName(fileName ?? "");
 
@@ -1621,11 +1630,11 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
                 continue;
 
             // Only this directory's files are ranked. The first directory in settings order with
-            // any match wins, even if a later one holds a newer file. Matching is a
-            // case-insensitive substring test.
+            // any match wins, even if a later one holds a newer file. A file matches when its name
+            // without the extension is the stored filename, case ignored.
             var latestFile = Directory
                 .EnumerateFiles(dir)
-                .Where(f => Path.GetFileName(f).Contains(baseName, StringComparison.OrdinalIgnoreCase))
+                .Where(f => Path.GetFileNameWithoutExtension(f).Equals(baseName, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .FirstOrDefault();
 
