@@ -25,14 +25,14 @@ public sealed class CrefIntegrityCheck : IIntegrityCheck
         await using var conn = _pg.Create();
         await conn.OpenAsync(ct);
 
-        // Lookups in this dictionary ignore case. Unlike the uniqueness check, private collections
-        // (those with an auth_user) are counted too, so a CREF shared only by private collections
-        // reports as ambiguous here.
+        // Lookups in this dictionary ignore case, so CREFs that differ only in case count together.
+        // Unlike the uniqueness check, private collections (those with an auth_user) are counted
+        // too, so a CREF shared only by private collections reports as ambiguous here.
         var crefCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var (Cref, N) in await conn.QueryAsync<(string Cref, int N)>(new CommandDefinition(
                      "SELECT cref AS Cref, COUNT(*)::int AS N FROM a_collection WHERE coalesce(cref,'') <> '' GROUP BY cref",
                      cancellationToken: ct)))
-            crefCount[Cref] = N;
+            crefCount[Cref] = crefCount.GetValueOrDefault(Cref) + N;
 
         // Numeric references are resolved only against this set, never against CREFs.
         var ids = new HashSet<int>(await conn.QueryAsync<int>(
