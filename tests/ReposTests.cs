@@ -116,6 +116,21 @@ public class ReposTests : IClassFixture<ApiHost>
     }
 
     [Fact]
+    public async Task Team_assignments_save_and_teams_load_where_the_negative_sign_is_not_a_hyphen()
+    {
+        var f = $"EAC{U}";
+        var team = await IdAsync("""
+            INSERT INTO exposure (cref, category, "type", subtype) VALUES (@f || '_Summary', 'Cat', 'Accounts', 'Stale Summary');
+            INSERT INTO a_collection (collectionclassid, cref, name) VALUES (-2326, 'TEAM_' || @f, 'Team ' || @f) RETURNING collectionid
+            """, ("f", f));
+        var repo = Repo<IExposureAssignmentRepository>();
+        System.Globalization.CultureInfo.CurrentCulture = new("sv-SE");
+
+        Assert.Null((await repo.SaveAsync(new() { Level = "finding", Cref = f, AssigneeType = "team", AssigneeRef = team.ToString() }, "tester", Ct)).Error);
+        Assert.Contains((await repo.GetOverviewAsync(Ct)).Teams, t => t.Id == team);
+    }
+
+    [Fact]
     public async Task Flagged_risks_raise_read_close_and_refresh_the_group()
     {
         string ta = $"Flagged_Risk_{U}A", tb = $"Flagged_Risk_{U}B";
@@ -305,5 +320,49 @@ public class ReposTests : IClassFixture<ApiHost>
         Assert.Equal(3, page.Total);
         Assert.Equal(new[] { "[\"<b>a's</b>#1\",\"1\",\"true\"]", "[\"<b>b</b>#2\",\"2\",\"\"]" }, page.Rows);
         Assert.StartsWith("[\"P:a's\"", (await renderer.RenderPageAsync(view, template, "'STD','Print'", "", 30, Ct)).Rows[0]);
+    }
+
+    [Fact]
+    public async Task ViewRenderer_without_anchors_keeps_a_row_whose_patterned_cell_is_null()
+    {
+        var name = $"vr{U}null";
+        await Db.ExecAsync("INSERT INTO a_fieldpattern (fieldname, style, fieldpattern) VALUES (@n, 'STD', '<b>{VALUE}</b>')", ("n", name));
+        var view = $"select v.{name}, v.n from (values (null::text, 1)) v({name}, n)";
+        var template = "select '[{JSONARRAY}]' from (select {SELECTFIELD} from (" + view + ") yy) x";
+
+        var page = await Repo<IViewRenderer>().RenderPageAsync(view, template, "STD", "", 30, Ct);
+        Assert.Equal("[\"\",\"1\"]", page.Rows.Single());
+    }
+
+    [Fact]
+    public async Task Register_items_with_no_tag_are_every_tag()
+    {
+        var type = $"RT{U}";
+        await Db.ExecAsync("INSERT INTO a_projectlog (\"type\", project, title) VALUES (@t, 'A' || @t, 'a'), (@t, 'B' || @t, 'b')", ("t", type));
+
+        Assert.Equal(2, (await Repo<IRegisterRepository>().GetItemsAsync(null, [type], true, Ct)).Count);
+    }
+
+    [Fact]
+    public async Task A_grant_for_a_sign_in_with_only_a_pending_row_grants_that_row()
+    {
+        string person = $"gp{U}", signIn = $"CORP\\GP{U}";
+        var pending = await IdAsync("""
+            INSERT INTO "user" (userid, username) VALUES (@p, 'Pat');
+            INSERT INTO a_user (auth_user, granted, requested) VALUES (@s, false, current_date) RETURNING userid
+            """, ("p", person), ("s", signIn));
+        var repo = new Persistence.Repository.CvUserRepository(Repo<Persistence.PgConnectionFactory>());
+
+        Assert.Equal(pending, (await repo.GrantAsync(person, signIn, "tester", Ct))!.CvUserId);
+        Assert.True(await Db.ScalarAsync<bool>("SELECT granted FROM a_user WHERE userid = @id", ("id", pending)));
+    }
+
+    [Fact]
+    public void The_unit_of_work_begins_again_after_its_transaction_was_committed_or_disposed()
+    {
+        var uow = Repo<Application.UnitOfWorkInterfaces.ICVUnitOfWork>();
+        uow.BeginTransaction().Commit();
+        uow.BeginTransaction().Dispose();
+        uow.BeginTransaction().Rollback();
     }
 }

@@ -68,7 +68,10 @@ public sealed class CvUserRepository : ICvUserRepository
             new { SignIn = signIn }, transaction: tx, cancellationToken: ct));
         if (existing is int id)
         {
-            // Nothing was written, so this commit only releases the lock.
+            // A row that is not granted yet, such as a pending request, is granted now.
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE a_user SET granted = true WHERE userid = @Id AND granted IS NOT TRUE",
+                new { Id = id }, transaction: tx, cancellationToken: ct));
             await tx.CommitAsync(ct);
             // Already an access account for this sign-in — report it as the access.
             return new CvUserGrantResultDto { CvUserId = id, Created = false };

@@ -13,8 +13,9 @@ namespace Persistence.Repository;
 /// </summary>
 public sealed class ExposureAssignmentRepository : IExposureAssignmentRepository
 {
-    /// <summary>The collection class of a_collection that holds the teams.</summary>
-    const int TeamsClassId = -2326;
+    /// <summary>The collection class of a_collection that holds the teams, as the SQL literal that
+    /// the queries splice in, so no culture's negative sign can reach them.</summary>
+    const string TeamsClassId = "-2326";
 
     /// <summary>
     /// Folds the _Summary and _List spellings of a reference to its one base reference.

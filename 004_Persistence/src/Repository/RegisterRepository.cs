@@ -284,7 +284,7 @@ public sealed class RegisterRepository : IRegisterRepository
             """;
 
         IEnumerable<ItemRow> rows = await conn.QueryAsync<ItemRow>(
-            new CommandDefinition(sql, new { tag, types = types.ToArray(), includeBlue }, cancellationToken: ct));
+            new CommandDefinition(sql, new { tag = tag ?? "", types = types.ToArray(), includeBlue }, cancellationToken: ct));
         return [.. rows.Select(ToDto)];
     }
 

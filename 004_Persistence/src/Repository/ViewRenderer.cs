@@ -202,8 +202,8 @@ public sealed class ViewRenderer(PgConnectionFactory pg) : IViewRenderer
             ? null
             : "(" + BuildConditionExpression(condition, index, cols, valueBare) + ")";
 
-        // A NULL column value makes the whole || chain NULL, and EncodeRow then writes that cell
-        // as an empty string.
+        // A NULL column value makes the whole || chain NULL, and that cell is then written as an
+        // empty string.
         var body = BuildConcat(pattern, index, cols, valueBare, guard);
         return body;
     }
@@ -371,7 +371,7 @@ public sealed class ViewRenderer(PgConnectionFactory pg) : IViewRenderer
         {
             // No anchors: the template's {JSONARRAY} receives the per-column JSON concat.
             var concat = string.Join(" || ',' || ", Enumerable.Range(0, colCount)
-                .Select(k => $"to_json(\"c{k}\")::text"));
+                .Select(k => $"coalesce(to_json(\"c{k}\")::text, '\"\"')"));
             // The template's {JSONARRAY} has to sit inside a quoted literal, because the
             // replacement closes and reopens that literal around the per-column to_json concat.
             var fallback = ReplaceCI(resultSql, "{JSONARRAY}", "' || " + concat + " || '");

@@ -1,5 +1,6 @@
 using Application.RepositoryInterfaces;
 using Application.UnitOfWorkInterfaces;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Persistance.Models;
 using System.Data;
@@ -79,11 +80,14 @@ namespace Persistence.UnitOfWork
         }
 
         /// <summary>
-        /// EF Core allows one active transaction per context, so a second call before commit or
-        /// rollback throws. SaveChanges run while it is open joins it.
+        /// A connection allows one active transaction, so a second call before commit or rollback
+        /// throws. SaveChanges run while it is open joins it.
         /// </summary>
         public IDbTransaction BeginTransaction()
         {
+            // The caller commits or disposes the returned transaction itself, which the context
+            // does not see, so the context lets go of the one it holds before the next begins.
+            _context.Database.UseTransaction(null);
             var transaction = _context.Database.BeginTransaction();
             return transaction.GetDbTransaction();
         }
