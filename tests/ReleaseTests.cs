@@ -106,6 +106,63 @@ public class ReleaseTests
         Assert.NotEqual(version, await Db.ScalarAsync<string>("SELECT appliedversion FROM a_releasestate WHERE id = 1"));
     }
 
+    /// <summary>Serves the release that <paramref name="manifest"/> writes (its argument puts a file and
+    /// returns its hash), with supersede applied, and waits for the started agent to finish.</summary>
+    private static async Task RunAgentAsync(Func<Func<string, string, string>, object> manifest)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, ReleaseAgent.Channel)).FullName;
+        string Put(string path, string text)
+        {
+            File.WriteAllText(Path.Combine(dir, path), text);
+            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+        }
+        File.WriteAllText(Path.Combine(dir, "manifest.json"), JsonSerializer.Serialize(manifest(Put)));
+        await using var feed = await HubFeedStandIn.StartAsync(Path.GetDirectoryName(dir)!);
+        using var api = Api(feed.Url).WithWebHostBuilder(b => b.UseSetting("ReleaseAgent:SupersedeApply", "true"));
+        _ = api.Services;
+        await Agent(api).ExecuteTask!;
+    }
+
+    [Fact]
+    public async Task Supersede_on_a_key_named_id_repoints_only_the_declared_references()
+    {
+        var s = Guid.NewGuid().ToString("N")[..8];
+        await Db.ExecAsync($"""
+            CREATE TABLE rel_p_{s} (id int PRIMARY KEY, code text); INSERT INTO rel_p_{s} VALUES (5, 'a');
+            CREATE TABLE rel_o_{s} (id int PRIMARY KEY, ownerid int); INSERT INTO rel_o_{s} VALUES (5, 5);
+            CREATE TABLE rel_r_{s} (pref int); INSERT INTO rel_r_{s} VALUES (5);
+            """);
+        await RunAgentAsync(put => new
+        {
+            version = "9.1." + s,
+            data = new[] { new { table = $"rel_p_{s}", syncMode = 20, file = "p.json", rows = 1, hash = put("p.json", """[{"id":-1,"code":"a"}]"""),
+                supersede = new { key = "code", refs = new[] { $"rel_r_{s}.pref" } } } },
+        });
+
+        Assert.Equal(-1, await Db.ScalarAsync<int>($"SELECT pref FROM rel_r_{s}"));
+        Assert.Equal("5,5", await Db.ScalarAsync<string>($"SELECT id || ',' || ownerid FROM rel_o_{s}"));
+    }
+
+    [Theory]
+    [InlineData("OldCol", "'y'", "1x,2y")]   // listed with capitals, stored lower-case
+    [InlineData("oldcol", "NULL", "1x,2")]   // one value, and NULL on another row
+    public async Task A_retired_column_with_values_is_archived_then_dropped(string listed, string second, string archived)
+    {
+        var s = Guid.NewGuid().ToString("N")[..8];
+        await Db.ExecAsync($"CREATE TABLE rel_c_{s} (id int PRIMARY KEY, oldcol text); INSERT INTO rel_c_{s} VALUES (1, 'x'), (2, {second})");
+        await RunAgentAsync(put => new
+        {
+            version = "9.2." + s,
+            objects = new[] { new { name = $"rel_c_{s}", type = "Table", file = "c.sql", order = 1, pk = new[] { "id" },
+                hash = put("c.sql", $"CREATE TABLE rel_c_{s} (id int PRIMARY KEY)"), columns = new[] { new { name = "id", type = "int" } } } },
+            retirements = new[] { new { table = $"rel_c_{s}", column = listed } },
+        });
+
+        Assert.Equal("id", await Db.ScalarAsync<string>("SELECT string_agg(column_name::text, ',') FROM information_schema.columns WHERE table_name = @t", ("t", $"rel_c_{s}")));
+        Assert.Equal(archived, await Db.ScalarAsync<string>(
+            $"SELECT string_agg(id || coalesce(oldcol, ''), ',' ORDER BY id) FROM _retired_rel_c_{s}_oldcol_{DateTime.UtcNow:yyyyMMdd}"));
+    }
+
     [Theory]
     [InlineData("cref", "INSERT INTO sys_event (description, targetcollectionref) VALUES ('release test', @v)", true, false)]
     [InlineData("cref-unique", "INSERT INTO a_collection (name, cref) VALUES ('a', @v), ('b', @v)", false, true)]

@@ -268,11 +268,14 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
                         continue;   // already there, possibly under another name
 
                     var existing = live.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.Ordinal));
-                    if (existing is { Valid: true })
+                    // A name is unique in the schema, so one that another table's index holds would
+                    // make IF NOT EXISTS below skip the build.
+                    if (existing is { Valid: true } || (existing == null && await conn.ExecuteScalarAsync<string?>(
+                            "SELECT to_regclass(@n)::text", new { n = "public." + QIdent(name) }) != null))
                     {
                         // A valid index of the same name and a different body is
                         // almost certainly the site's own. Leave it and say so.
-                        r.Structural.Add($"{label}: SKIPPED — this site has a different index of that name; left alone");
+                        r.Structural.Add($"{label}: SKIPPED — this site has a different index or relation of that name; left alone");
                         shortTables.Add(tbl); continue;
                     }
 
@@ -398,9 +401,9 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
                     continue;   // the table is not on this site
 
                 // The index is matched by lower(relname), so the lookup finds it whatever case it
-                // was created in.
+                // was created in, and it is dropped by the name it is stored under.
                 var kind = await conn.QueryFirstOrDefaultAsync<IndexKindRow>(@"
-                    SELECT i.indisunique AS IsUnique, i.indisprimary AS IsPrimary,
+                    SELECT ic.relname AS Name, i.indisunique AS IsUnique, i.indisprimary AS IsPrimary,
                            EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conindid = i.indexrelid) AS BacksConstraint
                     FROM pg_index i JOIN pg_class ic ON ic.oid = i.indexrelid
                     WHERE i.indrelid = @q::regclass AND lower(ic.relname) = @idx",
@@ -416,7 +419,7 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
                 }
 
                 await conn.ExecuteAsync(
-                    $"DROP INDEX CONCURRENTLY IF EXISTS public.{QIdent(idx)}", commandTimeout: 600);
+                    $"DROP INDEX CONCURRENTLY IF EXISTS public.{QIdent(kind.Name)}", commandTimeout: 600);
                 r.IndexesRetired++;
                 var since = string.IsNullOrWhiteSpace(x.Since) ? "" : $" (retired in {x.Since})";
                 r.Structural.Add($"{label}: DROPPED{since}");
@@ -488,11 +491,13 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
                     continue;   // the table is not on this site
 
                 // Catalogue-qualified on purpose: a column merely named the
-                // same elsewhere must not read as this one.
-                var has = await conn.ExecuteScalarAsync<bool>(@"SELECT EXISTS (SELECT 1 FROM pg_attribute
+                // same elsewhere must not read as this one. The column is then
+                // archived, counted and dropped by the name it is stored under.
+                var has = await conn.ExecuteScalarAsync<string?>(@"SELECT attname FROM pg_attribute
                                       WHERE attrelid = @q::regclass AND attnum > 0 AND NOT attisdropped
-                                        AND lower(attname) = lower(@col))", new { q, col });
-                if (!has) continue;   // already retired
+                                        AND lower(attname) = lower(@col) ORDER BY attname = @col DESC LIMIT 1", new { q, col });
+                if (has == null) continue;   // already retired
+                col = has;
 
                 // Views are checked too, although DROP COLUMN without CASCADE fails on them
                 // anyway. Function bodies and sys_event code are not tracked by the database and
@@ -516,8 +521,8 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
                 // there is no way to archive a column restorably, so it is
                 // refused, not dropped.
                 var card = await ColumnCardinalityAsync(conn, q, col, ct);
-                // count(DISTINCT) ignores NULLs, so a column that is all NULL or holds one value
-                // everywhere (Distinct 0 or 1) is dropped without an archive.
+                // NULL counts as one value of its own, so only a column that is all NULL or holds
+                // one value everywhere (Distinct 0 or 1) is dropped without an archive.
                 if (card.Distinct > 1)
                 {
                     // Key names that are not plain identifiers are left out; if none remain, the
@@ -556,6 +561,7 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
                 _log.LogInformation("Release apply: retired column {Label}{Since}.", label, since);
                 r.Structural.Add($"retirement {label}: DROPPED{since}");
             }
+            catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
                 // This counts as an object failure, so a retirement that errors sets AnyFailure,
@@ -617,7 +623,7 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
         string col, CancellationToken ct)
     {
         return await conn.QueryFirstAsync<Cardinality>(new CommandDefinition(
-            "SELECT count(*)::bigint AS \"Rows\", count(DISTINCT " + QIdent(col) + ")::bigint AS \"Distinct\" FROM " + q,
+            "SELECT count(*)::bigint AS \"Rows\", (count(DISTINCT " + QIdent(col) + ") + (count(*) > count(" + QIdent(col) + "))::int)::bigint AS \"Distinct\" FROM " + q,
             commandTimeout: 900, cancellationToken: ct));
     }
 
@@ -885,7 +891,7 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
             var col = (c.Name ?? "").Trim();
             if (col.Length == 0) continue;
 
-            var state = await conn.QueryFirstOrDefaultAsync<ColState>(@"SELECT a.attidentity::text AS Ident, a.attnotnull AS NotNull,
+            var state = await conn.QueryFirstOrDefaultAsync<ColState>(@"SELECT a.attname AS Name, a.attidentity::text AS Ident, a.attnotnull AS NotNull,
                          (ad.adbin IS NOT NULL) AS HasDefault
                   FROM pg_attribute a
                   LEFT JOIN pg_attrdef ad ON ad.adrelid = a.attrelid AND ad.adnum = a.attnum
@@ -894,6 +900,7 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
             // attidentity is empty for a non-identity column. A column with any default, a serial
             // one included, is left as it is.
             if (state == null || state.Ident != "" || state.HasDefault) continue; // absent, or already has one
+            col = state.Name;   // matched in any case; altered by the name it is stored under
 
             if (!state.NotNull)
             {
@@ -1563,7 +1570,8 @@ GROUP BY p.{QIdent(pk)}";
     /// <summary>
     /// Every integer column of a public table whose lower-cased name ends
     /// with <paramref name="pk"/>, other than the key itself on
-    /// <paramref name="owner"/>. Discovery, not a manifest list, because the
+    /// <paramref name="owner"/>, and none when another table's own key ends
+    /// with it too. Discovery, not a manifest list, because the
     /// set of reference columns only ever grows.
     ///
     /// Extra columns the discovery misses can be declared with
@@ -1576,7 +1584,8 @@ GROUP BY p.{QIdent(pk)}";
     {
         // This is a suffix match on the lower-cased name. For pk statusid it takes statusid in
         // other tables and parentstatusid anywhere, the owner table included. Only ordinary tables
-        // (relkind r) are searched.
+        // (relkind r) are searched. A pk that another table's own key also ends with (id, as in
+        // id or collectionid) names no one table, so it takes nothing.
         var found = (await conn.QueryAsync<(string Table, string Column)>(@"SELECT c.relname AS Table, a.attname AS Column
               FROM pg_class c
               JOIN pg_namespace ns ON ns.oid = c.relnamespace AND ns.nspname = 'public'
@@ -1584,7 +1593,11 @@ GROUP BY p.{QIdent(pk)}";
               WHERE c.relkind = 'r'
                     AND format_type(a.atttypid, NULL) IN ('integer','bigint','smallint')
                     AND lower(a.attname) LIKE '%' || @pk
-                    AND NOT (c.relname = @owner AND a.attname = @pk)",
+                    AND NOT (c.relname = @owner AND a.attname = @pk)
+                    AND NOT EXISTS (SELECT 1 FROM pg_index i
+                          JOIN pg_class kc ON kc.oid = i.indrelid AND kc.relnamespace = ns.oid AND kc.relname <> @owner
+                          JOIN pg_attribute ka ON ka.attrelid = i.indrelid AND ka.attnum = i.indkey[0]
+                         WHERE i.indisprimary AND i.indnkeyatts = 1 AND lower(ka.attname) LIKE '%' || @pk)",
             new { pk, owner })).ToList();
 
         foreach (var e in extra ?? new())
@@ -1678,6 +1691,7 @@ GROUP BY p.{QIdent(pk)}";
 
     private sealed class IndexKindRow
     {
+        public string Name { get; set; } = "";
         public bool IsUnique { get; set; }
         public bool IsPrimary { get; set; }
         public bool BacksConstraint { get; set; }
@@ -1694,6 +1708,7 @@ GROUP BY p.{QIdent(pk)}";
     /// </summary>
     private sealed class ColState
     {
+        public string Name { get; set; } = "";
         public bool NotNull { get; set; }
         public bool HasDefault { get; set; }
         public string Ident { get; set; } = "";
