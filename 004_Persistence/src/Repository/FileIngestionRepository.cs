@@ -82,11 +82,11 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         var rows = await conn.QueryAsync<FileStoreListRow>(new CommandDefinition(sql, new { take }, cancellationToken: ct));
 
         // File-exists is a single filesystem pass per configured intake folder, not a per-row probe.
-        var stems = new List<string>();
+        var stems = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Folders that don't exist are skipped, and the folder list is read once for the whole
         // result.
         foreach (var dir in await GetArchiveDirsAsync(conn, ct))
-            if (Directory.Exists(dir)) stems.AddRange(Directory.EnumerateFiles(dir).Select(Path.GetFileNameWithoutExtension));
+            if (Directory.Exists(dir)) stems.UnionWith(Directory.EnumerateFiles(dir).Select(Path.GetFileNameWithoutExtension));
 
         // Example: FileName "Sales" matches the archived "Sales.csv". A blank name never matches.
         return rows.Select(r => new FileStoreItemDto
@@ -99,7 +99,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             TableExists = r.TableExists,
             // FileStore.FileName drops the ".csv" extension while the archived file keeps it, so match on the stem.
             FileExists = !string.IsNullOrWhiteSpace(r.FileName)
-                         && stems.Any(s => s.Equals(r.FileName, StringComparison.OrdinalIgnoreCase)),
+                         && stems.Contains(r.FileName),
             MappingActive = r.MappingActive,
             MappedTarget = r.MapEventId.HasValue ? $"Event {r.MapEventId}"
                          : r.MapClassId.HasValue ? $"Class {r.MapClassId}" : ""

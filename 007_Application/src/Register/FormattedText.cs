@@ -23,7 +23,6 @@ public static class FormattedText
     private static readonly Regex LineBreak = new(@"<br\b[^>]*>", Ci);
     private static readonly Regex ListItem = new(@"<li\b[^>]*>", Ci);
     private static readonly Regex BlockStart = new(@"<(p|div|ul|ol|h[1-6]|blockquote)\b[^>]*>", Ci);
-    private static readonly Regex Tag = new(@"<[a-z!/][^>]*>", Ci);
     private static readonly Regex LineEndGap = new(@"[ \t\xA0]+\n", RegexOptions.CultureInvariant);
     private static readonly Regex BlankLines = new(@"\n{3,}", RegexOptions.CultureInvariant);
 
@@ -46,7 +45,7 @@ public static class FormattedText
         s = LineBreak.Replace(s, "\n");
         s = ListItem.Replace(s, "\n- ");
         s = BlockStart.Replace(s, "\n");
-        s = Tag.Replace(s, "");
+        s = AnyTag.Replace(s, "");
         // Decoding comes after the strip, so "&lt;b&gt;" survives as the text "<b>".
         s = WebUtility.HtmlDecode(s).Replace("\r\n", "\n");
         // \xA0 is included because a decoded &nbsp; becomes that character.

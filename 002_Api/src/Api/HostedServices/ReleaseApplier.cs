@@ -1595,7 +1595,7 @@ GROUP BY p.{QIdent(pk)}";
                     AND lower(a.attname) LIKE '%' || @pk
                     AND NOT (c.relname = @owner AND a.attname = @pk)
                     AND NOT EXISTS (SELECT 1 FROM pg_index i
-                          JOIN pg_class kc ON kc.oid = i.indrelid AND kc.relnamespace = ns.oid AND kc.relname <> @owner
+                          JOIN pg_class kc ON kc.oid = i.indrelid AND kc.relnamespace = 'public'::regnamespace AND kc.relname <> @owner
                           JOIN pg_attribute ka ON ka.attrelid = i.indrelid AND ka.attnum = i.indkey[0]
                          WHERE i.indisprimary AND i.indnkeyatts = 1 AND lower(ka.attname) LIKE '%' || @pk)",
             new { pk, owner })).ToList();
