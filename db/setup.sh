@@ -9,4 +9,4 @@ as_pg psql -qtAc "select 1 from pg_roles where rolname='cv'" | grep -q 1 \
     || as_pg psql -qc "create role cv login superuser password 'cv'"
 as_pg dropdb --if-exists "$DB"
 as_pg createdb -O cv "$DB"
-PGPASSWORD=cv psql -q -v ON_ERROR_STOP=1 -h localhost -U cv -d "$DB" -f 004_Persistence/schema.sql
+PGPASSWORD=cv psql -q -v ON_ERROR_STOP=1 -h localhost -U cv -d "$DB" -f Persistence/schema.sql

@@ -16,7 +16,7 @@ using ES = Application.Entitlement.EntitlementStatus;
 
 namespace Tests;
 
-/// <summary>The static rules of 007_Application, against the cases their own comments state.</summary>
+/// <summary>The static rules of Application, against the cases their own comments state.</summary>
 public class RulesTests
 {
     static string Q(string s) => s.Replace('\'', '"');
