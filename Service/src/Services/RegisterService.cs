@@ -68,20 +68,20 @@ public sealed class RegisterService : IRegisterService
 
         // The default owner is the person signed in, so a row is never left
         // without one by someone filling the form in.
-        var owner = Text(edit.Owner, "Owner", 200);
+        var owner = Text(edit.Owner, "Owner", MaxShort);
 
         var item = new RegisterItemDto
         {
             Type = type.Name,
             Tag = Tag(edit.Tag),
-            Title = Required(edit.Title, "Title", 200),
-            Description = Text(edit.Description, "Description", 8000),
+            Title = Required(edit.Title, "Title", MaxTitle),
+            Description = Text(edit.Description, "Description", MaxLong),
             Owner = owner.Length > 0 ? owner : await _repo.GetDisplayNameAsync(authUser, ct),
             // A new record comes in green unless the brag says otherwise; and
             // while a type has a closing field, the rating tracks whatever
             // that field holds rather than being asked for as well.
             Brag = string.IsNullOrWhiteSpace(edit.Brag) ? "GREEN" : Brag(edit.Brag),
-            ExternalId = Text(edit.ExternalId, "External ID", 100),
+            ExternalId = Text(edit.ExternalId, "External ID", MaxExternalId),
             Metadata = RegisterFields.Merge(Fields(type), null, edit.Metadata),
         };
         if (edit.Brag is null)
@@ -112,11 +112,11 @@ public sealed class RegisterService : IRegisterService
             Id = old.Id,
             Type = type?.Name ?? old.Type,
             Tag = edit.Tag is null ? old.Tag : Tag(edit.Tag),
-            Title = edit.Title is null ? old.Title : Required(edit.Title, "Title", 200),
-            Description = edit.Description is null ? old.Description : Text(edit.Description, "Description", 8000),
-            Owner = edit.Owner is null ? old.Owner : Text(edit.Owner, "Owner", 200),
+            Title = edit.Title is null ? old.Title : Required(edit.Title, "Title", MaxTitle),
+            Description = edit.Description is null ? old.Description : Text(edit.Description, "Description", MaxLong),
+            Owner = edit.Owner is null ? old.Owner : Text(edit.Owner, "Owner", MaxShort),
             Brag = edit.Brag is null ? old.Brag : Brag(edit.Brag),
-            ExternalId = edit.ExternalId is null ? old.ExternalId : Text(edit.ExternalId, "External ID", 100),
+            ExternalId = edit.ExternalId is null ? old.ExternalId : Text(edit.ExternalId, "External ID", MaxExternalId),
         };
         var fields = type is not null ? Fields(type) : Array.Empty<RegisterField>();
         next.Metadata = RegisterFields.Merge(fields, old.Metadata, edit.Metadata);
@@ -279,7 +279,7 @@ public sealed class RegisterService : IRegisterService
         {
             Id = old.Id,
             Brag = edit.Brag is null ? old.Brag : Brag(edit.Brag),
-            KeyMessage = edit.KeyMessage is null ? old.KeyMessage : Text(edit.KeyMessage, "The key message", 2000),
+            KeyMessage = edit.KeyMessage is null ? old.KeyMessage : Text(edit.KeyMessage, "The key message", MaxKeyMessage),
         };
         var changes = DescribeProject(old, next);
         // The lines are filled in so the result has the same shape as after a save.
@@ -317,7 +317,7 @@ public sealed class RegisterService : IRegisterService
     /// <remarks>A failure to pin is logged and does not undo the project.</remarks>
     public async Task<ProjectDto> CreateProjectAsync(ProjectCreateRequest req, string authUser, string authUserId, CancellationToken ct = default)
     {
-        var name = Required(req.Name, "The project name", 100);
+        var name = Required(req.Name, "The project name", MaxProjectName);
         var tag = ProjectTag(req.Tag);
         // The project is saved before the pin, so a pin failure cannot stop it.
         var project = await _repo.CreateProjectAsync(name, tag, authUser, ct);
@@ -341,7 +341,7 @@ public sealed class RegisterService : IRegisterService
         // An unknown project is a 404 even when the new name is also invalid.
         var old = await _repo.GetProjectAsync(id, ct)
             ?? throw new KeyNotFoundException();
-        var name = Required(req.Name, "The project name", 100);
+        var name = Required(req.Name, "The project name", MaxProjectName);
         var tag = ProjectTag(req.Tag);
 
         var changes = DescribeRename(old, name, tag);
@@ -443,7 +443,7 @@ public sealed class RegisterService : IRegisterService
         {
             ProjectId = projectId,
             PlanId = plan,
-            Name = Required(edit.Name, isMilestone ? "The milestone name" : "The task name", 200),
+            Name = Required(edit.Name, isMilestone ? "The milestone name" : "The task name", MaxTaskName),
             Progress = TaskProgress(edit.Progress ?? 0),
             Colour = TaskColour(edit.Colour),
             DependsOn = (edit.DependsOn ?? new()).Distinct().ToList(),
@@ -509,7 +509,7 @@ public sealed class RegisterService : IRegisterService
             Id = old.Id,
             ProjectId = old.ProjectId,
             PlanId = old.PlanId,
-            Name = edit.Name is null ? old.Name : Required(edit.Name, isMilestone ? "The milestone name" : "The task name", 200),
+            Name = edit.Name is null ? old.Name : Required(edit.Name, isMilestone ? "The milestone name" : "The task name", MaxTaskName),
             Progress = edit.Progress is null ? old.Progress : TaskProgress(edit.Progress.Value),
             Colour = edit.Colour is null ? old.Colour : TaskColour(edit.Colour),
             DependsOn = edit.DependsOn is null ? old.DependsOn : edit.DependsOn.Distinct().ToList(),
