@@ -136,12 +136,12 @@ namespace Service
                 CvUserSave? cvUser = null;
                 if (CvUserEditRules.IsCvUserTable(tableRef))
                 {
-                    var checked_ = await CheckCvUserAsync(payload, recordId, await isDevMode());
-                    if (checked_.Error != null)
+                    var cvUserCheck = await CheckCvUserAsync(payload, recordId, await isDevMode());
+                    if (cvUserCheck.Error != null)
                     {
-                        return new EditSaveResult { Operation = operation, Error = checked_.Error };
+                        return new EditSaveResult { Operation = operation, Error = cvUserCheck.Error };
                     }
-                    cvUser = checked_.Save;
+                    cvUser = cvUserCheck.Save;
                 }
 
                 if (NewCollectionRules.IsCollectionTable(tableRef))
@@ -237,8 +237,7 @@ namespace Service
             }
 
             // Everything else goes back to the referrer, falling back to the front page.
-            var redirect = LocalPath(referrer);
-            return new EditSaveResult { Operation = operation, RedirectUrl = redirect };
+            return new EditSaveResult { Operation = operation, RedirectUrl = LocalPath(referrer) };
         }
 
         /// <summary>
@@ -263,7 +262,7 @@ namespace Service
             if (value.StartsWith('/')
                 && !value.StartsWith("//", StringComparison.Ordinal)
                 && !value.StartsWith("/\\", StringComparison.Ordinal)
-                && !System.Linq.Enumerable.Any(value, char.IsControl))
+                && !value.Any(char.IsControl))
             {
                 return value;
             }
@@ -335,7 +334,7 @@ namespace Service
             }
 
             // The key is matched ignoring case, so "Name" or "NAME" supplies the name.
-            var name = System.Linq.Enumerable.First(payload,
+            var name = payload.First(
                 p => string.Equals(p.Key, "name", StringComparison.OrdinalIgnoreCase)).Value;
             var (order, cref) = await _uow.Collections.GetNewCollectionDefaultsAsync(
                 NewCollectionRules.ClassId(payload), NewCollectionRules.CrefFromName(name));
