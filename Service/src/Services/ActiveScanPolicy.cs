@@ -42,7 +42,7 @@ public sealed class ActiveScanPolicy
             // A stored key counts as on only when its value is "true" in any case; any other
             // stored value reads as false, and only an absent key falls back to the config
             // default.
-            bool vs(string key, bool configDefault) =>
+            bool storedOr(string key, bool configDefault) =>
                 settings.TryGetValue(key, out var v) ? string.Equals(v, "true", StringComparison.OrdinalIgnoreCase) : configDefault;
 
             var rows = await _repo.GetAuthorizedDomainsAsync(ct);
@@ -54,12 +54,12 @@ public sealed class ActiveScanPolicy
             // _snap is replaced only after both store reads succeed, so a throw in either leaves
             // the previous snapshot in place.
             _snap = new Snapshot(
-                Enabled: vs("Enabled", _cfg.GetValue<bool>("ExternalThreat:Active:Enabled")),
-                Nuclei: vs("Nuclei", false),
-                PortScan: vs("PortScan", _cfg.GetValue<bool>("ExternalThreat:Active:PortScan:Enabled")),
-                Nmap: vs("Nmap", _cfg.GetValue<bool>("ExternalThreat:Active:Nmap:Enabled")),
-                Tls: vs("Tls", false),
-                Headers: vs("Headers", false),
+                Enabled: storedOr("Enabled", _cfg.GetValue<bool>("ExternalThreat:Active:Enabled")),
+                Nuclei: storedOr("Nuclei", false),
+                PortScan: storedOr("PortScan", _cfg.GetValue<bool>("ExternalThreat:Active:PortScan:Enabled")),
+                Nmap: storedOr("Nmap", _cfg.GetValue<bool>("ExternalThreat:Active:Nmap:Enabled")),
+                Tls: storedOr("Tls", false),
+                Headers: storedOr("Headers", false),
                 Domains: domains);
         }
         catch { /* keep the prior/fallback snapshot */ }
