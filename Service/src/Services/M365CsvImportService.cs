@@ -255,10 +255,9 @@ public sealed class M365CsvImportService : IM365CsvImportService
     public async Task<M365CsvProcessResultDto> ProcessAsync(CancellationToken ct = default,
         Action<string, int, int>? onProgress = null)
     {
-        var runIdNullable = await CurrentRunIdAsync(ct)
+        var runId = await CurrentRunIdAsync(ct)
             ?? throw new InvalidOperationException(
                 "No CSV import in progress — upload the report CSVs first.");
-        Guid runId = runIdNullable;
 
         var staged = (await _repo.GetRunEndpointsAsync(runId, ct))
             .Where(e => e.Success == true)
@@ -273,7 +272,7 @@ public sealed class M365CsvImportService : IM365CsvImportService
 
         // Logged under the "process" endpoint, which GetStatusAsync leaves out of the staged
         // files.
-        await _repo.StartRunAsync(runId, "process", ct, "csv");
+        await _repo.StartRunAsync(runId, "process", ct, RunLogSource);
         int sections;
         try
         {
