@@ -48,7 +48,7 @@ public sealed class AzureAssessmentsSync : IGraphEndpointSync
             _log.LogInformation("defenderForCloudAssessments: SubscriptionID global empty; discovered {Count} subscription(s).", subs.Count);
         }
 
-        var all = new System.Text.Json.Nodes.JsonArray();
+        var all = new JsonArray();
         // Unlike the sub-driven base, a failing subscription is not caught here. One error aborts
         // the sync and nothing is inserted.
         foreach (var sub in subs)
@@ -56,7 +56,7 @@ public sealed class AzureAssessmentsSync : IGraphEndpointSync
             foreach (var item in await _graph.GetAllValuesAsync(
                 $"https://management.azure.com/subscriptions/{sub}/providers/Microsoft.Security/assessments?api-version={ApiVersion}", accessToken, ct))
             {
-                var obj = System.Text.Json.Nodes.JsonNode.Parse(item.GetRawText())!.AsObject();
+                var obj = JsonNode.Parse(item.GetRawText())!.AsObject();
                 obj["subscriptionId"] = sub;   // stamp subscription scope for Accumulate's TenantGuid
                 all.Add(obj);
             }
