@@ -279,7 +279,7 @@ CREATE TABLE brivelin_dashboard (
 );
 
 
--- ================================================================ files (issue 5)
+-- ================================================================ files
 -- File loads, their error logs and the archive folders that hold the loaded originals.
 CREATE TABLE filestore (
     id            serial PRIMARY KEY,
@@ -305,7 +305,7 @@ INSERT INTO systemglobalproperties (propertyname, propertyvalue, propertytype, p
     ('UploadQueue', '/var/tmp/cv/uploadqueue', 'String', 'System')
 ON CONFLICT (propertyname) DO NOTHING;
 
--- ================================================================ connector (issue 6) and Azure syncs (issue 13)
+-- ================================================================ connector and Azure syncs
 -- Connector run log and staging: one row per run and endpoint; the staged JSON is a text array.
 CREATE TABLE a_m365runlog (
     runid           uuid NOT NULL,
@@ -444,7 +444,7 @@ END $$;
 
 
 
--- ================================================================ appgroup and application (issue 7)
+-- ================================================================ appgroup and application
 CREATE TABLE a_appgrouptype (
     appgrouptype     int PRIMARY KEY,
     appgrouptypename citext,
@@ -555,7 +555,7 @@ $$;
 
 
 
--- ================================================================ bit conditions, bookmarks, clipboards (issue 8)
+-- ================================================================ bit conditions, bookmarks, clipboards
 INSERT INTO a_collectionclass (name, classref)
 SELECT 'Clipboards', '_ClipBoards' WHERE NOT EXISTS (SELECT 1 FROM a_collectionclass WHERE classref = '_ClipBoards');
 
@@ -592,7 +592,7 @@ CREATE TABLE a_bitconditionrun (
 
 
 
--- ================================================================ desktop (issue 9)
+-- ================================================================ desktop
 -- The release this database holds (one row, id 1): /desktop/content reads it, the release agent writes it.
 CREATE TABLE a_releasestate (
     id             int PRIMARY KEY,
@@ -606,7 +606,7 @@ CREATE TABLE a_releasestate (
 
 
 
--- ================================================================ release agent, reference data, integrity (issue 10)
+-- ================================================================ release agent, reference data, integrity
 -- Tables the release applier keeps its own rules for (site columns, site rows, sync exceptions).
 CREATE TABLE sys_agent (
     agentid serial PRIMARY KEY,
@@ -658,7 +658,7 @@ CREATE TABLE ref_msrc_fix (
 
 
 
--- ================================================================ services no controller calls (issue 11)
+-- ================================================================ services no controller calls
 CREATE TABLE button (
     buttonid    serial PRIMARY KEY,
     buttontitle text,
@@ -863,7 +863,7 @@ CREATE TABLE externalthreat_authorizeddomain (
 
 
 
--- ================================================================ repositories nothing calls (issue 12)
+-- ================================================================ repositories nothing calls
 -- The collection items view and the menu.
 CREATE VIEW v_collectionitem AS
     SELECT ci.collectionid, ci.itemid, c.cref, c.name, c.collectionclassid
