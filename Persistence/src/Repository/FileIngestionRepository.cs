@@ -21,7 +21,7 @@ namespace Persistence.Repository;
 /// is parsed into a TMP_ PostgreSQL table with every column text and a generated ImportId, then
 /// logged in the FileStore housekeeping table. Universal for all sources; the mapping/posting stage
 /// builds on this staged table. Excel (xlsx/xls) is reserved for the spreadsheet-lib consolidation
-/// in WS6 (it was deliberately not introduced as a one-off dependency now).
+/// (it was deliberately not introduced as a one-off dependency now).
 /// </summary>
 public sealed partial class FileIngestionRepository : IFileIngestionRepository
 {
