@@ -163,8 +163,8 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         create.Append($"CREATE TABLE {tableQuoted} ( \"importid\" integer GENERATED ALWAYS AS IDENTITY");
         foreach (var c in columns) create.Append($", {QuoteIdent(c)} text NULL");
         create.Append(" );");
-        await using (var drop = new NpgsqlCommand(create.ToString(), conn))
-            await drop.ExecuteNonQueryAsync(ct);
+        await using (var createCmd = new NpgsqlCommand(create.ToString(), conn))
+            await createCmd.ExecuteNonQueryAsync(ct);
 
         var colList = string.Join(", ", columns.Select(QuoteIdent));
 
@@ -714,7 +714,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
     /// </summary>
     internal static List<string> ParseLine(string line)
     {
-        var out1 = new List<string>();
+        var fields = new List<string>();
         var sb = new StringBuilder();
         var inQuotes = false;
         for (var i = 0; i < line.Length; i++)
@@ -734,7 +734,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             }
             else if (c == ',')
             {
-                out1.Add(sb.ToString());
+                fields.Add(sb.ToString());
                 sb.Clear();
             }
             else if (c == '"' && IsBlank(sb))
@@ -748,8 +748,8 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         }
         // The last field is always added, so "a," gives two values and an empty line gives one
         // empty value.
-        out1.Add(sb.ToString());
-        return out1;
+        fields.Add(sb.ToString());
+        return fields;
     }
 
     /// <summary>
@@ -1200,9 +1200,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             // is NULL, empty or only whitespace.
             var where = string.Join(" OR ",
                 dropCols.Select(c => "coalesce(btrim(" + QuoteIdent(c) + "), '') = ''"));
-            var drop2 = new NpgsqlCommand($"DELETE FROM {tbl} WHERE {where}", conn);
-            await using (drop2)
-                removed = await drop2.ExecuteNonQueryAsync(ct);
+            var deleteCmd = new NpgsqlCommand($"DELETE FROM {tbl} WHERE {where}", conn);
+            await using (deleteCmd)
+                removed = await deleteCmd.ExecuteNonQueryAsync(ct);
         }
 
         // Default-the-blanks: an expected column left unmapped is filled with the import date.
@@ -1689,7 +1689,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         {
             (headers, rows, _, _) = await ReadTableAsync(content, Path.GetFileName(fileName ?? ""), ct);
         }
-        catch (InvalidDataException idx) { result.Message = idx.Message; return result; }
+        catch (InvalidDataException ex) { result.Message = ex.Message; return result; }
         catch (Exception ex) { result.Message = $"CSV parse failed: {ex.Message}"; return result; }
 
         var filterError = ImportRowFilter.Validate(rowFilter, headers);
