@@ -63,22 +63,22 @@ namespace Persistence
             if (!string.IsNullOrEmpty(classId) && long.TryParse(classId, out classIdLong))
             {
                 {
-                    await using var cmd1 = new NpgsqlCommand("SELECT coalesce(DefaultCollectionID,0) AS DefCID FROM A_CollectionClass WHERE CollectionClassID=@CID", conn);
-                    cmd1.Parameters.AddWithValue("@CID", classIdLong);
-                    var defV = await cmd1.ExecuteScalarAsync();
+                    await using var cmd = new NpgsqlCommand("SELECT coalesce(DefaultCollectionID,0) AS DefCID FROM A_CollectionClass WHERE CollectionClassID=@CID", conn);
+                    cmd.Parameters.AddWithValue("@CID", classIdLong);
+                    var defV = await cmd.ExecuteScalarAsync();
                     // A missing class row or a null default both give 0.
                     dto.DefaultCollectionId = long.TryParse(defV?.ToString(), out var d) ? d : 0;
                 }
                 {
                     // Collections with a null order sort as 0 and then by name.
-                    await using var cmd2 = new NpgsqlCommand("SELECT c.CollectionID, coalesce(c.name,'') AS Name FROM A_Collection c WHERE c.CollectionClassID=@CID ORDER BY coalesce(c.\"order\",0), c.name", conn);
-                    cmd2.Parameters.AddWithValue("@CID", classIdLong);
-                    await using var r2 = await cmd2.ExecuteReaderAsync();
-                    while (await r2.ReadAsync())
+                    await using var cmd = new NpgsqlCommand("SELECT c.CollectionID, coalesce(c.name,'') AS Name FROM A_Collection c WHERE c.CollectionClassID=@CID ORDER BY coalesce(c.\"order\",0), c.name", conn);
+                    cmd.Parameters.AddWithValue("@CID", classIdLong);
+                    await using var r = await cmd.ExecuteReaderAsync();
+                    while (await r.ReadAsync())
                         dto.Collections.Add(new AdminMenuCollectionDto
                         {
-                            CollectionId = Convert.ToInt64(r2["CollectionID"]),
-                            Name = r2["Name"]?.ToString() ?? ""
+                            CollectionId = Convert.ToInt64(r["CollectionID"]),
+                            Name = r["Name"]?.ToString() ?? ""
                         });
                 }
             }
@@ -125,14 +125,14 @@ namespace Persistence
                             // Only the first 999 characters of Description are fetched. Len is
                             // measured on the full text, so an empty description leaves
                             // Description unset rather than assigning "".
-                            await using var cmd3 = new NpgsqlCommand(
+                            await using var descriptionCmd = new NpgsqlCommand(
                                 "SELECT left(coalesce(Description,''),999) AS Description, length(coalesce(Description,''))::int AS Len FROM A_CollectionClass WHERE lower(ClassRef)=lower(@Ref) LIMIT 1", conn);
-                            cmd3.Parameters.AddWithValue("@Ref", actUnder);
-                            await using var r3 = await cmd3.ExecuteReaderAsync();
-                            if (await r3.ReadAsync())
+                            descriptionCmd.Parameters.AddWithValue("@Ref", actUnder);
+                            await using var r = await descriptionCmd.ExecuteReaderAsync();
+                            if (await r.ReadAsync())
                             {
-                                var len = Convert.ToInt32(r3["Len"]);
-                                if (len > 0) adto.Description = r3["Description"]?.ToString() ?? "";
+                                var len = Convert.ToInt32(r["Len"]);
+                                if (len > 0) adto.Description = r["Description"]?.ToString() ?? "";
                             }
                         }
                     }
