@@ -29,10 +29,10 @@ public sealed class CrefIntegrityCheck : IIntegrityCheck
         // Unlike the uniqueness check, private collections (those with an auth_user) are counted
         // too, so a CREF shared only by private collections reports as ambiguous here.
         var crefCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (Cref, N) in await conn.QueryAsync<(string Cref, int N)>(new CommandDefinition(
+        foreach (var (cref, n) in await conn.QueryAsync<(string Cref, int N)>(new CommandDefinition(
                      "SELECT cref AS Cref, COUNT(*)::int AS N FROM a_collection WHERE coalesce(cref,'') <> '' GROUP BY cref",
                      cancellationToken: ct)))
-            crefCount[Cref] = crefCount.GetValueOrDefault(Cref) + N;
+            crefCount[cref] = crefCount.GetValueOrDefault(cref) + n;
 
         // Numeric references are resolved only against this set, never against CREFs.
         var ids = new HashSet<int>(await conn.QueryAsync<int>(
@@ -42,7 +42,7 @@ public sealed class CrefIntegrityCheck : IIntegrityCheck
         var checkedCount = 0;
 
         // ---- Events (column TargetCollectionRef) ----
-        foreach (var (Id, Label, Ref) in await conn.QueryAsync<(int Id, string Label, string Ref)>(new CommandDefinition("""
+        foreach (var (id, label, reference) in await conn.QueryAsync<(int Id, string Label, string Ref)>(new CommandDefinition("""
             SELECT eventid AS EventId,
                    coalesce(NULLIF(description,''), coalesce(eventtype,'')) AS Label,
                    targetcollectionref AS Ref
@@ -51,21 +51,21 @@ public sealed class CrefIntegrityCheck : IIntegrityCheck
         {
             // Only events with a non-empty target are counted as checked.
             checkedCount++;
-            var reason = Evaluate(Ref, crefCount, ids);
+            var reason = Evaluate(reference, crefCount, ids);
             if (reason is not null)
                 fails.Add(new IntegrityFailureDto
                 {
-                    Key = $"event:{Id}",
-                    Location = $"Event ‹{Label}› (#{Id}) → TargetCollectionRef",
-                    Value = Ref,
+                    Key = $"event:{id}",
+                    Location = $"Event ‹{label}› (#{id}) → TargetCollectionRef",
+                    Value = reference,
                     Reason = reason,
-                    EditUrl = $"/admin/edit/Sys_Event/{Id}",
+                    EditUrl = $"/admin/edit/Sys_Event/{id}",
                     CanDelete = true
                 });
         }
 
         // ---- Task / menu (Jobson) ‘Move Collection’ / ‘Copy to Collection’ buttons ----
-        foreach (var (Id, Jref, Json) in await conn.QueryAsync<(int Id, string Jref, string Json)>(new CommandDefinition("""
+        foreach (var (id, jref, json) in await conn.QueryAsync<(int Id, string Jref, string Json)>(new CommandDefinition("""
             SELECT jobson_objectid AS Id, coalesce(jref,'') AS Jref, coalesce("json",'') AS Json
             FROM jobson_object
             WHERE "json" LIKE '%Move Collection%'
@@ -75,7 +75,7 @@ public sealed class CrefIntegrityCheck : IIntegrityCheck
             // The LIKE filter only pre-selects rows; the parse decides what counts. A row can
             // yield no buttons or several. The SQL LIKE is case-sensitive, so only the listed
             // spellings reach the case-insensitive parser.
-            foreach (var (kind, value, button) in ParseTaskMoves(Json))
+            foreach (var (kind, value, button) in ParseTaskMoves(json))
             {
                 // Each button is one check. Several failing buttons in one task all share the key
                 // jobson:{Id}.
@@ -84,11 +84,11 @@ public sealed class CrefIntegrityCheck : IIntegrityCheck
                 if (reason is not null)
                     fails.Add(new IntegrityFailureDto
                     {
-                        Key = $"jobson:{Id}",
-                        Location = $"Task '{Jref}'{(string.IsNullOrEmpty(button) ? "" : " button '" + button + "'")} → {kind} Collection",
+                        Key = $"jobson:{id}",
+                        Location = $"Task '{jref}'{(string.IsNullOrEmpty(button) ? "" : " button '" + button + "'")} → {kind} Collection",
                         Value = value,
                         Reason = reason,
-                        EditUrl = $"/Jobson/JobsonObjectAddEdit.asp?ID={Id}",
+                        EditUrl = $"/Jobson/JobsonObjectAddEdit.asp?ID={id}",
                         CanDelete = false          // editing a menu is destructive — fix it manually
                     });
             }
