@@ -475,10 +475,10 @@ public sealed class AppGroupRepository : IAppGroupRepository
 
         // rationalise_critera turns the group's criteria into a where clause. An empty result
         // means nothing is remapped and Ran stays false.
-        await using (var ratCmd2 = new NpgsqlCommand("SELECT rationalise_critera(@id)", conn))
+        await using (var ratCmd = new NpgsqlCommand("SELECT rationalise_critera(@id)", conn))
         {
-            ratCmd2.Parameters.AddWithValue("@id", appGroupId);
-            result.WhereClause = (await ratCmd2.ExecuteScalarAsync(ct))?.ToString() ?? "";
+            ratCmd.Parameters.AddWithValue("@id", appGroupId);
+            result.WhereClause = (await ratCmd.ExecuteScalarAsync(ct))?.ToString() ?? "";
         }
 
         if (!string.IsNullOrWhiteSpace(result.WhereClause))

@@ -383,9 +383,9 @@ public sealed class ExposureAssignmentRepository : IExposureAssignmentRepository
         // Null or whitespace-only notes become null. The length is checked after trimming, so 500
         // characters pass. A longer note is not shortened: it comes back whole with the error set,
         // and callers must check the error.
-        string note_ = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
-        if (note_ is not null && note_.Length > 500) error = "The note is too long (500 characters at most).";
-        return note_;
+        string trimmed = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
+        if (trimmed is not null && trimmed.Length > 500) error = "The note is too long (500 characters at most).";
+        return trimmed;
     }
 
     /// <summary>

@@ -62,10 +62,10 @@ public sealed class ViewRenderer(PgConnectionFactory pg) : IViewRenderer
         var fmt = new List<string>(cols.Count);
         for (var i = 0; i < cols.Count; i++)
         {
-            var rv = BuildColumnExpression(i, cols, valueBare, fieldPatterns[i], markers);
+            var expression = BuildColumnExpression(i, cols, valueBare, fieldPatterns[i], markers);
             // Output columns are aliased by position as c0..cN. The fallback concat in
             // ExecuteAndEncodeAsync refers to these aliases.
-            fmt.Add($"{rv} as \"c{i}\"");
+            fmt.Add($"{expression} as \"c{i}\"");
         }
         if (hasTotal) fmt.Add("yy.\"_cv_total\" as \"_cv_total\"");
 
