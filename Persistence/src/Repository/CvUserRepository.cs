@@ -2,6 +2,7 @@ using Dapper;
 using Microsoft.EntityFrameworkCore;
 
 using Application.Dtos;
+using Application.Edit;
 using Application.RepositoryInterfaces;
 
 namespace Persistence.Repository;
@@ -94,13 +95,13 @@ public sealed class CvUserRepository : ICvUserRepository
             VALUES (@SignIn, '%', true, @Name, @Email, @Role, @Role, false, current_date, '')
             RETURNING userid",
             new { SignIn = signIn, Name = string.IsNullOrWhiteSpace(person.UserName) ? personUserId : person.UserName,
-                  Email = person.Email, Role = 3 }, transaction: tx, cancellationToken: ct));
+                  Email = person.Email, Role = CvUserEditRules.GrantedRole }, transaction: tx, cancellationToken: ct));
         // This runs inside the grant transaction, so the row and its note commit or roll back
         // together.
         await conn.ExecuteAsync(new CommandDefinition(@"
             SELECT cv_comment_add('A_User', @Id::text, '', @Author,
                    'ClearVisibility access granted with the ' || coalesce((SELECT name::text FROM a_role WHERE roleid = @Role), 'Team') || ' role.')",
-            new { Id = newId, Author = grantedBy, Role = 3 }, transaction: tx, cancellationToken: ct));
+            new { Id = newId, Author = grantedBy, Role = CvUserEditRules.GrantedRole }, transaction: tx, cancellationToken: ct));
 
         await tx.CommitAsync(ct);
         return new CvUserGrantResultDto { CvUserId = newId, Created = true };
