@@ -516,10 +516,9 @@ public sealed class AppGroupRepository : IAppGroupRepository
             // A non-product group only takes ungrouped applications. A product group also takes
             // them from groups whose type is not primary. A group with no type row counts as not a
             // product, because currentisproduct is coalesced to false.
-            var productClause = isProduct
+            var addWhere = isProduct
                 ? "(coalesce(currentappgroupid, 0) = 0 OR NOT currentisproduct)"
                 : "coalesce(currentappgroupid, 0) = 0";
-            var addWhere = productClause;
 
             // The source starts from appasis and left-joins application, so a catalogue row with
             // no application carries a null applicationid and never joins a target. Groups with a

@@ -1314,7 +1314,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             $"({bulkCols.Count} mapped column(s), {vocab.OrderedCols.Count} expected column(s) present)." +
             filterNote +
             (removed > 0 ? $" {removed} row(s) had no " + string.Join(" or ", dropCols) + " and were skipped." : "") +
-            OverlongNote(repaired.Item1, repaired.Item2) + dateNote + xmlNote;
+            OverlongNote(repaired.repaired, repaired.overlong) + dateNote + xmlNote;
         return result;
     }
 
@@ -1734,9 +1734,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         if (error is not null)
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
 
-        error = null;
-
-        var stagingCopy = $"COPY {"\"cv_valuecheck_file\""} " +
+        var stagingCopy = "COPY \"cv_valuecheck_file\" " +
                           $"({string.Join(", ", stagable.Select(x => QuoteIdent(x.col)))}) FROM STDIN (FORMAT BINARY)";
         var importer = await conn.BeginBinaryImportAsync(stagingCopy, ct);
         try
@@ -1765,7 +1763,6 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             await importer.DisposeAsync();
         if (error is not null)
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-        importer = null;
 
         var filterValues = await DataUploadValueCheck.BuildReportAsync(
             conn, vocab.TargetLabel, QuoteIdent(vocab.TargetLabel),

@@ -161,7 +161,7 @@ public sealed class M365StagingRepository : IM365StagingRepository
         if (string.Equals(connectorType, "servicenow", StringComparison.OrdinalIgnoreCase))
         {
             var instance = await GlobalAsync(conn, "ServiceNow_Name", ct);
-            options = new MsTokenOptions
+            return new MsTokenOptions
             {
                 ClientId = await GlobalAsync(conn, "ServiceNow_ClientID", ct),
                 ClientSecret = await GlobalAsync(conn, "ServiceNow_ClientSecret", ct),
@@ -171,7 +171,6 @@ public sealed class M365StagingRepository : IM365StagingRepository
                     : $"https://{instance.Trim()}.service-now.com/oauth_token.do",
                 TenantId = instance
             };
-            return options;
         }
 
         var tenantId = "";

@@ -204,8 +204,7 @@ public sealed class ViewRenderer(PgConnectionFactory pg) : IViewRenderer
 
         // A NULL column value makes the whole || chain NULL, and that cell is then written as an
         // empty string.
-        var body = BuildConcat(pattern, index, cols, valueBare, guard);
-        return body;
+        return BuildConcat(pattern, index, cols, valueBare, guard);
     }
 
     // Splits a FIELDPATTERN into a text concat. Text literals are single-quote escaped; each {token}
