@@ -475,10 +475,10 @@ public sealed class AppGroupRepository : IAppGroupRepository
 
         // rationalise_critera turns the group's criteria into a where clause. An empty result
         // means nothing is remapped and Ran stays false.
-        await using (var ratCmd2 = new NpgsqlCommand("SELECT rationalise_critera(@id)", conn))
+        await using (var ratCmd = new NpgsqlCommand("SELECT rationalise_critera(@id)", conn))
         {
-            ratCmd2.Parameters.AddWithValue("@id", appGroupId);
-            result.WhereClause = (await ratCmd2.ExecuteScalarAsync(ct))?.ToString() ?? "";
+            ratCmd.Parameters.AddWithValue("@id", appGroupId);
+            result.WhereClause = (await ratCmd.ExecuteScalarAsync(ct))?.ToString() ?? "";
         }
 
         if (!string.IsNullOrWhiteSpace(result.WhereClause))
@@ -516,10 +516,9 @@ public sealed class AppGroupRepository : IAppGroupRepository
             // A non-product group only takes ungrouped applications. A product group also takes
             // them from groups whose type is not primary. A group with no type row counts as not a
             // product, because currentisproduct is coalesced to false.
-            var productClause = isProduct
+            var addWhere = isProduct
                 ? "(coalesce(currentappgroupid, 0) = 0 OR NOT currentisproduct)"
                 : "coalesce(currentappgroupid, 0) = 0";
-            var addWhere = productClause;
 
             // The source starts from appasis and left-joins application, so a catalogue row with
             // no application carries a null applicationid and never joins a target. Groups with a

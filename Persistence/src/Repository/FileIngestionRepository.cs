@@ -21,7 +21,7 @@ namespace Persistence.Repository;
 /// is parsed into a TMP_ PostgreSQL table with every column text and a generated ImportId, then
 /// logged in the FileStore housekeeping table. Universal for all sources; the mapping/posting stage
 /// builds on this staged table. Excel (xlsx/xls) is reserved for the spreadsheet-lib consolidation
-/// in WS6 (it was deliberately not introduced as a one-off dependency now).
+/// (it was deliberately not introduced as a one-off dependency now).
 /// </summary>
 public sealed partial class FileIngestionRepository : IFileIngestionRepository
 {
@@ -163,8 +163,8 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         create.Append($"CREATE TABLE {tableQuoted} ( \"importid\" integer GENERATED ALWAYS AS IDENTITY");
         foreach (var c in columns) create.Append($", {QuoteIdent(c)} text NULL");
         create.Append(" );");
-        await using (var drop = new NpgsqlCommand(create.ToString(), conn))
-            await drop.ExecuteNonQueryAsync(ct);
+        await using (var createCmd = new NpgsqlCommand(create.ToString(), conn))
+            await createCmd.ExecuteNonQueryAsync(ct);
 
         var colList = string.Join(", ", columns.Select(QuoteIdent));
 
@@ -714,7 +714,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
     /// </summary>
     internal static List<string> ParseLine(string line)
     {
-        var out1 = new List<string>();
+        var fields = new List<string>();
         var sb = new StringBuilder();
         var inQuotes = false;
         for (var i = 0; i < line.Length; i++)
@@ -734,7 +734,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             }
             else if (c == ',')
             {
-                out1.Add(sb.ToString());
+                fields.Add(sb.ToString());
                 sb.Clear();
             }
             else if (c == '"' && IsBlank(sb))
@@ -748,8 +748,8 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         }
         // The last field is always added, so "a," gives two values and an empty line gives one
         // empty value.
-        out1.Add(sb.ToString());
-        return out1;
+        fields.Add(sb.ToString());
+        return fields;
     }
 
     /// <summary>
@@ -1200,9 +1200,9 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             // is NULL, empty or only whitespace.
             var where = string.Join(" OR ",
                 dropCols.Select(c => "coalesce(btrim(" + QuoteIdent(c) + "), '') = ''"));
-            var drop2 = new NpgsqlCommand($"DELETE FROM {tbl} WHERE {where}", conn);
-            await using (drop2)
-                removed = await drop2.ExecuteNonQueryAsync(ct);
+            var deleteCmd = new NpgsqlCommand($"DELETE FROM {tbl} WHERE {where}", conn);
+            await using (deleteCmd)
+                removed = await deleteCmd.ExecuteNonQueryAsync(ct);
         }
 
         // Default-the-blanks: an expected column left unmapped is filled with the import date.
@@ -1314,7 +1314,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             $"({bulkCols.Count} mapped column(s), {vocab.OrderedCols.Count} expected column(s) present)." +
             filterNote +
             (removed > 0 ? $" {removed} row(s) had no " + string.Join(" or ", dropCols) + " and were skipped." : "") +
-            OverlongNote(repaired.Item1, repaired.Item2) + dateNote + xmlNote;
+            OverlongNote(repaired.repaired, repaired.overlong) + dateNote + xmlNote;
         return result;
     }
 
@@ -1689,7 +1689,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         {
             (headers, rows, _, _) = await ReadTableAsync(content, Path.GetFileName(fileName ?? ""), ct);
         }
-        catch (InvalidDataException idx) { result.Message = idx.Message; return result; }
+        catch (InvalidDataException ex) { result.Message = ex.Message; return result; }
         catch (Exception ex) { result.Message = $"CSV parse failed: {ex.Message}"; return result; }
 
         var filterError = ImportRowFilter.Validate(rowFilter, headers);
@@ -1734,9 +1734,7 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
         if (error is not null)
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
 
-        error = null;
-
-        var stagingCopy = $"COPY {"\"cv_valuecheck_file\""} " +
+        var stagingCopy = "COPY \"cv_valuecheck_file\" " +
                           $"({string.Join(", ", stagable.Select(x => QuoteIdent(x.col)))}) FROM STDIN (FORMAT BINARY)";
         var importer = await conn.BeginBinaryImportAsync(stagingCopy, ct);
         try
@@ -1765,7 +1763,6 @@ public sealed partial class FileIngestionRepository : IFileIngestionRepository
             await importer.DisposeAsync();
         if (error is not null)
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-        importer = null;
 
         var filterValues = await DataUploadValueCheck.BuildReportAsync(
             conn, vocab.TargetLabel, QuoteIdent(vocab.TargetLabel),

@@ -62,10 +62,10 @@ public sealed class ViewRenderer(PgConnectionFactory pg) : IViewRenderer
         var fmt = new List<string>(cols.Count);
         for (var i = 0; i < cols.Count; i++)
         {
-            var rv = BuildColumnExpression(i, cols, valueBare, fieldPatterns[i], markers);
+            var expression = BuildColumnExpression(i, cols, valueBare, fieldPatterns[i], markers);
             // Output columns are aliased by position as c0..cN. The fallback concat in
             // ExecuteAndEncodeAsync refers to these aliases.
-            fmt.Add($"{rv} as \"c{i}\"");
+            fmt.Add($"{expression} as \"c{i}\"");
         }
         if (hasTotal) fmt.Add("yy.\"_cv_total\" as \"_cv_total\"");
 
@@ -204,8 +204,7 @@ public sealed class ViewRenderer(PgConnectionFactory pg) : IViewRenderer
 
         // A NULL column value makes the whole || chain NULL, and that cell is then written as an
         // empty string.
-        var body = BuildConcat(pattern, index, cols, valueBare, guard);
-        return body;
+        return BuildConcat(pattern, index, cols, valueBare, guard);
     }
 
     // Splits a FIELDPATTERN into a text concat. Text literals are single-quote escaped; each {token}
