@@ -31,7 +31,7 @@ public static class CvComposition
         services.AddSingleton<PgConnectionFactory>();
         services.AddDbContext<CVContext>(o => o.UseNpgsql(cfg.GetConnectionString("PostgresConnection")));
 
-        // ---- sign-in and roles (issue 4)
+        // ---- sign-in and roles
         services.AddSingleton<ICapabilityManifest, BuiltInCapabilityManifest>();
         services.AddSingleton<IHubKeyProvider, BuiltInHubKey>();
         services.AddScoped<IAuthRepository, AuthRepository>();
@@ -53,7 +53,7 @@ public static class CvComposition
         services.AddScoped<ICollectionRepository, CollectionRepository>();
         services.AddScoped<IAssetRepository, AssetRepository>();
 
-        // ---- /files (issue 5)
+        // ---- /files
         services.AddSingleton<IImportRunTracker, ImportRunTracker>();
         services.AddScoped<IEventRepository, EventRepository>();
         services.AddScoped<IPipeRepository, PipeRepository>();
@@ -62,7 +62,7 @@ public static class CvComposition
         services.AddScoped<IFileIngestionRepository, FileIngestionRepository>();
         services.AddScoped<IFileService, FileService>();
 
-        // ---- /Connector and the Azure syncs (issues 6, 13)
+        // ---- /Connector and the Azure syncs
         services.AddScoped<IM365StagingRepository, M365StagingRepository>();
         services.AddScoped<IM365CsvImportService, M365CsvImportService>();
         services.AddScoped<IAzureUsageImportService, AzureUsageImportService>();
@@ -80,20 +80,20 @@ public static class CvComposition
         services.AddScoped<IGraphEndpointSync, AzureVmsSync>();
         services.AddScoped<IGraphEndpointSync, AzureVmStatusSync>();
 
-        // ---- /AppGroup and /Application (issue 7)
+        // ---- /AppGroup and /Application
         services.AddScoped<IAppGroupRepository, AppGroupRepository>();
         services.AddScoped<IAppGroupService, AppGroupService>();
         services.AddScoped<IApplicationRepository, ApplicationRepository>();
         services.AddScoped<IApplicationService, ApplicationService>();
 
-        // ---- /bit-conditions, /Bookmarks, /Clipboards (issue 8)
+        // ---- /bit-conditions, /Bookmarks, /Clipboards
         services.AddSingleton<ViewClipboardSources>();
         services.AddScoped<IBitConditionRepository, BitConditionRepository>();
         services.AddScoped<IBitConditionService, BitConditionService>();
         services.AddScoped<IBookmarksService, BookmarksService>();
         services.AddScoped<IClipboardsService, ClipboardsService>();
 
-        // ---- release agent, reference data, integrity checks (issue 10)
+        // ---- release agent, reference data, integrity checks
         services.AddScoped<IMsrcRepository, MsrcRepository>();
         services.AddSingleton<Application.Release.IReferenceDataPackageLoader, Api.HostedServices.MsrcPackageLoader>();
         services.AddScoped<IIntegrityCheck, Persistence.Integrity.CrefIntegrityCheck>();
@@ -102,7 +102,7 @@ public static class CvComposition
         services.AddScoped<IIntegrityCheck, Persistence.Integrity.LookupIntegrityCheck>();
         services.AddHostedService<Api.HostedServices.ReleaseAgent>();
 
-        // ---- services that no controller calls (issue 11)
+        // ---- services that no controller calls
         services.AddScoped<IRegisterRepository, RegisterRepository>();
         services.AddScoped<IRegisterService, RegisterService>();
         services.AddScoped<IEditService, global::Service.EditService>();
@@ -115,7 +115,7 @@ public static class CvComposition
         services.AddSingleton<IExternalThreatRepository, ExternalThreatRepository>();
         services.AddSingleton<ActiveScanPolicy>();
 
-        // ---- repositories that nothing calls, ViewRenderer (issue 12)
+        // ---- repositories that nothing calls, ViewRenderer
         services.AddScoped<IExposureRepository, ExposureRepository>();
         services.AddScoped<IExposureAssignmentRepository, ExposureAssignmentRepository>();
         services.AddScoped<IFlaggedRiskRepository, FlaggedRiskRepository>();
@@ -128,7 +128,7 @@ public static class CvComposition
         return services;
     }
 
-    /// <summary>The 006 controllers behind the sign-in policies, with EndUserScopeFilter on every action.</summary>
+    /// <summary>The ApiControllers controllers behind the sign-in policies, with EndUserScopeFilter on every action.</summary>
     public static IMvcBuilder AddCvControllers(this IServiceCollection services)
         => services.AddCvPolicies()
             .AddControllers(o => o.Filters.Add<EndUserScopeFilter>())
