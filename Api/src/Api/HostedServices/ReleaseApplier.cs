@@ -249,13 +249,13 @@ WHERE i.indrelid = @q::regclass AND i.indisprimary
 
                     // Anything but a plain index on this table is not applied here.
                     // This is the injection boundary for the identifiers below.
-                    var mm = PlainIndexDef.Match(def);
+                    var defMatch = PlainIndexDef.Match(def);
                     // A semicolon anywhere rejects the definition, so no second statement can ride
                     // along. The index and table names must equal the manifest's exactly after
                     // unquoting.
-                    if (!mm.Success || def.Contains(';')
-                        || !string.Equals(Unquote(mm.Groups["name"].Value), name, StringComparison.Ordinal)
-                        || !string.Equals(Unquote(mm.Groups["table"].Value), tbl, StringComparison.Ordinal))
+                    if (!defMatch.Success || def.Contains(';')
+                        || !string.Equals(Unquote(defMatch.Groups["name"].Value), name, StringComparison.Ordinal)
+                        || !string.Equals(Unquote(defMatch.Groups["table"].Value), tbl, StringComparison.Ordinal))
                     {
                         r.Structural.Add($"{label}: REFUSED — the definition is not a plain CREATE INDEX on this table");
                         shortTables.Add(tbl); continue;
@@ -1473,13 +1473,13 @@ SELECT {colList} FROM json_populate_recordset(NULL::{q}, @json::json){conflict};
                     return "nullif(btrim(" + any + "), '') IS NOT NULL";
                 }
                 // MIN over identical keys only lets the key come out of the GROUP BY.
-                string key_ = "MIN(" + kexpr("p") + ")";
+                string minKey = "MIN(" + kexpr("p") + ")";
 
                 // Each site row pairs with the lowest matching release id: if -3 and -7 share its
                 // key, NewId is -7. A site row whose retire column is already false is not paired
                 // again.
                 var sql = $@"
-SELECT p.{QIdent(pk)} AS OldId, MIN(n.{QIdent(pk)}) AS NewId, {key_} AS Key
+SELECT p.{QIdent(pk)} AS OldId, MIN(n.{QIdent(pk)}) AS NewId, {minKey} AS Key
 FROM {q} p
 JOIN {q} n ON n.{QIdent(pk)} < 0 AND p.{QIdent(pk)} > 0
           AND {knotnull("n")}
@@ -1538,11 +1538,11 @@ GROUP BY p.{QIdent(pk)}";
                 {
                     // Superseded site rows are flagged false, not deleted, and rows already false
                     // are left untouched and not counted.
-                    var n2 = await conn.ExecuteAsync($@"UPDATE {q} SET {QIdent(retire)} = false
+                    var retiredRows = await conn.ExecuteAsync($@"UPDATE {q} SET {QIdent(retire)} = false
                            WHERE {QIdent(pk)} = ANY(@ids) AND {QIdent(retire)} IS DISTINCT FROM false",
                         new { ids = map.Keys.ToArray() }, commandTimeout: 600);
                     _log.LogInformation(
-                        "Release apply: supersede {Table} — retired {Rows} superseded site row(s).", tbl, n2);
+                        "Release apply: supersede {Table} — retired {Rows} superseded site row(s).", tbl, retiredRows);
                 }
             }
             catch (OperationCanceledException) { throw; }
