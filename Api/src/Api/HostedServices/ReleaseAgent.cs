@@ -84,18 +84,18 @@ public sealed class ReleaseAgent : BackgroundService
             {
                 // The part's files lie beside its manifest.
                 var dir = part.Manifest.Contains('/') ? part.Manifest[..(part.Manifest.LastIndexOf('/') + 1)] : "";
-                using var pm = await Http.SendAsync(Get(root + "file/" + Escape(part.Manifest)), ct);
-                pm.EnsureSuccessStatusCode();
-                var pmf = JsonSerializer.Deserialize<RefDataPartManifest>(await pm.Content.ReadAsStringAsync(ct), Json)
+                using var partRes = await Http.SendAsync(Get(root + "file/" + Escape(part.Manifest)), ct);
+                partRes.EnsureSuccessStatusCode();
+                var partManifest = JsonSerializer.Deserialize<RefDataPartManifest>(await partRes.Content.ReadAsStringAsync(ct), Json)
                     ?? throw new InvalidOperationException($"the {part.Part} manifest is empty");
-                var check = await loader.CheckPackageAsync(pmf, ct);
+                var check = await loader.CheckPackageAsync(partManifest, ct);
                 if (!check.Apply)
                 {
                     _log.LogInformation("Release agent: {Part} not loaded: {Reason}.", part.Part, check.Reason);
                     continue;
                 }
-                var said = await loader.ApplyPackageAsync(pmf, (file, dest, c) => FetchToFileAsync(root + "file/" + Escape(dir + file), dest, c), ct);
-                _log.LogInformation("Release agent: {Summary}", said);
+                var summary = await loader.ApplyPackageAsync(partManifest, (file, dest, c) => FetchToFileAsync(root + "file/" + Escape(dir + file), dest, c), ct);
+                _log.LogInformation("Release agent: {Summary}", summary);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
