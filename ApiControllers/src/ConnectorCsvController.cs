@@ -131,8 +131,7 @@ public sealed class ConnectorCsvController : ControllerBase
 				var ordered = chain.OrderBy(s => s.Position)
 					.Select(s => (TargetType: char.ToUpperInvariant((s.TargetType ?? "E").FirstOrDefault('E')), s.TargetId))
 					.ToList();
-				var p = await _events.GetChainEventPlanAsync(ordered, ct);
-				plan = p;
+				plan = await _events.GetChainEventPlanAsync(ordered, ct);
 			}
 			catch (Exception ex)
 			{
