@@ -161,9 +161,9 @@ public sealed partial record DashboardClassSource
 
         var type = (itemType ?? "").Trim().ToLowerInvariant();
         var valueBox = type == "valuebox";
-        var bar = type == "chart";
+        var chart = type == "chart";
 
-        if (!valueBox && !bar)
+        if (!valueBox && !chart)
         {
             return null;
         }
@@ -187,13 +187,12 @@ public sealed partial record DashboardClassSource
         var split = Id(splitClassId);
 
         // The segment top and the within list are read only where a split class is chosen.
-        var colours = split.HasValue;
-        // The first argument is ValueBox; this path builds a chart.
-        var id = false;
+        var splits = split.HasValue;
 
+        // The first argument is ValueBox; this path builds a chart.
         return new DashboardClassSource
         (
-            id,
+            false,
             Id(text: classId),
             Id(text: collectionId),
             Top: TopOf(text: top),
@@ -201,8 +200,8 @@ public sealed partial record DashboardClassSource
             State: OneOf(state, StateEnd, StateNotEnd),
             Count: null,
             SplitClassId: split,
-            SplitTop: colours ? TopOf(text: splitTop) : null,
-            WithinId: colours ? Id(text: withinId) : null
+            SplitTop: splits ? TopOf(text: splitTop) : null,
+            WithinId: splits ? Id(text: withinId) : null
         );
     }
 
@@ -296,7 +295,7 @@ public sealed partial record DashboardClassSource
     private string OrderBy(string items, string order, string name, bool reversed)
     {
         // The flag means descending. With no sort, item count plays no part in the order.
-        ValueTuple<string, bool>[] keys = Sort switch
+        (string Column, bool Descending)[] keys = Sort switch
         {
             SortDescending => [(items, true), (order, false), (name, false)],
             SortAscending => [(items, false), (order, false), (name, false)],
@@ -305,7 +304,7 @@ public sealed partial record DashboardClassSource
 
         // Each key's direction is flipped when reversed. desc on a bar chart becomes "c.itemcount,
         // c."order" desc, c.name desc".
-        return string.Join(", ", keys.Select(k => k.Item1 + (k.Item2 != reversed ? " desc" : "")));
+        return string.Join(", ", keys.Select(k => k.Column + (k.Descending != reversed ? " desc" : "")));
     }
 
     private static bool IsHorizontalBar(string format)
@@ -401,7 +400,7 @@ public sealed partial record DashboardClassSource
         var n = Id(text);
 
         // 0 and 1001 give null.
-        return n is > 0 and <= 1000 ? Id(text) : null;
+        return n is > 0 and <= 1000 ? n : null;
     }
 
     /// <summary>
