@@ -72,23 +72,23 @@ public static class DashboardDraftDiff
                 continue;
             }
             string uuid = Str(item, "uuid");
-            // A uuid that is not live leaves was2 as a default element, so the Section and Str
+            // A uuid that is not live leaves liveItem as a default element, so the Section and Str
             // calls on it below read empty rather than throw.
-            oldItems.TryGetValue(uuid, out JsonElement was2);
-            bool wasActive = was2.ValueKind != JsonValueKind.Undefined && Bool(Section(was2, "general"), "active", true);
+            oldItems.TryGetValue(uuid, out JsonElement liveItem);
+            bool wasActive = liveItem.ValueKind != JsonValueKind.Undefined && Bool(Section(liveItem, "general"), "active", true);
 
             if (Str(item, "type").Equals("Venn", StringComparison.OrdinalIgnoreCase))
             {
                 //Every set behind a venn diagram has its own query, so each one is its own row, named for the set.
-                JsonElement published = Section(Section(item, "data"), "venndata");
-                JsonElement before   = Section(Section(was2, "data"), "venndata");
+                JsonElement after    = Section(Section(item, "data"), "venndata");
+                JsonElement before   = Section(Section(liveItem, "data"), "venndata");
                 // && binds tighter than ||: skip when the item was live with the very same sets,
                 // or when the draft's sets are not an array.
-                if (wasActive && SameElement(before, published) || published.ValueKind != JsonValueKind.Array)
+                if (wasActive && SameElement(before, after) || after.ValueKind != JsonValueKind.Array)
                 {
                     continue;
                 }
-                foreach (JsonElement set in published.EnumerateArray())
+                foreach (JsonElement set in after.EnumerateArray())
                 {
                     string sql = Str(set, "sqldata");
                     if (!string.IsNullOrWhiteSpace(sql))
@@ -109,7 +109,7 @@ public static class DashboardDraftDiff
             string sqlText = Str(Section(item, "data"), "sql");
             // Skips an empty query, or one that was live, was drawn from its query rather than a
             // class, and has the same text.
-            if (string.IsNullOrWhiteSpace(sqlText) || wasActive && DashboardClassSource.Read(was2) is null && Str(Section(was2, "data"), "sql") == sqlText)
+            if (string.IsNullOrWhiteSpace(sqlText) || wasActive && DashboardClassSource.Read(liveItem) is null && Str(Section(liveItem, "data"), "sql") == sqlText)
             {
                 continue;
             }
@@ -130,7 +130,7 @@ public static class DashboardDraftDiff
             string uuid = Str(widget, "uuid");
             // A widget that was switched off before and is on now is checked again, even when its
             // query text is unchanged.
-            if (oldWidgets.TryGetValue(uuid, out JsonElement was2) && Str(Section(was2, "data"), "sql") == sql && Bool(Section(was2, "general"), "active", true))
+            if (oldWidgets.TryGetValue(uuid, out JsonElement liveWidget) && Str(Section(liveWidget, "data"), "sql") == sql && Bool(Section(liveWidget, "general"), "active", true))
             {
                 continue;
             }
@@ -171,12 +171,12 @@ public static class DashboardDraftDiff
                 continue;
             }
             string uuid = Str(item, "uuid");
-            // was2 is null when the uuid is not live, when the live item is switched off, or when
+            // liveSource is null when the uuid is not live, when the live item is switched off, or when
             // it has no class source.
-            DashboardClassSource was2 = oldItems.TryGetValue(uuid, out JsonElement published) && Bool(Section(published, "general"), "active", true)
+            DashboardClassSource liveSource = oldItems.TryGetValue(uuid, out JsonElement published) && Bool(Section(published, "general"), "active", true)
                 ? DashboardClassSource.Read(published) : null;
             //An item that was not live and counting a class before is new to check.
-            if (was2 is null || Bare(was2) != Bare(source))
+            if (liveSource is null || Bare(liveSource) != Bare(source))
             {
                 changed.Add((uuid, ItemName(item), source));
             }
