@@ -142,9 +142,9 @@ public static class ControlledRowEditRules
         var changeable = new HashSet<string>(
             row.Columns.Where(c => SiteMayEdit(c.SyncException)).Select(c => c.Name),
             System.StringComparer.OrdinalIgnoreCase);
-        foreach (var node2 in columns)
+        foreach (var entry in columns)
         {
-            if (node2 is not JsonObject column)
+            if (entry is not JsonObject column)
             {
                 continue;
             }
