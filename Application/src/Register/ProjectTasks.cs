@@ -121,38 +121,38 @@ public static class ProjectTasks
     /// What one task changed between two plans, as one plain sentence (an empty list when it changed nothing).
     /// A milestone is asked about as a milestone: it has one day and is either done or not, so only that is reported.
     /// </summary>
-    public static List<string> Describe(string name, DateOnly s0, DateOnly e0, int p0, string c0, string n0, DateOnly s1, DateOnly e1, int p1, string c1, string n1, bool depsChanged, bool m0 = false, bool m1 = false, bool l0 = false, bool l1 = false, bool moved = false)
+    public static List<string> Describe(string name, DateOnly oldStart, DateOnly oldEnd, int oldProgress, string oldColour, string oldName, DateOnly newStart, DateOnly newEnd, int newProgress, string newColour, string newName, bool depsChanged, bool oldMilestone = false, bool newMilestone = false, bool oldSameLine = false, bool newSameLine = false, bool moved = false)
     {
         var changes = new List<string>();
-        if (m0 != m1)
-            changes.Add(m1 ? "now a milestone" : "no longer a milestone");
+        if (oldMilestone != newMilestone)
+            changes.Add(newMilestone ? "now a milestone" : "no longer a milestone");
         // Names compare ordinally, so a change of case alone is reported as a rename.
-        if (!string.Equals(n0, n1, StringComparison.Ordinal))
-            changes.Add($"renamed from \"{n0}\"");
+        if (!string.Equals(oldName, newName, StringComparison.Ordinal))
+            changes.Add($"renamed from \"{oldName}\"");
         // The new milestone flag picks the branch. For a milestone, a progress move from 40 to 60
         // is not reported, and neither is a changed end.
-        if (m1)
+        if (newMilestone)
         {
-            if (s0 != s1) changes.Add($"on {Show(s1)} (was {Show(s0)})");
-            if ((p0 >= 100) != (p1 >= 100)) changes.Add(p1 >= 100 ? "done" : "not done");
+            if (oldStart != newStart) changes.Add($"on {Show(newStart)} (was {Show(oldStart)})");
+            if ((oldProgress >= 100) != (newProgress >= 100)) changes.Add(newProgress >= 100 ? "done" : "not done");
         }
         else
         {
-            if (s0 != s1) changes.Add($"starts {Show(s1)} (was {Show(s0)})");
-            if (e0 != e1) changes.Add($"ends {Show(e1)} (was {Show(e0)})");
-            if (p0 != p1) changes.Add($"{p1}% done (was {p0}%)");
+            if (oldStart != newStart) changes.Add($"starts {Show(newStart)} (was {Show(oldStart)})");
+            if (oldEnd != newEnd) changes.Add($"ends {Show(newEnd)} (was {Show(oldEnd)})");
+            if (oldProgress != newProgress) changes.Add($"{newProgress}% done (was {oldProgress}%)");
         }
-        if (!string.Equals(c0, c1, StringComparison.Ordinal))
-            changes.Add($"colour {Colour(c1)} (was {Colour(c0)})");
+        if (!string.Equals(oldColour, newColour, StringComparison.Ordinal))
+            changes.Add($"colour {Colour(newColour)} (was {Colour(oldColour)})");
         if (depsChanged)
             changes.Add("dependencies changed");
         if (moved)
             changes.Add("moved in the plan");
-        if (l0 != l1)
-            changes.Add(l1 ? "now on the same line as the task before" : "now on a line of its own");
+        if (oldSameLine != newSameLine)
+            changes.Add(newSameLine ? "now on the same line as the task before" : "now on a line of its own");
         // All changes fold into one sentence, such as "Task Build: starts … (was …), 50% done (was
         // 20%)".
-        return changes.Count == 0 ? changes : [$"{Kind(m1)} {name}: {string.Join(", ", changes)}"];
+        return changes.Count == 0 ? changes : [$"{Kind(newMilestone)} {name}: {string.Join(", ", changes)}"];
     }
 
     /// <summary>What to call a task in plain words.</summary>
