@@ -96,7 +96,7 @@ public sealed class DesktopProxy : IWebProxy
 
         // The address is rebuilt from scheme, host and port alone, which drops user info, path and
         // query. With no typed port, uri.Port is the scheme default, 80 or 443.
-        var b = new UriBuilder(uri.Scheme, uri.Host, uri.Port);
+        var builder = new UriBuilder(uri.Scheme, uri.Host, uri.Port);
         if (port.Length > 0)
         {
             if (!int.TryParse(port, out var portNumber) || portNumber < 1 || portNumber > 65535)
@@ -104,10 +104,10 @@ public sealed class DesktopProxy : IWebProxy
                 error = $"The proxy port \"{port}\" is not a number from 1 to 65535.";
                 return false;
             }
-            b.Port = portNumber;
+            builder.Port = portNumber;
         }
 
-        address = b.Uri;
+        address = builder.Uri;
         return true;
     }
 
