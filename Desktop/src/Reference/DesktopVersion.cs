@@ -97,8 +97,8 @@ internal static class DesktopVersion
     {
         // Comparison is numeric, so "3.10" is newer than "3.9", which a string comparison would
         // get wrong.
-        if (TryParseVer(manifest, out var a) && TryParseVer(current, out var b))
-            return a > b;
+        if (TryParseVer(manifest, out var manifestVersion) && TryParseVer(current, out var currentVersion))
+            return manifestVersion > currentVersion;
 
         // A version that has stopped parsing should not make the page stop working. Any
         // difference is then "something is available" rather than a guess either way.
