@@ -127,7 +127,6 @@ public sealed class DesktopUpdateController : ControllerBase
 
         await using var src = await upstream.Content.ReadAsStreamAsync(ct);
         await src.CopyToAsync(Response.Body, ct);
-        return;
     }
 
     /// <summary>
